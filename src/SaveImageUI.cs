@@ -19,6 +19,8 @@ using UnityEngine.Localization.Settings;
 using UnityEngine.Localization.Tables;
 using VUI;
 using Text = UnityEngine.UI.Text;
+using Action = System.Action;
+using Camera = UnityEngine.Camera;
 
 
 /// <summary>

@@ -22,6 +22,8 @@ using UnityEngine.Localization.Tables;
 using UnityEngine.Localization.Settings;
 using UnityEngine.Localization;
 using colibri;
+using HDRPQuickStart;
+using colibri.export;
 using Action = colibri.Action;
 
 /// <summary>

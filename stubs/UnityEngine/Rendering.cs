@@ -1,0 +1,200 @@
+/*
+ * Stand-in for the engine's rendering objects: textures, materials, shaders with their global
+ * properties, and resources loaded from the Resources folder beside the program.
+ */
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.InteropServices;
+
+namespace UnityEngine
+{
+    public enum TextureFormat
+    {
+        R8,
+        RG16,
+        RGB24,
+        RGBA32,
+        RGBAFloat,
+        BGRA32,
+        RGBAHalf,
+        RFloat,
+    }
+
+    public enum TextureWrapMode
+    {
+        Repeat,
+        Clamp,
+    }
+
+    public enum FilterMode
+    {
+        Point,
+        Bilinear,
+        Trilinear,
+    }
+
+    public class Texture : Object
+    {
+        public virtual int width { get; protected set; }
+        public virtual int height { get; protected set; }
+        public TextureWrapMode wrapMode;
+        public FilterMode filterMode;
+    }
+
+    /// <summary>
+    /// Keeps its pixels as colours, bottom row first, as the engine reads them back.
+    /// </summary>
+    public class Texture2D : Texture
+    {
+        public TextureFormat format { get; private set; }
+        public int mipmapCount { get; private set; }
+        public int requestedMipmapLevel;
+        public readonly bool linear;
+        Color[] pixels;
+
+        public Texture2D(int width, int height, TextureFormat format, int mipCount, bool linear)
+        {
+            this.linear = linear;
+            Reinitialize(width, height, format, mipCount > 1);
+            mipmapCount = Math.Max(mipCount, 1);
+        }
+
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain)
+            : this(width, height, format, mipChain ? 2 : 1, false)
+        {
+        }
+
+        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, false)
+        {
+        }
+
+        public bool Reinitialize(int width, int height) => Reinitialize(width, height, format, mipmapCount > 1);
+
+        public bool Reinitialize(int width, int height, TextureFormat format, bool hasMipMap)
+        {
+            this.width = width;
+            this.height = height;
+            this.format = format;
+            mipmapCount = hasMipMap ? 2 : 1;
+            pixels = new Color[width * height];
+            return true;
+        }
+
+        public static int BytesPerPixel(TextureFormat f) => f switch
+        {
+            TextureFormat.R8 => 1,
+            TextureFormat.RG16 => 2,
+            TextureFormat.RGB24 => 3,
+            TextureFormat.RGBA32 or TextureFormat.BGRA32 or TextureFormat.RFloat => 4,
+            TextureFormat.RGBAHalf => 8,
+            _ => 16,
+        };
+
+        /// <summary>
+        /// Reads the base level from native memory in the texture's format.
+        /// </summary>
+        public void LoadRawTextureData(IntPtr data, int size)
+        {
+            int bpp = BytesPerPixel(format);
+            var raw = new byte[Math.Min(size, width * height * bpp)];
+            Marshal.Copy(data, raw, 0, raw.Length);
+            for (int i = 0; i < pixels.Length && (i + 1) * bpp <= raw.Length; i++)
+                pixels[i] = Decode(raw, i * bpp);
+        }
+
+        Color Decode(byte[] b, int o) => format switch
+        {
+            TextureFormat.R8 => new Color(b[o] / 255f, 0, 0, 1),
+            TextureFormat.RG16 => new Color(b[o] / 255f, b[o + 1] / 255f, 0, 1),
+            TextureFormat.RGB24 => new Color(b[o] / 255f, b[o + 1] / 255f, b[o + 2] / 255f, 1),
+            TextureFormat.RGBA32 => new Color(b[o] / 255f, b[o + 1] / 255f, b[o + 2] / 255f, b[o + 3] / 255f),
+            TextureFormat.BGRA32 => new Color(b[o + 2] / 255f, b[o + 1] / 255f, b[o] / 255f, b[o + 3] / 255f),
+            TextureFormat.RFloat => new Color(BitConverter.ToSingle(b, o), 0, 0, 1),
+            TextureFormat.RGBAHalf => new Color((float)BitConverter.ToHalf(b, o), (float)BitConverter.ToHalf(b, o + 2), (float)BitConverter.ToHalf(b, o + 4), (float)BitConverter.ToHalf(b, o + 6)),
+            _ => new Color(BitConverter.ToSingle(b, o), BitConverter.ToSingle(b, o + 4), BitConverter.ToSingle(b, o + 8), BitConverter.ToSingle(b, o + 12)),
+        };
+
+        public void Apply(bool updateMipmaps = true)
+        {
+        }
+
+        public Color GetPixel(int x, int y) => pixels[y * width + x];
+        public void SetPixel(int x, int y, Color c) => pixels[y * width + x] = c;
+        public Color[] GetPixels() => (Color[])pixels.Clone();
+
+        public void SetPixels(Color[] colors)
+        {
+            if (colors.Length != pixels.Length)
+                throw new ArgumentException("SetPixels: wrong number of pixels");
+            Array.Copy(colors, pixels, colors.Length);
+        }
+    }
+
+    public class Shader : Object
+    {
+        static readonly Dictionary<string, int> ids = new Dictionary<string, int>();
+        internal static readonly Dictionary<string, object> globals = new Dictionary<string, object>();
+
+        public static int PropertyToID(string name)
+        {
+            if (!ids.TryGetValue(name, out int id))
+                ids[name] = id = ids.Count + 1;
+            return id;
+        }
+
+        public static void SetGlobalInt(string name, int value) => globals[name] = value;
+        public static void SetGlobalFloat(string name, float value) => globals[name] = value;
+        public static void SetGlobalVectorArray(string name, Vector4[] values) => globals[name] = values.Clone();
+        public static int GetGlobalInt(string name) => globals.TryGetValue(name, out var v) ? Convert.ToInt32(v) : 0;
+        public static Vector4[] GetGlobalVectorArray(string name) => globals.TryGetValue(name, out var v) ? (Vector4[])v : null;
+    }
+
+    public class Material : Object
+    {
+        public Shader shader;
+        internal readonly Dictionary<string, object> properties = new Dictionary<string, object>();
+
+        public Material(Shader shader)
+        {
+            this.shader = shader;
+            name = shader?.name;
+        }
+
+        public Material(Material source)
+        {
+            shader = source.shader;
+            name = source.name;
+            foreach (var p in source.properties)
+                properties[p.Key] = p.Value;
+        }
+
+        public void SetTexture(string name, Texture value) => properties[name] = value;
+        public void SetVector(string name, Vector4 value) => properties[name] = value;
+        public void SetColor(string name, Color value) => properties[name] = (Vector4)value;
+        public void SetFloat(string name, float value) => properties[name] = value;
+        public void SetInt(string name, int value) => properties[name] = (float)value;
+        public void SetMatrix(string name, Matrix4x4 value) => properties[name] = value;
+        public bool HasProperty(string name) => properties.ContainsKey(name);
+        public Texture GetTexture(string name) => properties.TryGetValue(name, out var v) ? v as Texture : null;
+        public Vector4 GetVector(string name) => properties.TryGetValue(name, out var v) && v is Vector4 x ? x : Vector4.zero;
+        public Color GetColor(string name) => GetVector(name);
+        public float GetFloat(string name) => properties.TryGetValue(name, out var v) && v is float f ? f : 0;
+        public int GetInt(string name) => (int)GetFloat(name);
+        public Matrix4x4 GetMatrix(string name) => properties.TryGetValue(name, out var v) && v is Matrix4x4 m ? m : Matrix4x4.identity;
+    }
+
+    public sealed class MaterialPropertyBlock
+    {
+        internal readonly Dictionary<int, object> properties = new Dictionary<int, object>();
+        public void SetTexture(int id, Texture value) => properties[id] = value;
+        public void SetVector(int id, Vector4 value) => properties[id] = value;
+        public void SetFloat(int id, float value) => properties[id] = value;
+        public void SetMatrix(int id, Matrix4x4 value) => properties[id] = value;
+    }
+
+    public static class Resources
+    {
+        public static T Load<T>(string path) where T : Object => null;
+    }
+}
