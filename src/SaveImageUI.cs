@@ -686,11 +686,12 @@ class SaveImageUI : MonoBehaviour
             };
             AnimationExporterVideoImpl exporterVideo = new AnimationExporterVideoImpl(videoConfig);
 
-            // A construction error is logged, and the method returns before an exporter is started
-            // or the abort button is shown.
+            // A construction error is logged, onFinish restores the settings, and the method
+            // returns before an exporter is started or the abort button is shown.
             if (exporterVideo.Error != null)
             {
                 Debug.LogError(exporterVideo.Error);
+                onFinish?.Invoke();
                 return;
             }
 

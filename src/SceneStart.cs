@@ -43,12 +43,13 @@ public static class SceneStart
     }
 
     /// <summary>
-    /// The drop-down prefab: kept out of the scene, as a prefab asset is.
+    /// The drop-down prefab, holding the Dropdown control that VUI.DropDown copies: kept out of
+    /// the scene, as a prefab asset is.
     /// </summary>
     static GameObject BuildDropDownPrefab()
     {
         var prefabs = new GameObject("Prefabs");
         prefabs.SetActive(false);
-        return Create("DropDown", prefabs.transform, typeof(RectTransform));
+        return Create("DropDown", prefabs.transform, typeof(RectTransform), typeof(UnityEngine.UI.Dropdown));
     }
 }

@@ -133,7 +133,7 @@ internal class SettingsUI : MonoBehaviour
         // Exposure Bias ((EV compensation ))
         cameraRollout.AddRowWithLabel(
             locStr.GetLocalizedString("settings_ui_auto_ev_compensation_title"),
-            "main",
+            "AutoExposure_ParamGroup",
             factory.Create<NumberSlider>("").Init(envController.AutoExposureCompensation, null,
             0.0f, -10.0f, 10.0f),
             null,

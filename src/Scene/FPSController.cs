@@ -1,4 +1,7 @@
-// SKELETON: to be filled
+/*
+ * Frame pacing on the camera: vertical sync (QualitySettings.vSyncCount), the interaction window
+ * during which the view renders at full rate, and the coroutine helpers that wait for frames.
+ */
 using System;
 using System.Collections;
 using UnityEngine;
@@ -6,6 +9,14 @@ using UnityEngine;
 public class FPSController : MonoBehaviour
 {
     public UIParam<bool> VSyncOn = new UIParam<bool>(false);
+
+    /// <summary>Until this time (realtimeSinceStartup) the user counts as interacting.</summary>
+    public float InteractionUntil { get; private set; }
+
+    void Awake()
+    {
+        VSyncOn.OnChange += on => QualitySettings.vSyncCount = on ? 1 : 0;
+    }
 
     public static IEnumerator WaitForNumFrames(int frames)
     {
@@ -19,5 +30,8 @@ public class FPSController : MonoBehaviour
         action();
     }
 
-    public void PushInteractionTimed(float seconds) { }
+    public void PushInteractionTimed(float seconds)
+    {
+        InteractionUntil = Mathf.Max(InteractionUntil, Time.realtimeSinceStartup + seconds);
+    }
 }

@@ -1,4 +1,8 @@
-// SKELETON: to be filled
+/*
+ * Small scene scripts: the input manager (the navigation keymap; mouse and keyboard navigation
+ * can't be typed on the console), the reflection updater and the measurement tool, which the
+ * files name and nothing else of theirs uses here.
+ */
 using UnityEngine;
 
 public class InputManager : MonoBehaviour

@@ -1,6 +1,7 @@
 /*
  * Stand-in for the engine's scriptable render pipeline (HDRP): volume parameters, the sky
- * classes that a custom sky derives from, command buffers and the core drawing helpers.
+ * classes that a custom sky derives from, the sky system that renders the active sky for each
+ * camera, command buffers and the core drawing helpers.
  */
 using System;
 
@@ -74,9 +75,16 @@ namespace UnityEngine.Rendering
 
         public static void Destroy(Object obj) => Object.Destroy(obj);
 
-        // A full-screen draw is a no-op in the stand-in renderer.
+        // A full-screen draw draws nothing in the stand-in renderer; the pass and the properties
+        // set must be the shader's, as the engine needs.
         public static void DrawFullScreen(CommandBuffer cmd, Material material, MaterialPropertyBlock properties, int shaderPassId)
         {
+            var shader = material.shader;
+            if (shaderPassId < 0 || shaderPassId >= shader.passes.Count)
+                throw new ArgumentException("Shader " + shader.name + " has no pass " + shaderPassId);
+            foreach (int id in properties.properties.Keys)
+                if (!shader.properties.Exists(p => Shader.PropertyToID(p) == id))
+                    throw new ArgumentException("Shader " + shader.name + " has no property " + id);
         }
     }
 }
@@ -118,6 +126,32 @@ namespace UnityEngine.Rendering.HighDefinition
         public CommandBuffer commandBuffer;
         public DebugDisplaySettings debugSettings;
         public Matrix4x4 pixelCoordToViewDirMatrix;
+    }
+
+    /// <summary>
+    /// The sky system: the active sky (a volume holds it in the engine) and the renderer built
+    /// once for its type, which each camera render calls.
+    /// </summary>
+    public static class SkyManager
+    {
+        public static SkySettings activeSky;
+        static SkyRenderer renderer;
+
+        internal static void Render(Matrix4x4 pixelCoordToViewDir, bool forCubemap)
+        {
+            if (activeSky == null)
+                return;
+            var type = activeSky.GetSkyRendererType();
+            if (renderer?.GetType() != type)
+            {
+                renderer?.Cleanup();
+                var built = (SkyRenderer)Activator.CreateInstance(type, true);
+                built.Build();
+                renderer = built;
+            }
+            var p = new BuiltinSkyParameters { skySettings = activeSky, commandBuffer = new CommandBuffer(), debugSettings = new DebugDisplaySettings(), pixelCoordToViewDirMatrix = pixelCoordToViewDir };
+            renderer.RenderSky(p, forCubemap, !forCubemap);
+        }
     }
 
     public abstract class SkyRenderer

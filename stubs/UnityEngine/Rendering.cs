@@ -34,7 +34,7 @@ namespace UnityEngine
         Trilinear,
     }
 
-    public class Texture : Object
+    public partial class Texture : Object
     {
         public virtual int width { get; protected set; }
         public virtual int height { get; protected set; }
@@ -45,7 +45,7 @@ namespace UnityEngine
     /// <summary>
     /// Keeps its pixels as colours, bottom row first, as the engine reads them back.
     /// </summary>
-    public class Texture2D : Texture
+    public partial class Texture2D : Texture
     {
         public TextureFormat format { get; private set; }
         public int mipmapCount { get; private set; }
@@ -135,6 +135,7 @@ namespace UnityEngine
     {
         static readonly Dictionary<string, int> ids = new Dictionary<string, int>();
         internal static readonly Dictionary<string, object> globals = new Dictionary<string, object>();
+        internal readonly List<string> passes = new List<string>(), properties = new List<string>();
 
         public static int PropertyToID(string name)
         {
@@ -195,6 +196,38 @@ namespace UnityEngine
 
     public static class Resources
     {
-        public static T Load<T>(string path) where T : Object => null;
+        /// <summary>
+        /// Reads Resources/PATH.* beside the program, one "Key values" line each: a shader's file
+        /// gives "Shader NAME", "Pass NAME" and "Property NAME" lines; a material's gives its
+        /// shader's name and "PROPERTY x y z w" lines. Null when there is no such file.
+        /// </summary>
+        public static T Load<T>(string path) where T : Object
+        {
+            var dir = Path.Combine(AppContext.BaseDirectory, "Resources", Path.GetDirectoryName(path));
+            var files = Directory.Exists(dir) ? Directory.GetFiles(dir, Path.GetFileName(path) + ".*") : new string[0];
+            if (files.Length == 0)
+                return null;
+            var shader = new Shader();
+            var material = typeof(T) == typeof(Material) ? new Material(shader) : null;
+            foreach (var line in File.ReadAllLines(files[0]))
+            {
+                var w = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                if (w.Length < 2)
+                    continue;
+                if (w[0] == "Shader")
+                    shader.name = w[1];
+                else if (w[0] == "Pass")
+                    shader.passes.Add(w[1]);
+                else if (w[0] == "Property")
+                    shader.properties.Add(w[1]);
+                else
+                    material?.SetVector(w[0], new Vector4(Number(w, 1), Number(w, 2), Number(w, 3), Number(w, 4)));
+            }
+            if (material != null)
+                material.name = Path.GetFileName(path);
+            return (T)(material ?? (Object)shader);
+        }
+
+        static float Number(string[] w, int i) => i < w.Length ? float.Parse(w[i], System.Globalization.CultureInfo.InvariantCulture) : 0;
     }
 }

@@ -1,6 +1,10 @@
 /*
- * Stand-in for the engine's camera and light components.
+ * Stand-in for the engine's scene components: camera (its render: the sky, then the target),
+ * light, mesh with its filter and renderer, and HDRP's decal projector; and the player loop's
+ * rendering step, which renders every active camera that draws to the screen.
  */
+using UnityEngine.Rendering.HighDefinition;
+
 namespace UnityEngine
 {
     public partial class Camera : Behaviour
@@ -8,10 +12,57 @@ namespace UnityEngine
         public float fieldOfView = 60f;
         public float nearClipPlane = 0.3f;
         public float farClipPlane = 1000f;
-        public int pixelWidth => Screen.width;
-        public int pixelHeight => Screen.height;
+        public int pixelWidth => targetTexture?.width ?? Screen.width;
+        public int pixelHeight => targetTexture?.height ?? Screen.height;
         public float aspect => (float)pixelWidth / pixelHeight;
         public static Camera main => Object.FindObjectOfType<Camera>();
+
+        public void Render()
+        {
+            DrawSky(false);
+            RenderTarget();
+        }
+
+        partial void RenderTarget();
+
+        /// <summary>
+        /// Has the sky system draw the active sky, with the matrix that turns a pixel (x, y, 1)
+        /// into its world view direction.
+        /// </summary>
+        internal void DrawSky(bool forCubemap)
+        {
+            float t = Mathf.Tan(fieldOfView * Mathf.Deg2Rad / 2), a = aspect;
+            var toView = new Matrix4x4(new Vector4(2 * t * a / pixelWidth, 0, 0, 0), new Vector4(0, 2 * t / pixelHeight, 0, 0),
+                new Vector4(-t * a, -t, 1, 0), new Vector4(0, 0, 0, 1));
+            SkyManager.Render(Matrix4x4.Rotate(transform.rotation) * toView, forCubemap);
+        }
+    }
+
+    public static partial class PlayerLoop
+    {
+        static partial void RenderCameras()
+        {
+            foreach (var camera in Object.FindObjectsOfType<Camera>())
+                if (camera.enabled && camera.targetTexture == null)
+                    camera.Render();
+        }
+    }
+
+    /// <summary>
+    /// What the console's screen shows of a scene component, null for none: the mesh and the
+    /// material that a renderer draws and where, a decal's material, a light's kind and intensity, a
+    /// camera's place and view.
+    /// </summary>
+    public static class SceneConsole
+    {
+        public static string Describe(Behaviour c) => c switch
+        {
+            MeshRenderer r => "[mesh " + r.GetComponent<MeshFilter>()?.sharedMesh?.name + ", material " + r.sharedMaterial?.name + ", at " + r.transform.position + "]",
+            Light l => "[" + l.type + " light " + l.intensity.ToString("0.###") + (l.enabled ? "" : ", off") + "]",
+            DecalProjector d => "[decal, material " + d.material?.name + "]",
+            Camera cam => "[camera at " + cam.transform.position + " looking " + cam.transform.forward + ", fov " + cam.fieldOfView.ToString("0.#") + "]",
+            _ => null,
+        };
     }
 
     public enum LightType
@@ -29,5 +80,57 @@ namespace UnityEngine
         public float intensity = 1f;
         public float range = 10f;
         public float spotAngle = 30f;
+        public Vector2 areaSize = Vector2.one;
+        public int shadowResolution = 1024;
+    }
+
+    public class Mesh : Object
+    {
+        public Vector3[] vertices = new Vector3[0];
+        public Vector3[] normals = new Vector3[0];
+        public Vector2[] uv = new Vector2[0];
+        public int[] triangles = new int[0];
+        public Bounds bounds;
+
+        public void RecalculateBounds()
+        {
+            bounds = new Bounds(vertices.Length > 0 ? vertices[0] : Vector3.zero, Vector3.zero);
+            foreach (var v in vertices)
+                bounds.Encapsulate(v);
+        }
+    }
+
+    public class MeshFilter : Component
+    {
+        public Mesh sharedMesh;
+    }
+
+    public class MeshRenderer : Behaviour
+    {
+        public Material sharedMaterial;
+
+        /// <summary>The world box around the mesh's eight corners, as the engine's.</summary>
+        public Bounds bounds
+        {
+            get
+            {
+                var mesh = GetComponent<MeshFilter>()?.sharedMesh;
+                var b = mesh == null ? new Bounds() : mesh.bounds;
+                var m = transform.localToWorldMatrix;
+                var world = new Bounds(m.MultiplyPoint3x4(b.min), Vector3.zero);
+                for (int i = 1; i < 8; i++)
+                    world.Encapsulate(m.MultiplyPoint3x4(new Vector3((i & 1) == 0 ? b.min.x : b.max.x, (i & 2) == 0 ? b.min.y : b.max.y, (i & 4) == 0 ? b.min.z : b.max.z)));
+                return world;
+            }
+        }
+    }
+}
+
+namespace UnityEngine.Rendering.HighDefinition
+{
+    public class DecalProjector : Behaviour
+    {
+        public Material material;
+        public Vector3 size = Vector3.one;
     }
 }

@@ -1,56 +1,51 @@
-// Stand-in for the native library: NativeAPI's licence check, change queue, scene reads,
-// settings, file dialogs (on the console) and window calls. The video encoder is in
-// NativeAPI.Video.cs, the .vision reader in VisionFile.cs.
+// Stand-in for the native library: NativeAPI. The licence check (never passes), the change
+// queue fed by .vision files (VisionFile.cs), dialogs and window calls on the console, and the
+// video encoder (ffmpeg).
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Runtime.InteropServices;
+using Change = System.Func<colibri.IPluginChangeHandler, colibri.PluginChangeResult>;
 
 namespace colibri
 {
-    public static partial class NativeAPI
+    public static class NativeAPI
     {
         public static System.Action<string> onLogMessage;
         public static int Port;
         public static string ColibriLibDir;
         public static string AppsdkDir;
 
-        // Changes waiting for PollChanges, and those whose handler answered Retry.
-        static Queue<Func<IPluginChangeHandler, PluginChangeResult>> changes = new Queue<Func<IPluginChangeHandler, PluginChangeResult>>();
-        static List<Func<IPluginChangeHandler, PluginChangeResult>> retries = new List<Func<IPluginChangeHandler, PluginChangeResult>>();
-
-        // Pixel blocks of the last read, and those of earlier reads, freed when the next read's
-        // clear command is handed (the viewer drops its textures then).
-        static List<IntPtr> currentBlocks = new List<IntPtr>();
-        static List<IntPtr> retiredBlocks = new List<IntPtr>();
-
+        static Queue<Change> changes = new Queue<Change>();
+        static List<Change> retries = new List<Change>();
+        // Pixels of the last read, and of earlier ones: freed as the next read's clear is handed.
+        static List<IntPtr> pixels = new List<IntPtr>();
+        static List<IntPtr> oldPixels = new List<IntPtr>();
         static CbSettings settings = new CbSettings { cosmosHighestLodLevel = 1 };
         static string lastVisionPath;
 
-        internal static void Log(string msg)
+        static void Log(string msg)
         {
             (onLogMessage ?? Console.WriteLine)(msg);
         }
 
-        /// <summary>
-        /// The renderer's licence check. No licence server can be reached: always 1 (no licence).
-        /// </summary>
+        // The renderer's licence check: no licence server answers, so always 1 (no licence).
         public static int Init()
         {
             Log("No renderer licence: the licence server can't be reached.");
             return 1;
         }
 
-        /// <summary>The renderer is never loaded without a licence.</summary>
         public static bool vrayIsLoaded()
         {
             return false;
         }
 
-        /// <summary>The live-link server; it needs the renderer's licence.</summary>
+        // The live-link server, which needs the renderer's licence.
         public static void Start()
         {
-            Log("The live-link server on port " + Port + " needs the renderer's licence: not started.");
+            Log("The live-link server (port " + Port + ") needs the renderer's licence: not started.");
         }
 
         public static bool HasConnectedHost()
@@ -63,64 +58,62 @@ namespace colibri
             CbVideoEnd();
             changes.Clear();
             retries.Clear();
-            FreeBlocks(retiredBlocks);
-            FreeBlocks(currentBlocks);
+            Free(oldPixels);
+            Free(pixels);
         }
 
-        /// <summary>A .vrscene is read by the licensed renderer only: nothing is queued.</summary>
         public static void LoadScene(string path)
         {
             Log("Can't read " + path + ": .vrscene files need the renderer, which is not loaded.");
         }
 
-        /// <summary>
-        /// Reads a .vision file and replaces the queue with: clear scene, read start, each record
-        /// followed by a progress record, read end. An unreadable file is logged and queues nothing.
-        /// </summary>
+        // Queues, in place of what was queued: clear scene, read start, each record followed by a
+        // progress record, read end. A file that can't be read queues nothing.
         public static void LoadVisionScene(string path)
         {
             lastVisionPath = path;
             var blocks = new List<IntPtr>();
-            List<(string type, Action action, object item)> records;
+            List<(Action action, object item)> records;
             try
             {
                 records = VisionFile.Read(path, settings, blocks);
             }
             catch (Exception e)
             {
-                FreeBlocks(blocks);
+                Free(blocks);
                 Log("Can't read scene " + path + ": " + e.Message);
                 return;
             }
-
-            retiredBlocks.AddRange(currentBlocks);
-            currentBlocks = blocks;
+            oldPixels.AddRange(pixels);
+            pixels = blocks;
             changes.Clear();
             retries.Clear();
             changes.Enqueue(h =>
             {
-                FreeBlocks(retiredBlocks);
-                return h.Handle(Action.Create, new CbCommand { command = CbCommand.Command.CmdClearScene });
+                Free(oldPixels);
+                return Command(h, CbCommand.Command.CmdClearScene);
             });
-            changes.Enqueue(h => h.Handle(Action.Create, new CbCommand { command = CbCommand.Command.CmdReadFileStart }));
-            var name = Path.GetFileName(path);
-            for (int i = 0; i < records.Count; i++)
+            changes.Enqueue(h => Command(h, CbCommand.Command.CmdReadFileStart));
+            // An empty scene still gets one progress record, which ends the read.
+            int total = Math.Max(records.Count, 1);
+            for (int i = 0; i < total; i++)
             {
-                var r = records[i];
-                changes.Enqueue(h => VisionFile.Kinds[r.type].handle(h, r.action, r.item));
-                var progress = new PluginChangeProgress { current = i + 1, total = records.Count, loadingMessage = name + ": " + (i + 1) + " / " + records.Count };
+                if (i < records.Count)
+                {
+                    var r = records[i];
+                    changes.Enqueue(h => (PluginChangeResult)h.Handle(r.action, (dynamic)r.item));
+                }
+                var progress = new PluginChangeProgress { current = i + 1, total = total, loadingMessage = Path.GetFileName(path) + ": " + (i + 1) + " / " + total };
                 changes.Enqueue(h => h.Handle(Action.Update, progress));
             }
-            if (records.Count == 0)
-            {
-                // An empty scene still reports a finished read.
-                var progress = new PluginChangeProgress { current = 1, total = 1, loadingMessage = name + ": empty" };
-                changes.Enqueue(h => h.Handle(Action.Update, progress));
-            }
-            changes.Enqueue(h => h.Handle(Action.Create, new CbCommand { command = CbCommand.Command.CmdReadFileEnd }));
+            changes.Enqueue(h => Command(h, CbCommand.Command.CmdReadFileEnd));
         }
 
-        /// <summary>Reads the last .vision file again, with the settings as they are now.</summary>
+        static PluginChangeResult Command(IPluginChangeHandler handler, CbCommand.Command command)
+        {
+            return handler.Handle(Action.Create, new CbCommand { command = command });
+        }
+
         public static void ReloadVisionScene()
         {
             if (lastVisionPath == null)
@@ -131,17 +124,13 @@ namespace colibri
             LoadVisionScene(lastVisionPath);
         }
 
-        /// <summary>
-        /// Hands up to max queued changes to the handler, in order, and returns how many it
-        /// handed. A change answered with Retry is kept for PollRetries.
-        /// </summary>
+        // Hands up to max changes, in order, and returns how many; Retry ones are kept.
         public static int PollChanges(IPluginChangeHandler handler, int max)
         {
             int n = 0;
-            while (n < max && changes.Count > 0)
+            for (; n < max && changes.Count > 0; n++)
             {
                 var change = changes.Dequeue();
-                n++;
                 if (change(handler) == PluginChangeResult.Retry)
                 {
                     retries.Add(change);
@@ -150,42 +139,33 @@ namespace colibri
             return n;
         }
 
-        /// <summary>
-        /// Hands every kept Retry change again, in order; those answering Retry again stay kept.
-        /// Returns how many it handed.
-        /// </summary>
+        // Hands the kept changes again; those answering Retry again stay kept.
         public static int PollRetries(IPluginChangeHandler handler)
         {
-            var now = retries;
-            retries = new List<Func<IPluginChangeHandler, PluginChangeResult>>();
-            foreach (var change in now)
+            var kept = retries;
+            retries = new List<Change>();
+            foreach (var change in kept)
             {
                 if (change(handler) == PluginChangeResult.Retry)
                 {
                     retries.Add(change);
                 }
             }
-            return now.Count;
+            return kept.Count;
         }
 
-        /// <summary>
-        /// Kept for the next read. cosmosHighestLodLevel 0 hands every node its full geometry;
-        /// 1 or more (the starting value) hands a node that has a previewGeometry that one as its
-        /// geometry too, as the full detail is not loaded.
-        /// </summary>
+        // Kept for the next read. cosmosHighestLodLevel 0: nodes get their full geometry; 1 or more
+        // (the start): a node's previewGeometry, where it has one, is its geometry too.
         public static void UpdateSettings(CbSettings newSettings)
         {
             settings = newSettings;
         }
 
-        /// <summary>
-        /// The open dialog: prints the title and the filters, then takes the next typed line as
-        /// the path (with multi, paths separated by ';'), relative ones taken from dir. An empty
-        /// line, the end of input or a path that doesn't exist is a cancel: an empty array.
-        /// </summary>
+        // Prints the title and filters and takes the next typed line as the path (with multi,
+        // paths split by ';'), from dir. An empty line, no input or no such file: no paths.
         public static string[] OpenFiles(string title, string dir, string[] filters, bool multi)
         {
-            var line = Ask("Open", title, dir, filters, multi ? "Type the paths, separated by ';' (empty line: cancel):" : "Type the path (empty line: cancel):");
+            var line = Ask("Open", title, dir, filters, multi ? "Paths, split by ';' (empty line: cancel):" : "Path (empty line: cancel):");
             if (string.IsNullOrWhiteSpace(line))
             {
                 return new string[0];
@@ -203,31 +183,20 @@ namespace colibri
             return paths;
         }
 
-        /// <summary>
-        /// The save dialog: prints the title and the filters, then takes the next typed line as the
-        /// path, relative ones taken from dir. An empty line or the end of input is a cancel: "".
-        /// </summary>
+        // As OpenFiles, for a path to write; a cancel gives "".
         public static string SaveFile(string title, string dir, string[] filters)
         {
-            var line = Ask("Save", title, dir, filters, "Type the path to save to (empty line: cancel):");
-            if (string.IsNullOrWhiteSpace(line))
-            {
-                return "";
-            }
-            return Path.Combine(dir ?? "", line.Trim());
+            var line = Ask("Save", title, dir, filters, "Path to save to (empty line: cancel):");
+            return string.IsNullOrWhiteSpace(line) ? "" : Path.Combine(dir ?? "", line.Trim());
         }
 
         static string Ask(string kind, string title, string dir, string[] filters, string prompt)
         {
-            Console.WriteLine("[" + kind + "] " + title);
+            Console.WriteLine("[" + kind + "] " + title + (string.IsNullOrEmpty(dir) ? "" : " (in " + dir + ")"));
             // Filters come in pairs: a description, then its patterns.
             for (int i = 0; filters != null && i < filters.Length; i += 2)
             {
                 Console.WriteLine("  " + filters[i] + (i + 1 < filters.Length ? "  " + filters[i + 1] : ""));
-            }
-            if (!string.IsNullOrEmpty(dir))
-            {
-                Console.WriteLine("  in " + dir);
             }
             Console.WriteLine(prompt);
             return UnityEngine.ScreenConsole.ReadLine();
@@ -249,13 +218,87 @@ namespace colibri
             UnityEngine.ScreenConsole.OnTop = onTop;
         }
 
-        static void FreeBlocks(List<IntPtr> blocks)
+        static void Free(List<IntPtr> blocks)
         {
-            foreach (var block in blocks)
-            {
-                Marshal.FreeHGlobal(block);
-            }
+            blocks.ForEach(Marshal.FreeHGlobal);
             blocks.Clear();
+        }
+
+        static Process video;
+        static CbVideoConfig videoConfig;
+
+        // Starts writing a WebM (VP8) file through ffmpeg, whose own errors go to the console.
+        // Returns null, or why it can't start.
+        public static string CbVideoStart(CbVideoConfig config)
+        {
+            var ffmpeg = Array.Find((Environment.GetEnvironmentVariable("PATH") ?? "").Split(':'), d => d != "" && File.Exists(d + "/ffmpeg"));
+            var error = video != null ? "A video is already being written."
+                : config.width <= 0 || config.height <= 0 || config.width % 2 != 0 || config.height % 2 != 0 || config.fps <= 0
+                    ? "Can't write a " + config.width + "x" + config.height + " video at " + config.fps + " fps: the sides must be even, all above 0."
+                : string.IsNullOrEmpty(config.outputFile) || !Directory.Exists(Path.GetDirectoryName(Path.GetFullPath(config.outputFile)))
+                    ? "Can't write the video '" + config.outputFile + "': no such folder."
+                : ffmpeg == null ? "Can't write the video: ffmpeg is not installed (not found on PATH)." : null;
+            if (error != null)
+            {
+                return error;
+            }
+            var start = new ProcessStartInfo(ffmpeg + "/ffmpeg") { RedirectStandardInput = true };
+            var args = "-hide_banner -loglevel error -f rawvideo -pix_fmt rgba -s " + config.width + "x" + config.height + " -r " + config.fps
+                + " -i - -c:v libvpx -crf 10 -b:v 8M -pix_fmt yuv420p -f webm -y";
+            Array.ForEach(args.Split(' '), start.ArgumentList.Add);
+            start.ArgumentList.Add(config.outputFile);
+            try
+            {
+                video = Process.Start(start);
+            }
+            catch (Exception e)
+            {
+                return "Can't start ffmpeg: " + e.Message;
+            }
+            videoConfig = config;
+            return null;
+        }
+
+        // Adds a frame of width x height RGBA bytes, top row first (flip the engine's bottom-up
+        // rows before). Returns null, or what went wrong.
+        public static string CbVideoAddFrame(byte[] rgba, int width, int height)
+        {
+            if (video == null || width != videoConfig.width || height != videoConfig.height || rgba.Length != width * height * 4)
+            {
+                return video == null ? "No video is being written." : "The frame is not " + videoConfig.width + "x" + videoConfig.height + " RGBA.";
+            }
+            try
+            {
+                video.StandardInput.BaseStream.Write(rgba, 0, rgba.Length);
+                return null;
+            }
+            catch (IOException)
+            {
+                return "ffmpeg stopped taking frames. " + CbVideoEnd();
+            }
+        }
+
+        // Finishes the file and waits for ffmpeg; returns null, or what went wrong.
+        public static string CbVideoEnd()
+        {
+            var process = video;
+            video = null;
+            if (process == null)
+            {
+                return null;
+            }
+            try
+            {
+                process.StandardInput.Close();
+            }
+            catch (IOException)
+            {
+                // ffmpeg ended already: its exit code tells.
+            }
+            process.WaitForExit();
+            var code = process.ExitCode;
+            process.Dispose();
+            return code == 0 ? null : "ffmpeg failed (exit code " + code + ").";
         }
     }
 }

@@ -1,16 +1,14 @@
-// Stand-in for the native library: the reader of the .vision scene file, its own plain format.
-// The file is a JSON array of change records, one per item:
-//   {"type": "Node", "action": "Create", "name": "box", "geometry": "boxMesh", ...}
-// "type" names the item (the table Kinds below), "action" is Create (the default), Update or
-// Delete, and every other key is a field of the item's class, by its exact name. Enums are
-// written by name, math values as arrays in field order ([x,y,z], matrices row by row) or as
-// objects ({"x":1,...}). A bitmap's "data" is base64 of its raw pixels (as its type says),
-// which the reader copies into native memory. Comments and trailing commas are allowed;
-// unknown keys are errors.
+// Stand-in for the native library: the reader of .vision scene files, its own plain format.
+// A file is a JSON array of change records, one per item, e.g.
+//   {"type": "Node", "action": "Create", "name": "box", "geometry": "boxMesh"}
+// "type" is a name in Kinds below; "action" Create (the default), Update or Delete; every other
+// key is a field of the item's class, by its exact name. Enums are written by name; vectors and
+// matrices as arrays in field order ([x, y, z]; matrices row by row). A bitmap's "data" is
+// base64 of its raw pixels, copied into native memory. Comments and trailing commas are
+// allowed; an unknown key is an error.
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -20,132 +18,88 @@ namespace colibri
 {
     static class VisionFile
     {
-        public static readonly Dictionary<string, (System.Type clr, Func<IPluginChangeHandler, Action, object, PluginChangeResult> handle)> Kinds = new()
+        // The record types, each handed to the handler's Handle overload for its class.
+        public static readonly Dictionary<string, System.Type> Kinds = new()
         {
-            ["Material"] = Kind<ColibriMaterial>((h, a, x) => h.Handle(a, x)),
-            ["Geometry"] = Kind<ColibriGeometry>((h, a, x) => h.Handle(a, x)),
-            ["Node"] = Kind<ColibriNode>((h, a, x) => h.Handle(a, x)),
-            ["Decal"] = Kind<ColibriDecal>((h, a, x) => h.Handle(a, x)),
-            ["Instancer"] = Kind<Instancer>((h, a, x) => h.Handle(a, x)),
-            ["TextureAction"] = Kind<CbTextureAction>((h, a, x) => h.Handle(a, x)),
-            ["SceneSettings"] = Kind<SceneSettings>((h, a, x) => h.Handle(a, x)),
-            ["Camera"] = Kind<Camera>((h, a, x) => h.Handle(a, x)),
-            ["RectAreaLight"] = Kind<RectAreaLight>((h, a, x) => h.Handle(a, x)),
-            ["SpotLight"] = Kind<SpotLight>((h, a, x) => h.Handle(a, x)),
-            ["OmniLight"] = Kind<OmniLight>((h, a, x) => h.Handle(a, x)),
-            ["DirectLight"] = Kind<DirectLight>((h, a, x) => h.Handle(a, x)),
-            ["IESLight"] = Kind<IESLight>((h, a, x) => h.Handle(a, x)),
-            ["Animation"] = Kind<Animation>((h, a, x) => h.Handle(a, x)),
-            ["CustomExporterData"] = Kind<CustomExporterData>((h, a, x) => h.Handle(a, x)),
+            ["Material"] = typeof(ColibriMaterial),
+            ["Geometry"] = typeof(ColibriGeometry),
+            ["Node"] = typeof(ColibriNode),
+            ["Decal"] = typeof(ColibriDecal),
+            ["Instancer"] = typeof(Instancer),
+            ["TextureAction"] = typeof(CbTextureAction),
+            ["SceneSettings"] = typeof(SceneSettings),
+            ["Camera"] = typeof(Camera),
+            ["RectAreaLight"] = typeof(RectAreaLight),
+            ["SpotLight"] = typeof(SpotLight),
+            ["OmniLight"] = typeof(OmniLight),
+            ["DirectLight"] = typeof(DirectLight),
+            ["IESLight"] = typeof(IESLight),
+            ["Animation"] = typeof(Animation),
+            ["CustomExporterData"] = typeof(CustomExporterData),
         };
 
-        static (System.Type, Func<IPluginChangeHandler, Action, object, PluginChangeResult>) Kind<T>(Func<IPluginChangeHandler, Action, T, PluginChangeResult> handle)
-        {
-            return (typeof(T), (h, a, x) => handle(h, a, (T)x));
-        }
-
-        // The pixel blocks of the read under way.
+        // Where the bitmaps of the read under way put their native memory.
         [ThreadStatic] static List<IntPtr> blocks;
 
-        static readonly JsonSerializerOptions options = MakeOptions();
-
-        static JsonSerializerOptions MakeOptions()
+        static readonly JsonSerializerOptions options = new JsonSerializerOptions
         {
-            var o = new JsonSerializerOptions
-            {
-                IncludeFields = true,
-                ReadCommentHandling = JsonCommentHandling.Skip,
-                AllowTrailingCommas = true,
-                UnmappedMemberHandling = JsonUnmappedMemberHandling.Disallow,
-            };
-            o.Converters.Add(new JsonStringEnumConverter());
-            o.Converters.Add(new NumbersConverter<Vector2i>());
-            o.Converters.Add(new NumbersConverter<Vector3f>());
-            o.Converters.Add(new NumbersConverter<Vector4f>());
-            o.Converters.Add(new NumbersConverter<Matrix3f>());
-            o.Converters.Add(new NumbersConverter<Matrix4f>());
-            o.Converters.Add(new BitmapConverter());
-            return o;
-        }
+            IncludeFields = true,
+            UnmappedMemberHandling = JsonUnmappedMemberHandling.Disallow,
+            Converters = { new JsonStringEnumConverter(), new BitmapConverter(), new Numbers<Vector2i>(), new Numbers<Vector3f>(),
+                new Numbers<Vector4f>(), new Numbers<Matrix3f>(), new Numbers<Matrix4f>() },
+        };
 
-        /// <summary>
-        /// Reads every record of the file; throws with the record's number on the first bad one.
-        /// Pixel blocks allocated go to pixelBlocks, which the caller frees.
-        /// </summary>
-        public static List<(string, Action, object)> Read(string path, CbSettings settings, List<IntPtr> pixelBlocks)
+        // Reads every record; throws, naming the record, at the first bad one.
+        public static List<(Action, object)> Read(string path, CbSettings settings, List<IntPtr> pixelBlocks)
         {
-            var list = new List<(string, Action, object)>();
-            var doc = JsonNode.Parse(File.ReadAllText(path), null, new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true });
-            if (doc is not JsonArray records)
-            {
-                throw new InvalidDataException("the file is not a JSON array of records");
-            }
+            var documentOptions = new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true };
+            var records = JsonNode.Parse(File.ReadAllText(path), null, documentOptions) as JsonArray ?? throw new InvalidDataException("not a JSON array");
+            var list = new List<(Action, object)>();
             blocks = pixelBlocks;
-            try
+            for (int i = 0; i < records.Count; i++)
             {
-                for (int i = 0; i < records.Count; i++)
+                try
                 {
-                    try
+                    var record = records[i].AsObject();
+                    var type = (string)record["type"];
+                    var action = record["action"] == null ? Action.Create : Enum.Parse<Action>((string)record["action"], true);
+                    if (type == null || !Kinds.ContainsKey(type))
                     {
-                        if (records[i] is not JsonObject record)
-                        {
-                            throw new InvalidDataException("not an object");
-                        }
-                        var type = (string)record["type"];
-                        var action = record["action"] == null ? Action.Create : Enum.Parse<Action>((string)record["action"]);
-                        if (type == null || !Kinds.ContainsKey(type))
-                        {
-                            throw new InvalidDataException("unknown type '" + type + "'");
-                        }
-                        record.Remove("type");
-                        record.Remove("action");
-                        var item = record.Deserialize(Kinds[type].clr, options);
-                        // Without LOD0 the full detail isn't loaded: the preview stands in for it.
-                        if (item is ColibriNode node && settings.cosmosHighestLodLevel >= 1 && !string.IsNullOrEmpty(node.previewGeometry))
-                        {
-                            node.geometry = node.previewGeometry;
-                        }
-                        list.Add((type, action, item));
+                        throw new InvalidDataException("unknown type '" + type + "'");
                     }
-                    catch (Exception e)
+                    record.Remove("type");
+                    record.Remove("action");
+                    var item = record.Deserialize(Kinds[type], options);
+                    // Without LOD0 the full detail isn't loaded: the preview stands in for it.
+                    if (item is ColibriNode node && settings.cosmosHighestLodLevel >= 1 && !string.IsNullOrEmpty(node.previewGeometry))
                     {
-                        throw new InvalidDataException("record " + (i + 1) + ": " + e.Message, e);
+                        node.geometry = node.previewGeometry;
                     }
+                    list.Add((action, item));
                 }
-            }
-            finally
-            {
-                blocks = null;
+                catch (Exception e)
+                {
+                    throw new InvalidDataException("record " + (i + 1) + ": " + e.Message, e);
+                }
             }
             return list;
         }
 
-        /// <summary>Reads a struct of numbers from an array in field order or an object.</summary>
-        class NumbersConverter<T> : JsonConverter<T> where T : struct
+        // A struct of numbers, from an array of them in field order.
+        class Numbers<T> : JsonConverter<T> where T : struct
         {
             public override T Read(ref Utf8JsonReader reader, System.Type typeToConvert, JsonSerializerOptions o)
             {
                 object value = new T();
-                var fields = typeof(T).GetFields(BindingFlags.Public | BindingFlags.Instance);
-                var node = JsonNode.Parse(ref reader) ?? throw new JsonException(typeof(T).Name + " can't be null");
-                if (node is JsonArray array)
+                var fields = typeof(T).GetFields();
+                var array = JsonSerializer.Deserialize<double[]>(ref reader, o);
+                if (array == null || array.Length != fields.Length)
                 {
-                    if (array.Count != fields.Length)
-                    {
-                        throw new JsonException(typeof(T).Name + " needs " + fields.Length + " numbers");
-                    }
-                    for (int i = 0; i < fields.Length; i++)
-                    {
-                        fields[i].SetValue(value, array[i].Deserialize(fields[i].FieldType));
-                    }
+                    throw new JsonException(typeof(T).Name + " takes an array of " + fields.Length + " numbers");
                 }
-                else
+                for (int i = 0; i < fields.Length; i++)
                 {
-                    foreach (var field in node.AsObject())
-                    {
-                        var f = typeof(T).GetField(field.Key) ?? throw new JsonException(typeof(T).Name + " has no field " + field.Key);
-                        f.SetValue(value, field.Value.Deserialize(f.FieldType));
-                    }
+                    fields[i].SetValue(value, System.Convert.ChangeType(array[i], fields[i].FieldType));
                 }
                 return (T)value;
             }
@@ -156,7 +110,7 @@ namespace colibri
             }
         }
 
-        /// <summary>The file's form of a bitmap: the pixels as base64.</summary>
+        // The file's form of a bitmap, its pixels in base64.
         class BitmapRecord
         {
             public string fileName;
@@ -166,37 +120,27 @@ namespace colibri
             public string data;
         }
 
-        /// <summary>
-        /// Copies a bitmap's pixels into native memory. A block shorter than the bitmap's size
-        /// (its base level, plus half again with mipmaps) is padded with zeros.
-        /// </summary>
+        // Copies a bitmap's pixels into native memory, padded with zeros up to the bitmap's size
+        // (its base level, and half of that again with mipmaps).
         class BitmapConverter : JsonConverter<ColibriBitmap>
         {
             static readonly int[] bytesPerPixel = { 1, 2, 3, 4, 16, 4, 8, 4 };
 
             public override ColibriBitmap Read(ref Utf8JsonReader reader, System.Type typeToConvert, JsonSerializerOptions o)
             {
-                var r = JsonSerializer.Deserialize<BitmapRecord>(ref reader, o);
-                if (r == null)
-                {
-                    return default;
-                }
+                var r = JsonSerializer.Deserialize<BitmapRecord>(ref reader, o) ?? new BitmapRecord();
                 var bitmap = new ColibriBitmap { fileName = r.fileName, type = r.type, width = r.width, height = r.height, numMipmaps = r.numMipmaps };
                 if (r.data != null)
                 {
-                    var pixels = System.Convert.FromBase64String(r.data);
-                    long size = (long)r.width * r.height * bytesPerPixel[(int)r.type];
-                    if (r.numMipmaps > 0)
+                    var bytes = System.Convert.FromBase64String(r.data);
+                    long size = (long)r.width * r.height * bytesPerPixel[(int)r.type] * (r.numMipmaps > 0 ? 3 : 2) / 2;
+                    if (bytes.Length < size)
                     {
-                        size += size / 2;
+                        Array.Resize(ref bytes, (int)size);
                     }
-                    if (pixels.Length < size)
-                    {
-                        Array.Resize(ref pixels, (int)size);
-                    }
-                    bitmap.data = Marshal.AllocHGlobal(pixels.Length);
+                    bitmap.data = Marshal.AllocHGlobal(bytes.Length);
                     blocks.Add(bitmap.data);
-                    Marshal.Copy(pixels, 0, bitmap.data, pixels.Length);
+                    Marshal.Copy(bytes, 0, bitmap.data, bytes.Length);
                 }
                 return bitmap;
             }

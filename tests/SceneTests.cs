@@ -1,0 +1,299 @@
+/*
+ * Tests of opening a scene: the demo through the program's start, the animation bar, the LOD
+ * toggles, the root's turn and scale with sync on and off, and the rules the loading rests on.
+ */
+using System;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Threading;
+using colibri;
+using UnityEngine;
+using Action = colibri.Action;
+using Camera = UnityEngine.Camera;
+using Xunit;
+
+public class SceneTests
+{
+    static readonly string Demo = FindDemo(AppContext.BaseDirectory);
+
+    static string FindDemo(string dir) => File.Exists(dir + "/examples/demo.vision") ? dir + "/examples/demo.vision" : FindDemo(Path.GetDirectoryName(dir.TrimEnd('/')));
+
+    static SceneLoader loader;
+    static Transform root;
+
+    /// <summary>Builds the scene as the start does and opens the file.</summary>
+    static void Open(string file)
+    {
+        PlayerLoop.Reset();
+        SceneStart.BuildScene();
+        root = GameObject.Find("RootNode").transform;
+        loader = root.GetComponent<SceneLoader>();
+        loader.appArgs.visionSceneFile = file;
+        PlayerLoop.BeginPlay();
+        Settle();
+    }
+
+    /// <summary>Runs frames until the state goes through Optimizing to None, and the camera is fitted.</summary>
+    static void Settle()
+    {
+        bool optimized = false;
+        loader.CurrentState.OnChange += s => optimized |= s == SceneLoader.State.Optimizing;
+        RunUntil(() => optimized && loader.CurrentState.Value == SceneLoader.State.None);
+        Frames(2);
+    }
+
+    static void RunUntil(Func<bool> done)
+    {
+        for (int i = 0; i < 3000 && !done(); i++, Thread.Sleep(1))
+            PlayerLoop.Frame();
+        Assert.True(done());
+    }
+
+    static void Frames(int n)
+    {
+        for (int i = 0; i < n; i++)
+            PlayerLoop.Frame();
+    }
+
+    /// <summary>A scene file of the records, written with ' for ".</summary>
+    static string Write(string records)
+    {
+        var path = Path.GetTempPath() + "/scene.vision";
+        File.WriteAllText(path, "[" + records.Replace('\'', '"') + "]");
+        return path;
+    }
+
+    static void Load(string records)
+    {
+        NativeAPI.LoadVisionScene(Write(records));
+        Settle();
+    }
+
+    static GameObject Obj(string path) => path.Split('/').Aggregate(root, (t, name) => t?.Find(name))?.gameObject;
+    static string MeshOf(string path) => Obj(path).GetComponent<MeshFilter>().sharedMesh?.name;
+    static T Get<T>(string name) => GameObject.Find(name).GetComponent<T>();
+
+    static string Screen() => UnityEngine.UI.ConsoleUI.Screen();
+
+    static void Near(Vector3 expected, Vector3 actual) => Assert.True((expected - actual).magnitude < 1e-3f, expected + " != " + actual);
+
+    [Fact]
+    public void DemoLoadsIntoTheScene()
+    {
+        Open(Demo);
+        Assert.Equal("Scene loaded", Get<UnityEngine.UI.Text>("info_status").text);
+
+        // Nodes, instancer copies and the rect light stand under the root; the clipper doesn't.
+        Assert.Equal("boxPreview", MeshOf("crate"));
+        Assert.Equal("box", MeshOf("posts/posts_1"));
+        Assert.Null(Obj("section"));
+        var wood = Obj("crate").GetComponent<MeshRenderer>().sharedMaterial;
+        var checker = (Texture2D)wood.GetTexture("diffuse_tex");
+        Assert.Equal(new Color(200 / 255f, 60 / 255f, 40 / 255f, 1), checker.GetPixel(0, 0));
+        // The bump texture action came before its material: handed again when optimizing.
+        Assert.Same(checker, wood.GetTexture("bump_tex"));
+        Assert.Equal("EmissionMtl", Obj("panel/Shape").GetComponent<MeshRenderer>().sharedMaterial.name);
+        // The scene's Settings record asks for high shadows.
+        Assert.Equal(2048, Obj("panel").GetComponent<Light>().shadowResolution);
+
+        // The clipper's point reaches the shaders in world space.
+        Assert.Equal(1, Shader.GetGlobalInt("VRayClipperCount"));
+        Near(root.TransformPoint(new Vector3(0, 0, 30)), Shader.GetGlobalVectorArray("VRayClippers")[0]);
+
+        // The camera and the sun follow the file, through the root's turn and scale.
+        var cam = Get<Camera>("Camera");
+        Near(root.TransformPoint(new Vector3(150, -200, 100)), cam.transform.position);
+        Near((root.TransformPoint(new Vector3(0, 0, 10)) - cam.transform.position).normalized, cam.transform.forward);
+        var sun = Get<Light>("Sun");
+        Assert.True(sun.enabled);
+        Assert.Equal(2, sun.intensity);
+        Near(-root.localToWorldMatrix.MultiplyVector(new Vector3(0.5f, -0.5f, 0.7f)).normalized, sun.transform.forward);
+
+        // The dome: the HDRI, the sky rendered. The far plane fits the scene.
+        var env = Get<EnvironmentController>("Sun");
+        Assert.Equal("dome.hdr", env.Sky.hdriMap.value.name);
+        Assert.Same(env.Sky, UnityEngine.Rendering.HighDefinition.SkyManager.activeSky);
+        var bounds = root.GetComponent<colibri.dots.SceneManager>().CalculateWorldBounds();
+        Assert.InRange(cam.farClipPlane, 2 * Vector3.Distance(cam.transform.position, bounds.center), 1000);
+
+        Assert.Contains("crate: [mesh boxPreview, material wood, at", Screen());
+    }
+
+    [Fact]
+    public void AnimationBarPlaysLoopsRewindsAndSeeks()
+    {
+        Open(Demo);
+        var anim = root.GetComponent<AnimationController>();
+        Assert.True(GameObject.Find("AnimationUI").activeInHierarchy);
+        var crate = Obj("crate").transform;
+        Assert.Equal(-10, crate.localPosition.x, 3);
+
+        ScreenConsole.Execute("set Timeline 0.5");
+        Assert.Equal(20, crate.localPosition.x, 3);
+
+        ScreenConsole.Execute("click Play");
+        RunUntil(() => anim.Progress.Value > 0.6f);
+        Assert.True(crate.localPosition.x > 20);
+        Assert.Contains("CurrentTime: 00:02", Screen());
+        RunUntil(() => !anim.Playing.Value);
+        Assert.Contains("Timeline: [slider 1 in 0..1]", Screen());
+
+        ScreenConsole.Execute("click Repeat");
+        ScreenConsole.Execute("set Timeline 0.9");
+        ScreenConsole.Execute("click Play");
+        RunUntil(() => anim.Progress.Value < 0.5f);
+        Assert.True(anim.Playing.Value);
+
+        ScreenConsole.Execute("click Rewind");
+        Frames(3);
+        Assert.False(anim.Playing.Value);
+        Assert.Equal(0, anim.CurrentTime.Value);
+        Assert.Equal(-10, crate.localPosition.x, 3);
+    }
+
+    [Fact]
+    public void LodTogglesChangeTheSceneAtOnce()
+    {
+        Open(Demo);
+        ScreenConsole.Execute("click Settings");
+        ScreenConsole.Execute("click Quality");
+        // Without LOD0 the native side hands the crate its preview alone.
+        Assert.Equal("boxPreview", MeshOf("crate"));
+        ScreenConsole.Execute("click HQ Assets");
+        Settle();
+        // Both meshes there: previews while proxy and node-preview LOD are on.
+        Assert.Equal("boxPreview", MeshOf("crate"));
+        Assert.Equal("boxPreview", MeshOf("posts/posts_0"));
+        ScreenConsole.Execute("click Proxy LOD");
+        Assert.Equal("box", MeshOf("posts/posts_0"));
+        Assert.Equal("boxPreview", MeshOf("crate"));
+        Get<HDRPQuickStart.SettingsPersister>("UI").LoadString("UseNodePreviewLOD=False");
+        Assert.Equal("box", MeshOf("crate"));
+    }
+
+    const string Cam = "{'type': 'Camera', 'position': [0, 0, 10], 'target': [0, 0, 0], 'up': [0, 1, 0], 'upAxis': [0, 1, 0], 'metersScale': 0.01},"
+        + "{'type': 'SceneSettings', 'sunEnabled': true, 'sunDirection': [1, 0, 0]}";
+
+    [Fact]
+    public void ZUpTurnsTheRootAndSyncOffLeavesViewAndSun()
+    {
+        Open(Demo);
+        Near(Vector3.up, root.localRotation * Vector3.forward);
+        Near(new Vector3(-0.0254f, 0.0254f, 0.0254f), root.localScale);
+
+        // A Y-up camera in centimeters: the turn goes, the scale follows, view and sun move.
+        Load(Cam);
+        Near(Vector3.up, root.localRotation * Vector3.up);
+        Near(new Vector3(-0.01f, 0.01f, 0.01f), root.localScale);
+        var cam = Get<Camera>("Camera").transform;
+        var sun = Get<Light>("Sun").transform;
+        Near(new Vector3(0, 0, 0.1f), cam.position);
+        Near(new Vector3(1, 0, 0), sun.forward);
+
+        loader.SyncCamera.Value = false;
+        loader.SyncSun.Value = false;
+        Load(Cam.Replace("[0, 0, 10]", "[5, 5, 5]").Replace("0.01", "1").Replace("[1, 0, 0]", "[0, 1, 0]"));
+        Near(new Vector3(0, 0, 0.1f), cam.position);
+        Near(new Vector3(1, 0, 0), sun.forward);
+        Near(new Vector3(-0.01f, 0.01f, 0.01f), root.localScale);
+    }
+
+    /// <summary>A 2x2 RGBA bitmap of one colour.</summary>
+    static ColibriBitmap Bitmap(string name, byte r, byte g, byte b)
+    {
+        var data = Marshal.AllocHGlobal(16);
+        for (int i = 0; i < 16; i++)
+            Marshal.WriteByte(data, i, new[] { r, g, b, (byte)255 }[i % 4]);
+        return new ColibriBitmap { fileName = name, data = data, type = ColibriBitmap.ColorType.RGBA, width = 2, height = 2 };
+    }
+
+    static CbTextureAction Tex(string material, CbTextureAction.Slot slot, ColibriBitmap bitmap) =>
+        new CbTextureAction { material = material, slot = slot, tex = new ColibriTexture { type = ColibriTexture.Type.Bitmap, bitmap = bitmap } };
+
+    [Fact]
+    public void TexturesLoadRefillRetryAndRemap()
+    {
+        Open(Demo);
+        var wood = Obj("crate").GetComponent<MeshRenderer>().sharedMaterial;
+        var checker = (Texture2D)wood.GetTexture("diffuse_tex");
+        // A texture action with new pixels refills the texture that the materials hold.
+        Assert.Equal(PluginChangeResult.Success, loader.Handle(Action.Update, Tex("wood", 0, Bitmap("checker.png", 0, 255, 0))));
+        Assert.Same(checker, wood.GetTexture("diffuse_tex"));
+        Assert.Equal(new Color(0, 1, 0, 1), checker.GetPixel(1, 1));
+        // A material takes a cached texture as it is.
+        loader.Handle(Action.Update, new ColibriMaterial { name = "wood", diffuse = Tex("", 0, Bitmap("checker.png", 0, 0, 255)).tex });
+        Assert.Same(checker, wood.GetTexture("diffuse_tex"));
+        Assert.Equal(new Color(0, 1, 0, 1), checker.GetPixel(1, 1));
+        // No material yet, or no pixels of a bitmap not loaded: Retry.
+        Assert.Equal(PluginChangeResult.Retry, loader.Handle(Action.Create, Tex("metal", 0, Bitmap("a.png", 1, 1, 1))));
+        Assert.Equal(PluginChangeResult.Retry, loader.Handle(Action.Create, Tex("wood", 0, new ColibriBitmap { fileName = "b.png" })));
+
+        // Triplanar with no file keeps the texture; its space is scaled to meters.
+        loader.Handle(Action.Update, new CbTextureAction { material = "wood", tex = new ColibriTexture { type = ColibriTexture.Type.TriPlanar } });
+        Assert.Same(checker, wood.GetTexture("diffuse_tex"));
+        Assert.Equal(3, wood.GetFloat("diffuse_triplanarFlags"));
+        Assert.Equal(1 / 0.0254f, wood.GetMatrix("diffuse_uv").m00, 2);
+
+        // CB|REMAP_LUT is the global LUT, which every material takes.
+        var lut = Tex("", 0, Bitmap("lut.png", 9, 9, 9));
+        lut.name = "CB|REMAP_LUT";
+        loader.Handle(Action.Create, lut);
+        Assert.Equal("lut.png", wood.GetTexture("remapLUT").name);
+        Assert.Same(wood.GetTexture("remapLUT"), Obj("ground").GetComponent<MeshRenderer>().sharedMaterial.GetTexture("remapLUT"));
+    }
+
+    static string Clipper(int i, string action = "Create") => "{'type': 'Node', 'action': '" + action + "', 'name': 'c" + i + "', 'clipper': 1, 'worldMatrix': [1,0,0,0, 0,1,0,0, 0,0,1," + i + ", 0,0,0,1]}";
+
+    [Fact]
+    public void ClippersReachTheShadersUpTo16AndGoOnDelete()
+    {
+        Open(Write(string.Join(",", Enumerable.Range(0, 17).Select(i => Clipper(i)))));
+        Assert.Equal(16, Shader.GetGlobalInt("VRayClipperCount"));
+        var planes = Shader.GetGlobalVectorArray("VRayClippers");
+        Assert.Equal(32, planes.Length);
+        Near(root.TransformPoint(new Vector3(0, 0, 15)), planes[30]);
+
+        Load(Clipper(1) + "," + Clipper(1, "Delete"));
+        Assert.Equal(0, Shader.GetGlobalInt("VRayClipperCount"));
+    }
+
+    [Fact]
+    public void LoadingFinishesOnlyAtANonzeroTotal()
+    {
+        Open(Demo);
+        NativeAPI.ReloadVisionScene();
+        RunUntil(() => loader.CurrentState.Value == SceneLoader.State.Optimizing);
+        loader.Handle(Action.Update, new PluginChangeProgress());
+        Frames(20);
+        Assert.Equal(SceneLoader.State.Optimizing, loader.CurrentState.Value);
+        loader.Handle(Action.Update, new PluginChangeProgress { current = 10, total = 10 });
+        Frames(1);
+        Assert.Equal(SceneLoader.State.None, loader.CurrentState.Value);
+    }
+
+    [Fact]
+    public void DeletesRemoveEachKindOfItem()
+    {
+        Open(Demo);
+        var wood = Obj("crate").GetComponent<MeshRenderer>().sharedMaterial;
+        Assert.Same(wood, Obj("logo").GetComponent<UnityEngine.Rendering.HighDefinition.DecalProjector>().material);
+        var delete = Action.Delete;
+        loader.Handle(delete, new CbTextureAction { material = "wood", slot = CbTextureAction.Slot.Bump });
+        Assert.Null(wood.GetTexture("bump_tex"));
+        loader.Handle(delete, new ColibriNode { name = "crate" });
+        loader.Handle(delete, new Instancer { name = "posts" });
+        loader.Handle(delete, new ColibriDecal { name = "logo" });
+        loader.Handle(delete, new ColibriGeometry { name = "box" });
+        loader.Handle(delete, new ColibriMaterial { name = "paint" });
+        loader.Handle(delete, new RectAreaLight { name = "panel" });
+        loader.Handle(delete, new colibri.Animation { node = "crate" });
+        root.GetComponent<colibri.dots.SceneManager>().ApplyChanges();
+        Frames(1);
+        Assert.All(new[] { "crate", "posts", "logo", "panel" }, name => Assert.Null(Obj(name)));
+        Assert.Equal(0, loader.lightManager.NumLights);
+        Assert.Null(Obj("ground").GetComponent<MeshFilter>().sharedMesh);
+        Assert.Null(Obj("ground").GetComponent<MeshRenderer>().sharedMaterial);
+        Assert.False(root.GetComponent<AnimationController>().HasAnimation.Value);
+    }
+}

@@ -1,0 +1,242 @@
+/*
+ * Tests of the UI jobs (issue 2: start, settings panel, colour corrections, settings kept across
+ * runs, info/live link/bottom panels, resize), run through the program as the start joins it and
+ * driven with console commands as a user would, and of the panel kit's rules they rest on.
+ */
+using System;
+using System.IO;
+using HDRPQuickStart;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+public class UITests
+{
+    static SceneLoader Run(string visionFile = null, string settingsFile = null)
+    {
+        PlayerLoop.Reset();
+        SceneStart.BuildScene();
+        var loader = GameObject.Find("RootNode").GetComponent<SceneLoader>();
+        loader.appArgs.visionSceneFile = visionFile;
+        loader.appArgs.settingsFile = settingsFile;
+        PlayerLoop.BeginPlay();
+        Frames(5);
+        return loader;
+    }
+
+    static void Frames(int n)
+    {
+        for (int i = 0; i < n; i++)
+            PlayerLoop.Frame();
+    }
+
+    static void Do(params string[] lines)
+    {
+        foreach (var line in lines)
+        {
+            ScreenConsole.Execute(line);
+            PlayerLoop.Frame();
+        }
+    }
+
+    static string TempDir()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "uitests_" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        return dir;
+    }
+
+    static EnvironmentController Env => GameObject.Find("Sun").GetComponent<EnvironmentController>();
+
+    [Fact]
+    public void Job1_StartWithoutArgumentsShowsTheToolbarAndNoLicence()
+    {
+        var loader = Run();
+        Assert.Equal(SceneLoader.State.FatalError_NoLicense, loader.CurrentState.Value);
+        string screen = ConsoleUI.Screen();
+        foreach (var panel in new[] { "Settings", "Color Corrections", "Export", "Info", "Live Link" })
+            Assert.Contains("    " + panel + ": [off]\n", screen);
+        Assert.DoesNotContain("Exposure", screen);
+        Do("click Color Corrections");
+        Assert.Contains("Exposure: 0 [slider 0 in -4..4]", ConsoleUI.Screen());
+
+        // A bad argument throws a message naming it; SceneLoader.Start logs it and quits with 1.
+        var e = Assert.ThrowsAny<Exception>(() => new AppArgs().Parse(new[] { "-bogus" }));
+        Assert.Contains("-bogus", e.Message);
+    }
+
+    [Fact]
+    public void Job3_SettingsPanelSetsControllersAndSwitchesGroups()
+    {
+        var loader = Run();
+        var env = Env;
+        var cam = GameObject.Find("Camera").GetComponent<CameraController>();
+        Do("click Settings");
+        // Rollouts start folded: their rows can't be reached until the title is clicked.
+        Assert.False(ConsoleUI.Set("Shadows", "2"));
+        Do("click Quality", "click Camera Effects", "click Navigation", "click Lighting");
+        Do("set Proxy LOD off", "set HQ Assets on", "set Shadows 2", "set Temporal AA off",
+            "set Auto Exposure on", "set EV Compensation 2.5", "set Depth of Field on", "set Auto IBL Sun off");
+        Assert.False(loader.UseProxyLOD.Value);
+        Assert.True(loader.CosmosLoadLOD0.Value);
+        Assert.Equal(2, env.ShadowsQuality.Value);
+        // Each drop-down copied from the prefab has an event of its own.
+        Assert.Equal(1, env.ToneMapMode.Value);
+        Assert.False(cam.TemporalAntialiasingON.Value);
+        Assert.True(env.AutoExposureON.Value);
+        Assert.Equal(2.5f, env.AutoExposureCompensation.Value);
+        Assert.True(env.DepthOfFieldON.Value);
+        Assert.False(env.AutomaticIBLSun.Value);
+
+        // Fly mode switches its group's rows, inside the rollout; the ambient mode its row.
+        Assert.Contains("Fly Speed: 1 [slider 1 in 0..10, not interactable]", ConsoleUI.Screen());
+        Assert.False(ConsoleUI.Set("Fly Speed", "5"));
+        Assert.False(ConsoleUI.Set("Ambient Intensity", "50"));
+        Do("set Fly Mode on", "set Free Flight on", "set Fly Speed 5", "set Mouse Sensitivity 0.08", "set Smooth Motion 1",
+            "set Ambient Light on", "set Ambient Intensity 50");
+        Assert.True(cam.IsFlying.Value);
+        Assert.True(cam.FreeFlight.Value);
+        Assert.Equal(5f, cam.FlySpeed.Value);
+        Assert.Equal(0.08f, cam.MouseSensitivity.Value);
+        Assert.Equal(1f, cam.EaseOutDelay.Value);
+        Assert.Equal(50f, env.AmbientLightIntensity.Value);
+        // A change from code reaches the control and the group too.
+        cam.IsFlying.Value = false;
+        env.AmbientModeON.Value = false;
+        Assert.Contains("Fly Mode: [off]", ConsoleUI.Screen());
+        Assert.False(ConsoleUI.Set("Fly Speed", "2"));
+        Assert.False(ConsoleUI.Set("Ambient Intensity", "2"));
+    }
+
+    [Fact]
+    public void Job4_ColorCorrectionsSlidersResetSaveAndLoad()
+    {
+        Run();
+        var env = Env;
+        string dir = TempDir();
+        Do("click Color Corrections", "set Tone Mapping 0", "set Exposure 1.5", "set Contrast 20.4", "set Saturation -30",
+            "set Temperature 10", "set Tint 5");
+        Assert.Equal(0, env.ToneMapMode.Value);
+        Assert.Equal(1.5f, env.PostExposure.Value);
+        Assert.Equal(20f, env.PostContrast.Value);
+        Assert.Equal(-30f, env.PostSaturation.Value);
+        Assert.Equal(10f, env.PostTemperature.Value);
+        Assert.Equal(5f, env.PostTint.Value);
+        Assert.Contains("Contrast: 20% [slider 20 in -100..100]", ConsoleUI.Screen());
+
+        ScreenConsole.Type(Path.Combine(dir, "look"));
+        Do("click Save");
+        ScreenConsole.Type("");
+        Do("click Save");
+        Assert.Equal(new[] { Path.Combine(dir, "look.visioncc") }, Directory.GetFiles(dir));
+
+        Do("click Reset");
+        Assert.Equal(1, env.ToneMapMode.Value);
+        Assert.Equal(0f, env.PostExposure.Value);
+        Assert.Equal(0f, env.PostTint.Value);
+        Assert.Contains("Exposure: 0 [slider 0 in -4..4]", ConsoleUI.Screen());
+
+        ScreenConsole.Type("");
+        Do("click Load");
+        Assert.Equal(0f, env.PostExposure.Value);
+        ScreenConsole.Type(Path.Combine(dir, "look.visioncc"));
+        Do("click Load");
+        Assert.Equal(0, env.ToneMapMode.Value);
+        Assert.Equal(1.5f, env.PostExposure.Value);
+        Assert.Equal(-30f, env.PostSaturation.Value);
+        Assert.Contains("Exposure: 1.5 [slider 1.5 in -4..4]", ConsoleUI.Screen());
+        Directory.Delete(dir, true);
+    }
+
+    [Fact]
+    public void Job5_SettingsAndColorCorrectionsRoundTripThroughStrings()
+    {
+        Run();
+        var env = Env;
+        var persister = GameObject.Find("UI").GetComponent<SettingsPersister>();
+        var cc = GameObject.Find("UI").GetComponent<ColorCorrectionsUI>();
+        env.ShadowsQuality.Value = 0;
+        env.PostExposure.Value = -2;
+        string settings = persister.SerializeString(), colors = cc.SerializeString();
+        env.ShadowsQuality.Value = 2;
+        env.PostExposure.Value = 3;
+        persister.LoadString(settings);
+        Assert.Equal(0, env.ShadowsQuality.Value);
+        Assert.Equal(3f, env.PostExposure.Value);
+        cc.LoadString(colors);
+        Assert.Equal(-2f, env.PostExposure.Value);
+    }
+
+    [Fact]
+    public void Job5_SettingsFileIsWrittenAtQuitAndReadOnTheNextRun()
+    {
+        string dir = TempDir(), scene = Path.Combine(dir, "empty.vision"), file = Path.Combine(dir, "settings.txt");
+        File.WriteAllText(scene, "[]");
+        Run(scene, file);
+        // A scene file has no live host: no live link panel.
+        Assert.DoesNotContain("Live Link", ConsoleUI.Screen());
+        Do("click Settings", "click Quality", "set Shadows 2", "quit");
+        Assert.True(PlayerLoop.HasQuit);
+        Assert.Contains("ShadowsQuality=2", File.ReadAllText(file));
+
+        Run(scene, file);
+        Assert.Equal(2, Env.ShadowsQuality.Value);
+        Do("click Settings", "click Quality");
+        Assert.Contains("Shadows: [dropdown High;", ConsoleUI.Screen());
+        Directory.Delete(dir, true);
+    }
+
+    [Fact]
+    public void Job6_InfoLiveLinkAndBottomPanels()
+    {
+        var loader = Run();
+        var input = UnityEngine.Object.FindObjectOfType<InputManager>();
+        Do("click Info", "set Keymap 1");
+        Assert.Equal(InputManager.Keymap.Rhino, input.currentKeymap.Value);
+        Assert.Contains("Text: " + keyboardShortcuts.rhinoShortcutsString.Split('\n')[0], ConsoleUI.Screen());
+
+        Do("click Live Link", "click Link Camera");
+        Assert.False(loader.SyncCamera.Value);
+        Assert.True(loader.SyncSun.Value);
+        Do("click Link Sun");
+        Assert.False(loader.SyncSun.Value);
+
+        var bottom = UnityEngine.Object.FindObjectOfType<BottomInfoPanel>();
+        bottom.content.Value = "Distance: 2.5 m";
+        Assert.Contains("BottomInfoPanelText: Distance: 2.5 m", ConsoleUI.Screen());
+        bottom.content.Value = "";
+        Assert.DoesNotContain("BottomInfoPanelText", ConsoleUI.Screen());
+    }
+
+    [Fact]
+    public void Job7_ResizeUpdatesTheExportSize()
+    {
+        Run();
+        Do("click Export", "resize 1000 600");
+        Frames(1);
+        Assert.Contains("Resolution: 1000 x 600 (Max 8192)", ConsoleUI.Screen());
+    }
+
+    [Fact]
+    public void ExportPanelRulesOfDisabledOptionsFilePickerAndButton()
+    {
+        Run();
+        Do("click Export");
+        // No animation: sequence and video can't be picked by the user.
+        Assert.Contains("Output Type: [dropdown Image; options: Image, Image sequence (disabled), Video (disabled)]", ConsoleUI.Screen());
+        Assert.False(ConsoleUI.Set("Output Type", "2"));
+        // A button that is not interactable takes no click.
+        Assert.Contains("Button Row: Export [button, not interactable]", ConsoleUI.Screen());
+        Assert.False(ConsoleUI.Click("Button Row"));
+
+        string path = Path.Combine(TempDir(), "shot.jpg");
+        ScreenConsole.Type(path);
+        Do("click Output File");
+        ScreenConsole.Type("");
+        Do("click Output File");
+        string screen = ConsoleUI.Screen();
+        Assert.Contains("Output File: [input \"" + path + "\"]", screen);
+        Assert.Contains("Image Format: [dropdown jpg;", screen);
+        Assert.Contains("Button Row: Export [button]", screen);
+    }
+}
