@@ -168,6 +168,11 @@ public class ExportTests
         Assert.DoesNotContain("AbortExportButton", Screen);
         Assert.DoesNotMatch(@"Button Row:.*not interactable", Screen);
         Assert.Matches(@"^240,200,\d$", Probe("seq.webm"));
+
+        // A video that can't start (no such folder) is logged, and the panel comes back.
+        ui.OutputFile.Value = Path.Combine(dir, "missing", "v.webm");
+        Export();
+        Assert.DoesNotMatch(@"Button Row:.*not interactable", Screen);
     }
 
     [Fact]

@@ -60,9 +60,38 @@ public class UITests
         Do("click Color Corrections");
         Assert.Contains("Exposure: 0 [slider 0 in -4..4]", ConsoleUI.Screen());
 
-        // A bad argument throws a message naming it; SceneLoader.Start logs it and quits with 1.
-        var e = Assert.ThrowsAny<Exception>(() => new AppArgs().Parse(new[] { "-bogus" }));
-        Assert.Contains("-bogus", e.Message);
+        // A bad argument, given to the program itself: logged, and the exit code is 1.
+        var start = new System.Diagnostics.ProcessStartInfo("dotnet", "Assembly-CSharp.dll -port x")
+        {
+            WorkingDirectory = AppContext.BaseDirectory,
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+        };
+        using var program = System.Diagnostics.Process.Start(start);
+        program.StandardInput.Close();
+        Assert.Contains("Error: Bad value for -port: 'x'", program.StandardOutput.ReadToEnd());
+        Assert.True(program.WaitForExit(30000));
+        Assert.Equal(1, program.ExitCode);
+    }
+
+    [Fact]
+    public void Job2_SceneFileCustomDataReachesSettingsAndColorCorrections()
+    {
+        string file = Path.Combine(TempDir(), "data.vision");
+        File.WriteAllText(file, ("[{'type':'CustomExporterData','name':'Settings','data':'ShadowsQuality=2'},"
+            + "{'type':'CustomExporterData','name':'ColorCorrections','data':'PostExposure=1.5'},"
+            + "{'type':'CustomExporterData','name':'Other','data':'x=1'}]").Replace('\'', '"'));
+        string warnings = "";
+        Application.LogCallback log = (text, stack, type) => warnings += type == LogType.Warning ? text : "";
+        Application.logMessageReceived += log;
+        Run(file);
+        Application.logMessageReceived -= log;
+        Assert.Equal(2, Env.ShadowsQuality.Value);
+        Assert.Equal(1.5f, Env.PostExposure.Value);
+        Assert.Equal("Unknown custom export data x=1", warnings);
+        // Scene-file mode: the panels are built, with no live link.
+        Assert.Contains("    Export: [off]\n", ConsoleUI.Screen());
+        Assert.DoesNotContain("Live Link", ConsoleUI.Screen());
     }
 
     [Fact]
@@ -75,6 +104,8 @@ public class UITests
         // Rollouts start folded: their rows can't be reached until the title is clicked.
         Assert.False(ConsoleUI.Set("Shadows", "2"));
         Do("click Quality", "click Camera Effects", "click Navigation", "click Lighting");
+        // Auto exposure off: its group (the EV compensation) can't be set.
+        Assert.False(ConsoleUI.Set("EV Compensation", "1"));
         Do("set Proxy LOD off", "set HQ Assets on", "set Shadows 2", "set Temporal AA off",
             "set Auto Exposure on", "set EV Compensation 2.5", "set Depth of Field on", "set Auto IBL Sun off");
         Assert.False(loader.UseProxyLOD.Value);
