@@ -35,35 +35,13 @@ namespace UnityEngine
                 PlayerLoop.DestroyAtEndOfFrame(obj);
         }
 
-        public static void DestroyImmediate(Object obj)
-        {
-            if (obj is not null)
-                obj.DestroyNow();
-        }
-
         internal virtual void DestroyNow()
         {
             destroyed = true;
         }
 
-        public static T Instantiate<T>(T original) where T : Object
-        {
-            if (original is GameObject go)
-                return (T)(Object)go.Clone(null);
-            if (original is Component c)
-                return (T)(Object)c.gameObject.Clone(null).GetComponent(c.GetType());
-            return (T)original.CloneObject();
-        }
-
-        public static T Instantiate<T>(T original, Transform parent) where T : Object
-        {
-            T result = Instantiate(original);
-            GameObject go = result as GameObject ?? (result as Component)?.gameObject;
-            go?.transform.SetParent(parent, false);
-            return result;
-        }
-
-        protected virtual Object CloneObject() => (Object)MemberwiseClone();
+        // Copies a game object with its components and children (the project copies prefabs).
+        public static T Instantiate<T>(T original) where T : Object => (T)(Object)((GameObject)(Object)original).Clone(null);
 
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
 
@@ -100,8 +78,6 @@ namespace UnityEngine
         public GameObject gameObject => this;
         public bool activeSelf => activeSelf_;
         public bool activeInHierarchy => !destroyed && activeSelf_ && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public string tag = "Untagged";
-        public int layer;
 
         public void SetActive(bool value)
         {
@@ -225,7 +201,6 @@ namespace UnityEngine
     {
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
-        public string tag => gameObject.tag;
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => gameObject.GetComponent(type);
@@ -271,8 +246,6 @@ namespace UnityEngine
         public static void print(object message) => Debug.Log(message);
 
         public Coroutine StartCoroutine(IEnumerator routine) => PlayerLoop.StartCoroutine(this, routine);
-        public void StopCoroutine(Coroutine routine) => PlayerLoop.StopCoroutine(routine);
-        public void StopAllCoroutines() => PlayerLoop.StopCoroutines(this);
 
         internal override object CloneComponent()
         {
@@ -331,7 +304,6 @@ namespace UnityEngine
         public int childCount => Children.Count;
         public Transform GetChild(int index) => Children[index];
         public IEnumerator GetEnumerator() => Children.ToList().GetEnumerator();
-        public int GetSiblingIndex() => parent_ == null ? 0 : parent_.Children.IndexOf(this);
 
         public void SetSiblingIndex(int index)
         {
@@ -341,7 +313,6 @@ namespace UnityEngine
             parent_.Children.Insert(Math.Clamp(index, 0, parent_.Children.Count), this);
         }
 
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
 
         public Transform Find(string n) => Children.FirstOrDefault(c => c.gameObject.name == n);
 
@@ -389,21 +360,8 @@ namespace UnityEngine
 
         public Vector3 lossyScale => localToWorldMatrix.lossyScale;
 
-        public Vector3 eulerAngles
-        {
-            get { return rotation.eulerAngles; }
-            set { rotation = Quaternion.Euler(value); }
-        }
-
-        public Vector3 localEulerAngles
-        {
-            get { return localRotation.eulerAngles; }
-            set { localRotation = Quaternion.Euler(value); }
-        }
-
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 up => rotation * Vector3.up;
-        public Vector3 right => rotation * Vector3.right;
 
         public void Rotate(Vector3 eulers, Space relativeTo = Space.Self)
         {
@@ -414,14 +372,10 @@ namespace UnityEngine
                 rotation = q * rotation;
         }
 
-        public void LookAt(Vector3 target, Vector3 up) => rotation = Quaternion.LookRotation(target - position, up);
-        public void LookAt(Vector3 target) => LookAt(target, Vector3.up);
 
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
-        public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
         // Rotation only, as in the engine.
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
 
         internal override void DestroyNow()
         {

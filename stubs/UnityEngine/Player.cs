@@ -150,18 +150,6 @@ namespace UnityEngine
             return co;
         }
 
-        internal static void StopCoroutine(Coroutine co)
-        {
-            if (co != null)
-                co.done = true;
-        }
-
-        internal static void StopCoroutines(MonoBehaviour owner)
-        {
-            foreach (var co in coroutines.Where(c => c.owner == owner))
-                co.done = true;
-        }
-
         // Steps the routine to its next yield: null waits a frame, a nested IEnumerator runs in
         // place, a Coroutine is waited for, WaitForEndOfFrame resumes at the end of this frame.
         static void Advance(Coroutine co)
@@ -394,11 +382,9 @@ namespace UnityEngine
         }
 
         public static void Log(object message) => Write(LogType.Log, message?.ToString());
-        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
         public static void LogWarning(object message) => Write(LogType.Warning, message?.ToString());
         public static void LogWarningFormat(string format, params object[] args) => LogWarning(string.Format(format, args));
         public static void LogError(object message) => Write(LogType.Error, message?.ToString());
-        public static void LogErrorFormat(string format, params object[] args) => LogError(string.Format(format, args));
         public static void LogException(Exception e) => Write(LogType.Exception, e.ToString());
     }
 
@@ -406,8 +392,6 @@ namespace UnityEngine
     {
         public static string productName = "Scene Viewer";
         public static string dataPath => Path.Combine(AppContext.BaseDirectory, "Data");
-        public static bool isPlaying => !PlayerLoop.HasQuit;
-        public static int targetFrameRate = -1;
 
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
         public static event LogCallback logMessageReceived;

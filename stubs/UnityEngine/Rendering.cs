@@ -145,7 +145,6 @@ namespace UnityEngine
         }
 
         public static void SetGlobalInt(string name, int value) => globals[name] = value;
-        public static void SetGlobalFloat(string name, float value) => globals[name] = value;
         public static void SetGlobalVectorArray(string name, Vector4[] values) => globals[name] = values.Clone();
         public static int GetGlobalInt(string name) => globals.TryGetValue(name, out var v) ? Convert.ToInt32(v) : 0;
         public static Vector4[] GetGlobalVectorArray(string name) => globals.TryGetValue(name, out var v) ? (Vector4[])v : null;
@@ -176,12 +175,9 @@ namespace UnityEngine
         public void SetFloat(string name, float value) => properties[name] = value;
         public void SetInt(string name, int value) => properties[name] = (float)value;
         public void SetMatrix(string name, Matrix4x4 value) => properties[name] = value;
-        public bool HasProperty(string name) => properties.ContainsKey(name);
         public Texture GetTexture(string name) => properties.TryGetValue(name, out var v) ? v as Texture : null;
         public Vector4 GetVector(string name) => properties.TryGetValue(name, out var v) && v is Vector4 x ? x : Vector4.zero;
-        public Color GetColor(string name) => GetVector(name);
         public float GetFloat(string name) => properties.TryGetValue(name, out var v) && v is float f ? f : 0;
-        public int GetInt(string name) => (int)GetFloat(name);
         public Matrix4x4 GetMatrix(string name) => properties.TryGetValue(name, out var v) && v is Matrix4x4 m ? m : Matrix4x4.identity;
     }
 
