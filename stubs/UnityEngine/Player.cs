@@ -87,7 +87,16 @@ namespace UnityEngine
             }
         }
 
-        static int Order(MonoBehaviour mb) => mb.GetType().GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0;
+        static readonly Dictionary<Type, int> orders = new Dictionary<Type, int>();
+
+        // The execution order is read once a type, as the messages are.
+        static int Order(MonoBehaviour mb)
+        {
+            var type = mb.GetType();
+            if (!orders.TryGetValue(type, out int order))
+                orders[type] = order = type.GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0;
+            return order;
+        }
 
         /// <summary>
         /// Wakes every component of the built scene; the start calls it once before the first frame.
