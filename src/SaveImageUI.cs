@@ -567,7 +567,7 @@ class SaveImageUI : MonoBehaviour
         Action onFinish = () =>
                 {
                     envController.AutoExposureON.Value = oldAutoEV;
-                    if (panoramaExport)
+                    if (oldAutoEV && panoramaExport)
                         envController.AutoExposureCompensation.Value = oldAutoExposureCompensationValue;
                     envController.ScreenSpaceReflectionsON.Value = oldSSR;
                     envController.BloomON.Value = oldBloom;
@@ -907,9 +907,9 @@ class SaveImageUI : MonoBehaviour
 
         bool isVideo = newMode == ExportMediaType.Video;
 
-        // Under video, a cubemap selection falls back to Standart. The assignment fires
-        // changeExportCaptureType, which updates the rows to match.
-        if (newMode == ExportMediaType.Video && (int)exportCaptureType.Value > (int)ExportCaptureType.SphericalPanorama)
+        // Under a sequence or a video, a cubemap selection falls back to Standart. The assignment
+        // fires changeExportCaptureType, which updates the rows to match.
+        if (newMode == ExportMediaType.ImageSequence && (int)exportCaptureType.Value > (int)ExportCaptureType.SphericalPanorama)
         {
             exportCaptureType.Value = ExportCaptureType.Standart;
         }

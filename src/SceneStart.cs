@@ -24,7 +24,8 @@ public static class SceneStart
     {
         PlayerLoop.Loading = true;
 
-        Create("RootNode", null, typeof(SceneLoader), typeof(AnimationController), typeof(colibri.dots.SceneManager));
+        // The scene holds the root mirrored in X, at meters scale 1.
+        Create("RootNode", null, typeof(SceneLoader), typeof(AnimationController), typeof(colibri.dots.SceneManager)).transform.localScale = new Vector3(-1, 1, 1);
         Create("Sun", null, typeof(Light), typeof(EnvironmentController));
         Create("Camera", null, typeof(Camera), typeof(CameraController), typeof(FPSController));
         Create("InputManager", null, typeof(InputManager));

@@ -128,10 +128,14 @@ public class ExportTests
         AssertSize(512, 256, "pano.png");
         Assert.True(Env.AutoExposureON.Value && Env.BloomON.Value && Env.ScreenSpaceReflectionsON.Value);
 
+        // With auto exposure off, the EV compensation stays.
+        Env.AutoExposureON.Value = false;
+        Env.AutoExposureCompensation.Value = 3;
         Pick("strip.jpg");
         Do("set Projection 2", "set Resolution 1");
         Export();
         AssertSize(3072, 512, "strip.jpg");
+        Assert.Equal(3, Env.AutoExposureCompensation.Value);
 
         Pick("face.png");
         Do("set Projection 3", "set Resolution 0");
@@ -194,9 +198,11 @@ public class ExportTests
         Do("set Output Type 2");
         Assert.EndsWith("b.webm", ui.OutputFile.Value);
         Assert.Contains("Cubemap 6x1 (disabled), Cubemap 6 faces (disabled)", Screen);
-        Do("set Output Type 1");
+        Do("set Output Type 0", "set Projection 3", "set Output Type 1");
         Assert.EndsWith("b.exr", ui.OutputFile.Value);
         Assert.Contains("Cubemap 6x1 (disabled)", Screen);
+        // Cubemap 6 faces falls back to Standard under a sequence.
+        Assert.Equal(SaveImageUI.ExportCaptureType.Standart, ui.exportCaptureType.Value);
         // A cubemap projection forces Image (the panel offers none under sequence or video).
         ui.exportCaptureType.Value = SaveImageUI.ExportCaptureType.Cubemap6x6;
         Assert.Equal(SaveImageUI.ExportMediaType.Image, ui.exportMediaType.Value);

@@ -22,14 +22,15 @@ public class SceneTests
     static SceneLoader loader;
     static Transform root;
 
-    /// <summary>Builds the scene as the start does and opens the file.</summary>
-    static void Open(string file)
+    /// <summary>Builds the scene as the start does and opens the file, with the settings file.</summary>
+    static void Open(string file, string settingsFile = null)
     {
         PlayerLoop.Reset();
         SceneStart.BuildScene();
         root = GameObject.Find("RootNode").transform;
         loader = root.GetComponent<SceneLoader>();
         loader.appArgs.visionSceneFile = file;
+        loader.appArgs.settingsFile = settingsFile;
         PlayerLoop.BeginPlay();
         Settle();
     }
@@ -86,7 +87,8 @@ public class SceneTests
 
         // Nodes, instancer copies and the rect light stand under the root; the clipper doesn't.
         Assert.Equal("boxPreview", MeshOf("crate"));
-        Assert.Equal("box", MeshOf("posts/posts_1"));
+        // At the default level the instancer on the crate's full mesh draws the crate's preview.
+        Assert.Equal("boxPreview", MeshOf("posts/posts_1"));
         Assert.Null(Obj("section"));
         var wood = Obj("crate").GetComponent<MeshRenderer>().sharedMaterial;
         var checker = (Texture2D)wood.GetTexture("diffuse_tex");
@@ -158,17 +160,22 @@ public class SceneTests
         Open(Demo);
         ScreenConsole.Execute("click Settings");
         ScreenConsole.Execute("click Quality");
-        // Without LOD0 the native side hands the crate its preview alone.
         Assert.Equal("boxPreview", MeshOf("crate"));
         ScreenConsole.Execute("click HQ Assets");
         Settle();
-        // Both meshes there: previews while proxy and node-preview LOD are on.
+        // With LOD0: previews while proxy and node-preview LOD are on.
         Assert.Equal("boxPreview", MeshOf("crate"));
         Assert.Equal("boxPreview", MeshOf("posts/posts_0"));
         ScreenConsole.Execute("click Proxy LOD");
         Assert.Equal("box", MeshOf("posts/posts_0"));
         Assert.Equal("boxPreview", MeshOf("crate"));
         Get<HDRPQuickStart.SettingsPersister>("UI").LoadString("UseNodePreviewLOD=False");
+        Assert.Equal("box", MeshOf("crate"));
+
+        // The same levels kept in a settings file hold from the start.
+        var settings = Path.GetTempPath() + "/lod.txt";
+        File.WriteAllText(settings, "CosmosLoadLOD0=True\nUseNodePreviewLOD=False");
+        Open(Demo, settings);
         Assert.Equal("box", MeshOf("crate"));
     }
 
@@ -197,6 +204,29 @@ public class SceneTests
         Near(new Vector3(0, 0, 0.1f), cam.position);
         Near(new Vector3(1, 0, 0), sun.forward);
         Near(new Vector3(-0.01f, 0.01f, 0.01f), root.localScale);
+    }
+
+    [Fact]
+    public void EveryUnitIsMirroredAndTheSunIsTheSameInEitherOrder()
+    {
+        const string node = ",{'type': 'Geometry', 'name': 'g', 'vertices': [0, 0, 0]}, {'type': 'Node', 'name': 'n', 'geometry': 'g', 'worldMatrix': [1,0,0,3, 0,1,0,0, 0,0,1,0, 0,0,0,1]}";
+        Open(Write(Cam.Replace("0.01", "1") + node));
+        Near(new Vector3(-3, 0, 0), Obj("n").transform.position);
+        Open(Write(Cam.Replace("0.01", "0.5") + node));
+        Near(new Vector3(-1.5f, 0, 0), Obj("n").transform.position);
+
+        // A Z-up or Y-up scene in inches, photometric scale 2: the sun turns and scales as the
+        // lights do, whichever record comes first.
+        string settings = "{'type': 'SceneSettings', 'sunEnabled': true, 'sunDirection': [1, 1, 0], 'sunIntensity': 3}";
+        foreach (var up in new[] { "[0, 0, 1]", "[0, 1, 0]" })
+            foreach (var first in new[] { true, false })
+            {
+                string camera = "{'type': 'Camera', 'upAxis': " + up + ", 'metersScale': 0.0254, 'photometricScale': 2}";
+                Open(Write(first ? settings + "," + camera : camera + "," + settings));
+                var sun = Get<Light>("Sun");
+                Near(-root.localToWorldMatrix.MultiplyVector(new Vector3(1, 1, 0)).normalized, sun.transform.forward);
+                Assert.Equal(6, sun.intensity);
+            }
     }
 
     /// <summary>A 2x2 RGBA bitmap of one colour.</summary>

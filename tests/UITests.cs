@@ -176,6 +176,17 @@ public class UITests
         Assert.Equal(1.5f, env.PostExposure.Value);
         Assert.Equal(-30f, env.PostSaturation.Value);
         Assert.Contains("Exposure: 1.5 [slider 1.5 in -4..4]", ConsoleUI.Screen());
+
+        // A bad value in a preset is logged, and the viewer goes on.
+        File.WriteAllText(Path.Combine(dir, "bad.visioncc"), "PostExposure=abc");
+        string errors = "";
+        Application.LogCallback log = (text, stack, type) => errors += type == LogType.Exception ? text : "";
+        Application.logMessageReceived += log;
+        ScreenConsole.Type(Path.Combine(dir, "bad.visioncc"));
+        Do("click Load", "set Exposure 1");
+        Application.logMessageReceived -= log;
+        Assert.Contains("FormatException", errors);
+        Assert.Equal(1f, env.PostExposure.Value);
         Directory.Delete(dir, true);
     }
 

@@ -126,6 +126,7 @@ public class EnvironmentController : MonoBehaviour
     public void HandleCamera(colibri.Camera camera)
     {
         photometricScale = camera.photometricScale;
+        UpdateSun();
     }
 
     public void SetUpVectorZ(bool zUp)

@@ -281,10 +281,18 @@ namespace UnityEngine.UI
             var s = Find(name, c => c is Button || c is Toggle);
             if (s == null || !s.interactable)
                 return false;
-            if (s is Toggle t)
-                t.isOn = !t.isOn;
-            else
-                ((Button)s).onClick.Invoke();
+            // The event system logs what a handler throws, and play goes on.
+            try
+            {
+                if (s is Toggle t)
+                    t.isOn = !t.isOn;
+                else
+                    ((Button)s).onClick.Invoke();
+            }
+            catch (Exception e)
+            {
+                Debug.LogException(e);
+            }
             return true;
         }
 
@@ -297,6 +305,19 @@ namespace UnityEngine.UI
             var s = Find(name, c => !(c is Button));
             if (s == null || !s.interactable)
                 return false;
+            try
+            {
+                return SetControl(s, value);
+            }
+            catch (Exception e)
+            {
+                Debug.LogException(e);
+                return true;
+            }
+        }
+
+        static bool SetControl(Selectable s, string value)
+        {
             switch (s)
             {
                 case Slider sl:

@@ -76,7 +76,7 @@ namespace colibri
             List<(Action action, object item)> records;
             try
             {
-                records = VisionFile.Read(path, settings, blocks);
+                records = VisionFile.Read(path, blocks);
             }
             catch (Exception e)
             {
@@ -154,8 +154,7 @@ namespace colibri
             return kept.Count;
         }
 
-        // Kept for the next read. cosmosHighestLodLevel 0: nodes get their full geometry; 1 or more
-        // (the start): a node's previewGeometry, where it has one, is its geometry too.
+        // Kept. The reader hands every record as the file has it; the viewer picks the level.
         public static void UpdateSettings(CbSettings newSettings)
         {
             settings = newSettings;

@@ -50,7 +50,7 @@ namespace colibri
         };
 
         // Reads every record; throws, naming the record, at the first bad one.
-        public static List<(Action, object)> Read(string path, CbSettings settings, List<IntPtr> pixelBlocks)
+        public static List<(Action, object)> Read(string path, List<IntPtr> pixelBlocks)
         {
             var documentOptions = new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true };
             var records = JsonNode.Parse(File.ReadAllText(path), null, documentOptions) as JsonArray ?? throw new InvalidDataException("not a JSON array");
@@ -70,11 +70,6 @@ namespace colibri
                     record.Remove("type");
                     record.Remove("action");
                     var item = record.Deserialize(Kinds[type], options);
-                    // Without LOD0 the full detail isn't loaded: the preview stands in for it.
-                    if (item is ColibriNode node && settings.cosmosHighestLodLevel >= 1 && !string.IsNullOrEmpty(node.previewGeometry))
-                    {
-                        node.geometry = node.previewGeometry;
-                    }
                     list.Add((action, item));
                 }
                 catch (Exception e)
