@@ -3,6 +3,7 @@
  * the player loop. Tests build the scene through BuildScene too.
  */
 using UnityEngine;
+using UnityEngine.Rendering.HighDefinition;
 using HDRPQuickStart;
 
 public static class SceneStart
@@ -26,8 +27,8 @@ public static class SceneStart
 
         // The scene holds the root mirrored in X, at meters scale 1.
         Create("RootNode", null, typeof(SceneLoader), typeof(AnimationController), typeof(colibri.dots.SceneManager)).transform.localScale = new Vector3(-1, 1, 1);
-        Create("Sun", null, typeof(Light), typeof(EnvironmentController));
-        Create("Camera", null, typeof(Camera), typeof(CameraController), typeof(FPSController));
+        Create("Sun", null, typeof(Light), typeof(HDAdditionalLightData), typeof(EnvironmentController));
+        Create("Camera", null, typeof(Camera), typeof(HDAdditionalCameraData), typeof(CameraController), typeof(FPSController));
         Create("InputManager", null, typeof(InputManager));
         Create("ResolutionChangeListener", null, typeof(ResolutionChangeListener));
 

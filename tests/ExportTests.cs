@@ -8,10 +8,13 @@ using System;
 using System.Collections;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
 using colibri.export;
 using ImageMagick;
 using UnityEngine;
+using UnityEngine.Rendering;
+using UnityEngine.Rendering.HighDefinition;
 using UnityEngine.UI;
 using Xunit;
 
@@ -121,12 +124,20 @@ public class ExportTests
     {
         Open(Demo);
         Env.AutoExposureON.Value = true;
+        Env.AutoExposureCompensation.Value = 1.5f;
         Env.BloomON.Value = true;
         Pick("pano.png");
         Do("set Projection 1", "set Resolution 0");
-        Export(() => Assert.False(Env.BloomON.Value || Env.ScreenSpaceReflectionsON.Value || Env.AutoExposureON.Value));
+        // The exposure the camera rendered with is fixed during the export.
+        var exposure = Env.GetComponent<Volume>().sharedProfile.components.OfType<Exposure>().Single();
+        Export(() =>
+        {
+            Assert.False(Env.BloomON.Value || Env.ScreenSpaceReflectionsON.Value || Env.AutoExposureON.Value);
+            Assert.Equal((ExposureMode.Fixed, 1.5f), (exposure.mode.value, exposure.fixedExposure.value));
+        });
         AssertSize(512, 256, "pano.png");
         Assert.True(Env.AutoExposureON.Value && Env.BloomON.Value && Env.ScreenSpaceReflectionsON.Value);
+        Assert.Equal(ExposureMode.Automatic, exposure.mode.value);
 
         // With auto exposure off, the EV compensation stays.
         Env.AutoExposureON.Value = false;
@@ -209,6 +220,22 @@ public class ExportTests
 
         Do("set \"Output File\"");
         Assert.Matches(@"Button Row:.*not interactable", Screen);
+    }
+
+    [Fact]
+    public void ScenesThatDifferInTheirDomeExportTheirDomesColour()
+    {
+        foreach (var colour in new[] { "[1, 0, 0, 1]", "[0, 0, 1, 1]" })
+        {
+            string scene = Path.Combine(Path.GetTempPath(), "dome.vision");
+            File.WriteAllText(scene, "[{\"type\": \"SceneSettings\", \"environment\": {\"color\": " + colour + "}}]");
+            Open(scene);
+            Pick("dome.png");
+            Export();
+            using var image = new MagickImage(Path.Combine(dir, "dome.png"));
+            var pixel = image.GetPixels().GetPixel(0, 0).ToColor();
+            Assert.Equal(colour, "[" + pixel.R / 255 + ", " + pixel.G / 255 + ", " + pixel.B / 255 + ", 1]");
+        }
     }
 
     class Host : MonoBehaviour

@@ -77,6 +77,17 @@ public class SceneTests
 
     static string Screen() => UnityEngine.UI.ConsoleUI.Screen();
 
+    /// <summary>The colour the camera renders.</summary>
+    static Vector4 Rendered(Camera cam)
+    {
+        var target = new Texture2D(1, 1);
+        cam.targetTexture = RenderTexture.active = new RenderTexture(1, 1, 24);
+        cam.Render();
+        target.ReadPixels(new Rect(0, 0, 1, 1), 0, 0);
+        cam.targetTexture = null;
+        return target.GetPixel(0, 0);
+    }
+
     static void Near(Vector3 expected, Vector3 actual) => Assert.True((expected - actual).magnitude < 1e-3f, expected + " != " + actual);
 
     [Fact]
@@ -97,7 +108,7 @@ public class SceneTests
         Assert.Same(checker, wood.GetTexture("bump_tex"));
         Assert.Equal("EmissionMtl", Obj("panel/Shape").GetComponent<MeshRenderer>().sharedMaterial.name);
         // The scene's Settings record asks for high shadows.
-        Assert.Equal(2048, Obj("panel").GetComponent<Light>().shadowResolution);
+        Assert.Contains("panel: [Area light 20] [shadow map 2048]", Screen());
 
         // The clipper's point reaches the shaders in world space.
         Assert.Equal(1, Shader.GetGlobalInt("VRayClipperCount"));
@@ -112,14 +123,21 @@ public class SceneTests
         Assert.Equal(2, sun.intensity);
         Near(-root.localToWorldMatrix.MultiplyVector(new Vector3(0.5f, -0.5f, 0.7f)).normalized, sun.transform.forward);
 
-        // The dome: the HDRI, the sky rendered. The far plane fits the scene.
+        // The dome: the HDRI, drawn as the global volume's sky (the renderer's plain image is
+        // the map's mean colour). The far plane fits the scene.
         var env = Get<EnvironmentController>("Sun");
         Assert.Equal("dome.hdr", env.Sky.hdriMap.value.name);
-        Assert.Same(env.Sky, UnityEngine.Rendering.HighDefinition.SkyManager.activeSky);
+        var mean = Vector3.zero;
+        foreach (var pixel in ((Texture2D)env.Sky.hdriMap.value).GetPixels())
+            mean += (Vector3)(Vector4)pixel / 4;
+        Near(mean, Rendered(cam));
         var bounds = root.GetComponent<colibri.dots.SceneManager>().CalculateWorldBounds();
         Assert.InRange(cam.farClipPlane, 2 * Vector3.Distance(cam.transform.position, bounds.center), 1000);
 
         Assert.Contains("crate: [mesh boxPreview, material wood, at", Screen());
+        // A clear takes the dome away.
+        Load("");
+        Near((Vector4)cam.backgroundColor, Rendered(cam));
     }
 
     [Fact]

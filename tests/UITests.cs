@@ -5,8 +5,11 @@
  */
 using System;
 using System.IO;
+using System.Linq;
 using HDRPQuickStart;
 using UnityEngine;
+using UnityEngine.Rendering;
+using UnityEngine.Rendering.HighDefinition;
 using UnityEngine.UI;
 using Xunit;
 
@@ -48,6 +51,9 @@ public class UITests
 
     static EnvironmentController Env => GameObject.Find("Sun").GetComponent<EnvironmentController>();
 
+    /// <summary>The global volume's override of type T.</summary>
+    static T Override<T>() => GameObject.Find("Sun").GetComponent<Volume>().sharedProfile.components.OfType<T>().Single();
+
     [Fact]
     public void Job1_StartWithoutArgumentsShowsTheToolbarAndNoLicence()
     {
@@ -87,7 +93,7 @@ public class UITests
         Run(file);
         Application.logMessageReceived -= log;
         Assert.Equal(2, Env.ShadowsQuality.Value);
-        Assert.Equal(1.5f, Env.PostExposure.Value);
+        Assert.Equal(1.5f, Override<ColorAdjustments>().postExposure.value);
         Assert.Equal("Unknown custom export data x=1", warnings);
         // Scene-file mode: the panels are built, with no live link.
         Assert.Contains("    Export: [off]\n", ConsoleUI.Screen());
@@ -118,6 +124,17 @@ public class UITests
         Assert.Equal(2.5f, env.AutoExposureCompensation.Value);
         Assert.True(env.DepthOfFieldON.Value);
         Assert.False(env.AutomaticIBLSun.Value);
+        // Each reaches its override, the camera's data or the lights' data.
+        Assert.Equal(ExposureMode.Automatic, Override<Exposure>().mode.value);
+        Assert.Equal(2.5f, Override<Exposure>().compensation.value);
+        Assert.Equal(DepthOfFieldMode.UsePhysicalCamera, Override<DepthOfField>().focusMode.value);
+        Assert.Equal(HDAdditionalCameraData.AntialiasingMode.None, GameObject.Find("Camera").GetComponent<HDAdditionalCameraData>().antialiasing);
+        Assert.Contains("Sun: [Directional light 1] [shadow map 2048]", ConsoleUI.Screen());
+        Do("set Auto Exposure off");
+        Assert.Equal(ExposureMode.Fixed, Override<Exposure>().mode.value);
+        env.ScreenSpaceReflectionsON.Value = env.BloomON.Value = false;
+        Assert.False(Override<ScreenSpaceReflection>().enabled.value);
+        Assert.Equal(0, Override<Bloom>().intensity.value);
 
         // Fly mode switches its group's rows, inside the rollout; the ambient mode its row.
         Assert.Contains("Fly Speed: 1 [slider 1 in 0..10, not interactable]", ConsoleUI.Screen());
@@ -130,7 +147,8 @@ public class UITests
         Assert.Equal(5f, cam.FlySpeed.Value);
         Assert.Equal(0.08f, cam.MouseSensitivity.Value);
         Assert.Equal(1f, cam.EaseOutDelay.Value);
-        Assert.Equal(50f, env.AmbientLightIntensity.Value);
+        Assert.Equal(50f, Override<IndirectLightingController>().indirectDiffuseLightingMultiplier.value);
+        Assert.True(Override<IndirectLightingController>().indirectDiffuseLightingMultiplier.overrideState);
         // A change from code reaches the control and the group too.
         cam.IsFlying.Value = false;
         env.AmbientModeON.Value = false;
@@ -147,12 +165,13 @@ public class UITests
         string dir = TempDir();
         Do("click Color Corrections", "set Tone Mapping 0", "set Exposure 1.5", "set Contrast 20.4", "set Saturation -30",
             "set Temperature 10", "set Tint 5");
-        Assert.Equal(0, env.ToneMapMode.Value);
-        Assert.Equal(1.5f, env.PostExposure.Value);
-        Assert.Equal(20f, env.PostContrast.Value);
-        Assert.Equal(-30f, env.PostSaturation.Value);
-        Assert.Equal(10f, env.PostTemperature.Value);
-        Assert.Equal(5f, env.PostTint.Value);
+        // Each value reaches its override.
+        Assert.Equal(TonemappingMode.None, Override<Tonemapping>().mode.value);
+        Assert.Equal(1.5f, Override<ColorAdjustments>().postExposure.value);
+        Assert.Equal(20f, Override<ColorAdjustments>().contrast.value);
+        Assert.Equal(-30f, Override<ColorAdjustments>().saturation.value);
+        Assert.Equal(10f, Override<WhiteBalance>().temperature.value);
+        Assert.Equal(5f, Override<WhiteBalance>().tint.value);
         Assert.Contains("Contrast: 20% [slider 20 in -100..100]", ConsoleUI.Screen());
 
         ScreenConsole.Type(Path.Combine(dir, "look"));
@@ -162,9 +181,9 @@ public class UITests
         Assert.Equal(new[] { Path.Combine(dir, "look.visioncc") }, Directory.GetFiles(dir));
 
         Do("click Reset");
-        Assert.Equal(1, env.ToneMapMode.Value);
-        Assert.Equal(0f, env.PostExposure.Value);
-        Assert.Equal(0f, env.PostTint.Value);
+        Assert.Equal(TonemappingMode.ACES, Override<Tonemapping>().mode.value);
+        Assert.Equal(0f, Override<ColorAdjustments>().postExposure.value);
+        Assert.Equal(0f, Override<WhiteBalance>().tint.value);
         Assert.Contains("Exposure: 0 [slider 0 in -4..4]", ConsoleUI.Screen());
 
         ScreenConsole.Type("");
@@ -172,9 +191,9 @@ public class UITests
         Assert.Equal(0f, env.PostExposure.Value);
         ScreenConsole.Type(Path.Combine(dir, "look.visioncc"));
         Do("click Load");
-        Assert.Equal(0, env.ToneMapMode.Value);
-        Assert.Equal(1.5f, env.PostExposure.Value);
-        Assert.Equal(-30f, env.PostSaturation.Value);
+        Assert.Equal(TonemappingMode.None, Override<Tonemapping>().mode.value);
+        Assert.Equal(1.5f, Override<ColorAdjustments>().postExposure.value);
+        Assert.Equal(-30f, Override<ColorAdjustments>().saturation.value);
         Assert.Contains("Exposure: 1.5 [slider 1.5 in -4..4]", ConsoleUI.Screen());
 
         // A bad value in a preset is logged, and the viewer goes on.

@@ -6,6 +6,7 @@
  */
 using System.Collections.Generic;
 using UnityEngine;
+using UnityEngine.Rendering.HighDefinition;
 
 public class CameraController : MonoBehaviour
 {
@@ -36,6 +37,13 @@ public class CameraController : MonoBehaviour
     void Awake()
     {
         ViewportFit.OnChange += fit => FitFieldOfView();
+        var data = GetComponent<HDAdditionalCameraData>();
+        TemporalAntialiasingON.OnChange += on => data.antialiasing = on ? HDAdditionalCameraData.AntialiasingMode.TemporalAntialiasing : HDAdditionalCameraData.AntialiasingMode.None;
+        TemporalAntialiasingON.OnChange(TemporalAntialiasingON.Value);
+        data.customRenderingSettings = true;
+        data.renderingPathCustomFrameSettingsOverrideMask.mask[(uint)FrameSettingsField.FPTLForForwardOpaque] = true;
+        TiledRendering.OnChange += on => data.renderingPathCustomFrameSettings.SetEnabled(FrameSettingsField.FPTLForForwardOpaque, on);
+        TiledRendering.OnChange(TiledRendering.Value);
     }
 
     public void Init(colibri.Camera camera)
@@ -77,10 +85,12 @@ public class CameraController : MonoBehaviour
         SceneSettings = new colibri.SceneSettings();
     }
 
-    /// <summary>The exposure the camera renders with: the environment's fixed one.</summary>
+    /// <summary>
+    /// The exposure the camera last rendered with, as the renderer reports it.
+    /// </summary>
     public float ExtractExposureValue()
     {
-        return GameObject.Find("Sun").GetComponent<EnvironmentController>().Exposure;
+        return HDCamera.GetOrCreate(GetComponent<Camera>()).GpuExposureValue();
     }
 
     public void ClearCaptureCache()

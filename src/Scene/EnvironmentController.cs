@@ -1,12 +1,13 @@
 /*
- * The scene's environment, on the Sun object: the dome (the LightDome sky, made the active sky,
- * with the scene's HDRI, gamma, intensity and rotation), the sun (this object's light), the
- * quality level and the shadows. The post-processing parameters that the panels bind are only
- * kept: the real renderer acts on them.
+ * The scene's environment, on the Sun object: the global volume, whose profile carries the dome
+ * (the LightDome sky, chosen by the visual environment's sky type, with the scene's HDRI, gamma,
+ * intensity and rotation) and the overrides that the panels' parameters set; the sun (this
+ * object's light), the quality level and the shadows.
  */
 using System;
 using System.Collections;
 using UnityEngine;
+using UnityEngine.Rendering;
 using UnityEngine.Rendering.HighDefinition;
 
 public class EnvironmentController : MonoBehaviour
@@ -37,11 +38,11 @@ public class EnvironmentController : MonoBehaviour
     public UIParam<bool> BloomON = new UIParam<bool>(true);
     public UIParam<bool> ChromaticAberrationON = new UIParam<bool>(false);
 
-    public readonly LightDome Sky = new LightDome();
-    public Quality QualityLevel { get; private set; }
-    /// <summary>The fixed exposure (EV) the camera renders with.</summary>
-    public float Exposure;
+    public LightDome Sky;
 
+    VisualEnvironment visualEnvironment;
+    Exposure exposure;
+    IndirectLightingController indirectLighting;
     colibri.SceneSettings sun = new colibri.SceneSettings();
     Matrix4x4 domeRotation = Matrix4x4.identity;
     Texture2D domeColour;
@@ -51,7 +52,57 @@ public class EnvironmentController : MonoBehaviour
 
     void Awake()
     {
+        var volume = gameObject.AddComponent<Volume>();
+        volume.isGlobal = true;
+        var profile = volume.sharedProfile = ScriptableObject.CreateInstance<VolumeProfile>();
+        Sky = profile.Add<LightDome>();
+        visualEnvironment = profile.Add<VisualEnvironment>();
+        exposure = profile.Add<Exposure>();
+        indirectLighting = profile.Add<IndirectLightingController>();
+        var tonemapping = profile.Add<Tonemapping>();
+        var colorAdjustments = profile.Add<ColorAdjustments>();
+        var whiteBalance = profile.Add<WhiteBalance>();
+        var depthOfField = profile.Add<DepthOfField>();
+        var reflections = profile.Add<ScreenSpaceReflection>();
+        var bloom = profile.Add<Bloom>();
+        var chromaticAberration = profile.Add<ChromaticAberration>();
+
+        Bind(ToneMapMode, mode => tonemapping.mode.Override(mode == 1 ? TonemappingMode.ACES : TonemappingMode.None));
+        Bind(PostExposure, colorAdjustments.postExposure.Override);
+        Bind(PostContrast, colorAdjustments.contrast.Override);
+        Bind(PostSaturation, colorAdjustments.saturation.Override);
+        Bind(PostTemperature, whiteBalance.temperature.Override);
+        Bind(PostTint, whiteBalance.tint.Override);
+        Bind(AutoExposureON, on => exposure.mode.Override(on ? ExposureMode.Automatic : ExposureMode.Fixed));
+        Bind(AutoExposureCompensation, exposure.compensation.Override);
+        // A delay of 0 adapts at once.
+        Bind(AutoExposureDelay, delay => exposure.adaptationSpeedDarkToLight.Override(1 / delay));
+        Bind(AutoExposureDelay, delay => exposure.adaptationSpeedLightToDark.Override(1 / delay));
+        Bind(DepthOfFieldON, on => depthOfField.focusMode.Override(on ? DepthOfFieldMode.UsePhysicalCamera : DepthOfFieldMode.Off));
+        Bind(ScreenSpaceReflectionsON, reflections.enabled.Override);
+        Bind(BloomON, on => bloom.intensity.Override(on ? 0.2f : 0));
+        Bind(ChromaticAberrationON, on => chromaticAberration.intensity.Override(on ? 0.2f : 0));
+        Bind(AmbientModeON, on => UpdateAmbientLight());
+        Bind(AmbientLightIntensity, intensity => UpdateAmbientLight());
         ShadowsQuality.OnChange += quality => UpdateShadows();
+    }
+
+    /// <summary>
+    /// Applies the param's value now and at each of its changes.
+    /// </summary>
+    static void Bind<T>(UIParam<T> param, Action<T> apply)
+    {
+        apply(param.Value);
+        param.OnChange += apply;
+    }
+
+    /// <summary>
+    /// The ambient light mode overrides the indirect diffuse lighting with its intensity.
+    /// </summary>
+    void UpdateAmbientLight()
+    {
+        indirectLighting.indirectDiffuseLightingMultiplier.overrideState = AmbientModeON.Value;
+        indirectLighting.indirectDiffuseLightingMultiplier.value = AmbientLightIntensity.Value;
     }
 
     public void ResetColorCorrections()
@@ -81,13 +132,13 @@ public class EnvironmentController : MonoBehaviour
 
     public void SetFixedExposure(float exposure)
     {
-        Exposure = exposure;
+        this.exposure.fixedExposure.Override(exposure);
     }
 
     public void Clear()
     {
         Sky.hdriMap.value = null;
-        SkyManager.activeSky = null;
+        visualEnvironment.skyType.Override(0);
     }
 
     /// <summary>
@@ -108,7 +159,7 @@ public class EnvironmentController : MonoBehaviour
         Sky.multiplier.Override(settings.environmentIntensity);
         domeRotation = Convert.Matrix(settings.environmentRotation);
         UpdateDome();
-        SkyManager.activeSky = Sky;
+        visualEnvironment.skyType.Override(LightDome.UNIQUE_ID);
     }
 
     public void ApplyVRaySun(colibri.SceneSettings settings)
@@ -159,14 +210,16 @@ public class EnvironmentController : MonoBehaviour
 
     public void SetDesiredQualityLevel(Quality quality)
     {
-        QualityLevel = quality;
+        QualitySettings.SetQualityLevel((int)quality);
     }
 
-    /// <summary>Shadow maps of 512, 1024 or 2048 for low, medium and high.</summary>
+    /// <summary>
+    /// Shadow maps of 512, 1024 or 2048 for low, medium and high, on every light's HDRP data.
+    /// </summary>
     public static void UpdateShadows()
     {
         int quality = Mathf.Clamp(FindObjectOfType<EnvironmentController>().ShadowsQuality.Value, 0, 2);
-        foreach (var light in FindObjectsOfType<Light>())
-            light.shadowResolution = 512 << quality;
+        foreach (var light in FindObjectsOfType<HDAdditionalLightData>())
+            light.SetShadowResolution(512 << quality);
     }
 }

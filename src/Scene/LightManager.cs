@@ -6,6 +6,7 @@
  */
 using System.Collections.Generic;
 using UnityEngine;
+using UnityEngine.Rendering.HighDefinition;
 using colibri;
 using Action = colibri.Action;
 
@@ -47,7 +48,7 @@ public class LightManager
         }
         if (entry.light == null)
         {
-            var go = new GameObject(source.name, typeof(Light));
+            var go = new GameObject(source.name, typeof(Light), typeof(HDAdditionalLightData));
             go.transform.SetParent(root.transform, false);
             entry.light = go.GetComponent<Light>();
         }

@@ -2,7 +2,7 @@
  * Stand-in for the engine's capture part of rendering: render textures and cubemaps that a camera
  * renders into, ReadPixels that reads a render texture back, and the image encoders
  * (ImageConversion), which hand on to Magick.NET. The stand-in renderer fills a camera's target
- * (every face, for a cubemap) with the camera's backgroundColor.
+ * (every face, for a cubemap) with the colour of its sky (HDRP.cs).
  */
 using System;
 using ImageMagick;
@@ -105,13 +105,13 @@ namespace UnityEngine
     public partial class Camera
     {
         public RenderTexture targetTexture;
-        /// <summary>The one colour the stand-in renderer fills a target with.</summary>
+        /// <summary>The colour the stand-in renderer fills a target with when there is no sky.</summary>
         public Color backgroundColor = new Color(0.19f, 0.3f, 0.47f, 1);
 
-        partial void RenderTarget()
+        partial void RenderTarget(Color colour)
         {
             if (targetTexture != null)
-                Array.Fill(targetTexture.pixels, backgroundColor);
+                Array.Fill(targetTexture.pixels, colour);
         }
 
         /// <summary>Renders the faces in faceMask (bit i: CubemapFace i), the sky first.</summary>
@@ -119,10 +119,7 @@ namespace UnityEngine
         {
             for (int i = 0; i < 6; i++)
                 if ((faceMask & (1 << i)) != 0)
-                {
-                    DrawSky(true);
-                    Array.Fill(cubemap.faces[i], backgroundColor);
-                }
+                    Array.Fill(cubemap.faces[i], DrawSky(true));
             return true;
         }
     }

@@ -466,6 +466,12 @@ namespace UnityEngine
 
     public static class QualitySettings
     {
+        static int level;
         public static int vSyncCount;
+
+        public static void SetQualityLevel(int index, bool applyExpensiveChanges = true)
+        {
+            level = index;
+        }
     }
 }

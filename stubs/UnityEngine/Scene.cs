@@ -19,22 +19,21 @@ namespace UnityEngine
 
         public void Render()
         {
-            DrawSky(false);
-            RenderTarget();
+            RenderTarget(DrawSky(false));
         }
 
-        partial void RenderTarget();
+        partial void RenderTarget(Color colour);
 
         /// <summary>
-        /// Has the sky system draw the active sky, with the matrix that turns a pixel (x, y, 1)
-        /// into its world view direction.
+        /// Has the sky system draw the global volume's sky, with the matrix that turns a pixel
+        /// (x, y, 1) into its world view direction; returns the colour of the image.
         /// </summary>
-        internal void DrawSky(bool forCubemap)
+        internal Color DrawSky(bool forCubemap)
         {
             float t = Mathf.Tan(fieldOfView * Mathf.Deg2Rad / 2), a = aspect;
             var toView = new Matrix4x4(new Vector4(2 * t * a / pixelWidth, 0, 0, 0), new Vector4(0, 2 * t / pixelHeight, 0, 0),
                 new Vector4(-t * a, -t, 1, 0), new Vector4(0, 0, 0, 1));
-            SkyManager.Render(Matrix4x4.Rotate(transform.rotation) * toView, forCubemap);
+            return SkyManager.Render(this, Matrix4x4.Rotate(transform.rotation) * toView, forCubemap);
         }
     }
 
@@ -59,6 +58,7 @@ namespace UnityEngine
         {
             MeshRenderer r => "[mesh " + r.GetComponent<MeshFilter>()?.sharedMesh?.name + ", material " + r.sharedMaterial?.name + ", at " + r.transform.position + "]",
             Light l => "[" + l.type + " light " + l.intensity.ToString("0.###") + (l.enabled ? "" : ", off") + "]",
+            HDAdditionalLightData d => "[shadow map " + d.shadowResolution + "]",
             DecalProjector d => "[decal, material " + d.material?.name + "]",
             Camera cam => "[camera at " + cam.transform.position + " looking " + cam.transform.forward + ", fov " + cam.fieldOfView.ToString("0.#") + "]",
             _ => null,
@@ -81,7 +81,6 @@ namespace UnityEngine
         public float range = 10f;
         public float spotAngle = 30f;
         public Vector2 areaSize = Vector2.one;
-        public int shadowResolution = 1024;
     }
 
     public class Mesh : Object
