@@ -23,7 +23,6 @@ using UnityEngine.Localization.Settings;
 using UnityEngine.Localization;
 using colibri;
 using HDRPQuickStart;
-using colibri.export;
 using Action = colibri.Action;
 
 /// <summary>

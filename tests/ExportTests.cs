@@ -1,5 +1,5 @@
 /*
- * Tests of the export jobs (issue 4): standard images, panoramas and cubemaps, image sequences and
+ * Tests of the export jobs: standard images, panoramas and cubemaps, image sequences and
  * video with abort, and the export panel's rules, run on the demo scene through the program's
  * start and driven with console commands as a user would; then the capture paths the test renders
  * rest on.
@@ -10,7 +10,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
-using colibri.export;
+using colibri;
+using Action = System.Action;
 using ImageMagick;
 using UnityEngine;
 using UnityEngine.Rendering;
@@ -194,8 +195,10 @@ public class ExportTests
     public void Job4_PanelRules()
     {
         Open();
-        // Without animation only Image is offered.
-        Assert.Contains("Image sequence (disabled), Video (disabled)", Screen);
+        // Without animation only Image can be picked: another pick is undone.
+        Do("set Output Type 2");
+        Assert.Contains("Output Type: [dropdown Image;", Screen);
+        Assert.Equal(SaveImageUI.ExportMediaType.Image, ui.exportMediaType.Value);
 
         Open(Demo);
         Assert.Matches(@"Button Row:.*not interactable", Screen);
@@ -208,11 +211,13 @@ public class ExportTests
 
         Do("set Output Type 2");
         Assert.EndsWith("b.webm", ui.OutputFile.Value);
-        Assert.Contains("Cubemap 6x1 (disabled), Cubemap 6 faces (disabled)", Screen);
+        Do("set Projection 2");
+        Assert.Equal(SaveImageUI.ExportCaptureType.Standart, ui.exportCaptureType.Value);
+        // Cubemap 6 faces falls back to Standard under a sequence, and can't be picked there.
         Do("set Output Type 0", "set Projection 3", "set Output Type 1");
         Assert.EndsWith("b.exr", ui.OutputFile.Value);
-        Assert.Contains("Cubemap 6x1 (disabled)", Screen);
-        // Cubemap 6 faces falls back to Standard under a sequence.
+        Assert.Equal(SaveImageUI.ExportCaptureType.Standart, ui.exportCaptureType.Value);
+        Do("set Projection 2");
         Assert.Equal(SaveImageUI.ExportCaptureType.Standart, ui.exportCaptureType.Value);
         // A cubemap projection forces Image (the panel offers none under sequence or video).
         ui.exportCaptureType.Value = SaveImageUI.ExportCaptureType.Cubemap6x6;

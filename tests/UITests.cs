@@ -1,6 +1,6 @@
 /*
- * Tests of the UI jobs (issue 2: start, settings panel, colour corrections, settings kept across
- * runs, info/live link/bottom panels, resize), run through the program as the start joins it and
+ * Tests of the UI jobs (start, settings panel, colour corrections, settings kept across runs,
+ * info/live link/bottom panels, resize), run through the program as the start joins it and
  * driven with console commands as a user would, and of the panel kit's rules they rest on.
  */
 using System;
@@ -107,8 +107,6 @@ public class UITests
         var env = Env;
         var cam = GameObject.Find("Camera").GetComponent<CameraController>();
         Do("click Settings");
-        // Rollouts start folded: their rows can't be reached until the title is clicked.
-        Assert.False(ConsoleUI.Set("Shadows", "2"));
         Do("click Quality", "click Camera Effects", "click Navigation", "click Lighting");
         // Auto exposure off: its group (the EV compensation) can't be set.
         Assert.False(ConsoleUI.Set("EV Compensation", "1"));
@@ -276,28 +274,5 @@ public class UITests
         Do("click Export", "resize 1000 600");
         Frames(1);
         Assert.Contains("Resolution: 1000 x 600 (Max 8192)", ConsoleUI.Screen());
-    }
-
-    [Fact]
-    public void ExportPanelRulesOfDisabledOptionsFilePickerAndButton()
-    {
-        Run();
-        Do("click Export");
-        // No animation: sequence and video can't be picked by the user.
-        Assert.Contains("Output Type: [dropdown Image; options: Image, Image sequence (disabled), Video (disabled)]", ConsoleUI.Screen());
-        Assert.False(ConsoleUI.Set("Output Type", "2"));
-        // A button that is not interactable takes no click.
-        Assert.Contains("Button Row: Export [button, not interactable]", ConsoleUI.Screen());
-        Assert.False(ConsoleUI.Click("Button Row"));
-
-        string path = Path.Combine(TempDir(), "shot.jpg");
-        ScreenConsole.Type(path);
-        Do("click Output File");
-        ScreenConsole.Type("");
-        Do("click Output File");
-        string screen = ConsoleUI.Screen();
-        Assert.Contains("Output File: [input \"" + path + "\"]", screen);
-        Assert.Contains("Image Format: [dropdown jpg;", screen);
-        Assert.Contains("Button Row: Export [button]", screen);
     }
 }

@@ -13,13 +13,19 @@ namespace colibri.export
 
     public interface IAnimationExporterImpl
     {
-        /// <summary>Writes frame number index; returns null, or what went wrong.</summary>
+        /// <summary>
+        /// Writes frame number index; returns null, or what went wrong.
+        /// </summary>
         string AddFrame(Texture2D frame, int index);
-        /// <summary>Ends the output; returns null, or what went wrong.</summary>
+        /// <summary>
+        /// Ends the output; returns null, or what went wrong.
+        /// </summary>
         string End();
     }
 
-    /// <summary>One image a frame: dir/name_0000.ext, dir/name_0001.ext, ...</summary>
+    /// <summary>
+    /// One image a frame: dir/name_0000.ext, dir/name_0001.ext, ...
+    /// </summary>
     public class AnimationExporterSequenceImpl : IAnimationExporterImpl
     {
         readonly string dir, name, ext;
@@ -37,12 +43,17 @@ namespace colibri.export
             return null;
         }
 
-        public string End() => null;
+        public string End()
+        {
+            return null;
+        }
     }
 
     public class AnimationExporterVideoImpl : IAnimationExporterImpl
     {
-        /// <summary>Why the video can't start; null when it started.</summary>
+        /// <summary>
+        /// Why the video can't start; null when it started.
+        /// </summary>
         public string Error;
 
         public AnimationExporterVideoImpl(CbVideoConfig config)
@@ -68,13 +79,18 @@ namespace colibri.export
             return NativeAPI.CbVideoAddFrame(rgba, w, h);
         }
 
-        public string End() => NativeAPI.CbVideoEnd();
+        public string End()
+        {
+            return NativeAPI.CbVideoEnd();
+        }
     }
 
     public class AnimationExporter
     {
         public int FPS = 30;
-        /// <summary>Runs once the export has ended, aborted or not.</summary>
+        /// <summary>
+        /// Runs once the export has ended, aborted or not.
+        /// </summary>
         public event Action OnFinish;
         readonly AnimationController controller;
         IFrameShooter shooter;
@@ -86,8 +102,15 @@ namespace colibri.export
             this.controller = controller;
         }
 
-        public void SetFrameShooterImpl(IFrameShooter shooter) => this.shooter = shooter;
-        public void SetExporterImpl(IAnimationExporterImpl impl) => exporter = impl;
+        public void SetFrameShooterImpl(IFrameShooter shooter)
+        {
+            this.shooter = shooter;
+        }
+
+        public void SetExporterImpl(IAnimationExporterImpl impl)
+        {
+            exporter = impl;
+        }
 
         /// <summary>
         /// Takes the frames at 0, 1/FPS, 2/FPS, ... up to the animation's end (2 s at 10 FPS give
@@ -119,7 +142,12 @@ namespace colibri.export
             OnFinish?.Invoke();
         }
 
-        /// <summary>Stops after the frame being taken; the output is still ended and OnFinish runs.</summary>
-        public void Abort() => aborted = true;
+        /// <summary>
+        /// Stops after the frame being taken; the output is still ended and OnFinish runs.
+        /// </summary>
+        public void Abort()
+        {
+            aborted = true;
+        }
     }
 }

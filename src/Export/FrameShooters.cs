@@ -10,9 +10,13 @@ namespace colibri.export
 {
     public interface IFrameShooter
     {
-        /// <summary>The size of the frames it takes.</summary>
+        /// <summary>
+        /// The size of the frames it takes.
+        /// </summary>
         Vector2Int GetResolution();
-        /// <summary>Waits, then takes the view into frame (a texture of GetResolution's size).</summary>
+        /// <summary>
+        /// Waits, then takes the view into frame (a texture of GetResolution's size).
+        /// </summary>
         IEnumerator Shoot(Texture2D frame);
     }
 
@@ -27,7 +31,10 @@ namespace colibri.export
             this.waitFrames = waitFrames;
         }
 
-        public Vector2Int GetResolution() => new Vector2Int(width, height);
+        public Vector2Int GetResolution()
+        {
+            return new Vector2Int(width, height);
+        }
 
         public IEnumerator Shoot(Texture2D frame)
         {
@@ -36,7 +43,9 @@ namespace colibri.export
         }
     }
 
-    /// <summary>Takes 2 * size x size panoramas.</summary>
+    /// <summary>
+    /// Takes 2 * size x size panoramas.
+    /// </summary>
     public class FrameShooterEquirect : IFrameShooter
     {
         readonly int size, waitFrames;
@@ -47,7 +56,10 @@ namespace colibri.export
             this.waitFrames = waitFrames;
         }
 
-        public Vector2Int GetResolution() => new Vector2Int(2 * size, size);
+        public Vector2Int GetResolution()
+        {
+            return new Vector2Int(2 * size, size);
+        }
 
         public IEnumerator Shoot(Texture2D frame)
         {

@@ -9,11 +9,8 @@ using System.Collections;
 using System.IO;
 using UnityEngine;
 
-namespace colibri.export
+namespace colibri
 {
-    using Action = System.Action;
-    using Camera = UnityEngine.Camera;
-
     public class ImageExporter
     {
         /// <summary>
@@ -50,13 +47,15 @@ namespace colibri.export
             }
         }
 
-        /// <summary>Captures an image of the window's size.</summary>
-        public static IEnumerator CaptureScreen(Action<Texture2D, string> save, int superSampling, string path, Action onFinish, int waitFrames)
+        /// <summary>
+        /// Captures an image of the window's size.
+        /// </summary>
+        public static IEnumerator CaptureScreen(System.Action<Texture2D, string> save, int superSampling, string path, System.Action onFinish, int waitFrames)
         {
             return CaptureScreenWithTargetSize(save, superSampling, Screen.width, Screen.height, path, onFinish, waitFrames);
         }
 
-        public static IEnumerator CaptureScreenWithTargetSize(Action<Texture2D, string> save, int superSampling, int width, int height, string path, Action onFinish, int waitFrames)
+        public static IEnumerator CaptureScreenWithTargetSize(System.Action<Texture2D, string> save, int superSampling, int width, int height, string path, System.Action onFinish, int waitFrames)
         {
             yield return FPSController.WaitForNumFrames(waitFrames);
             var tex = new Texture2D(width * superSampling, height * superSampling, TextureFormat.RGBAHalf, false);
@@ -66,7 +65,7 @@ namespace colibri.export
             onFinish?.Invoke();
         }
 
-        public static IEnumerator CaptureSphericalScreen(Action<Texture2D, string> save, int size, string path, Action onFinish, int waitFrames)
+        public static IEnumerator CaptureSphericalScreen(System.Action<Texture2D, string> save, int size, string path, System.Action onFinish, int waitFrames)
         {
             yield return FPSController.WaitForNumFrames(waitFrames);
             var tex = new Texture2D(2 * size, size, TextureFormat.RGBAHalf, false);
@@ -76,7 +75,7 @@ namespace colibri.export
             onFinish?.Invoke();
         }
 
-        public static IEnumerator CaptureCubemap6x1Screen(Action<Texture2D, string> save, int size, string path, Action onFinish, int waitFrames)
+        public static IEnumerator CaptureCubemap6x1Screen(System.Action<Texture2D, string> save, int size, string path, System.Action onFinish, int waitFrames)
         {
             yield return FPSController.WaitForNumFrames(waitFrames);
             var cube = RenderCubemap(size);
@@ -91,7 +90,7 @@ namespace colibri.export
             onFinish?.Invoke();
         }
 
-        public static IEnumerator CaptureCubemap6x6Screen(Action<Texture2D, string> save, int size, string path, Action onFinish, int waitFrames)
+        public static IEnumerator CaptureCubemap6x6Screen(System.Action<Texture2D, string> save, int size, string path, System.Action onFinish, int waitFrames)
         {
             yield return FPSController.WaitForNumFrames(waitFrames);
             var cube = RenderCubemap(size);
@@ -113,7 +112,7 @@ namespace colibri.export
         /// </summary>
         internal static void Render(Texture2D tex)
         {
-            var cam = Camera.main;
+            var cam = UnityEngine.Camera.main;
             var cache = cam.GetComponent<CameraController>().CaptureCache;
             var rt = cache.Find(t => t is RenderTexture && t.width == tex.width && t.height == tex.height) as RenderTexture;
             if (rt == null)
@@ -133,7 +132,7 @@ namespace colibri.export
         static Cubemap RenderCubemap(int size)
         {
             var cube = new Cubemap(size, TextureFormat.RGBAHalf, false);
-            Camera.main.RenderToCubemap(cube);
+            UnityEngine.Camera.main.RenderToCubemap(cube);
             return cube;
         }
 

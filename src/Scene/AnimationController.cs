@@ -47,7 +47,9 @@ public class AnimationController : MonoBehaviour
         if (time >= TotalTime.Value)
         {
             if (LoopAnimation.Value && TotalTime.Value > 0)
+            {
                 time %= TotalTime.Value;
+            }
             else
             {
                 time = TotalTime.Value;

@@ -18,14 +18,18 @@ public class EnvironmentController : MonoBehaviour
         HighQuality,
     }
 
-    /// <summary>0: none, 1: ACES.</summary>
+    /// <summary>
+    /// 0: none, 1: ACES.
+    /// </summary>
     public UIParam<int> ToneMapMode = new UIParam<int>(1);
     public UIParam<float> PostExposure = new UIParam<float>(0);
     public UIParam<float> PostContrast = new UIParam<float>(0);
     public UIParam<float> PostSaturation = new UIParam<float>(0);
     public UIParam<float> PostTemperature = new UIParam<float>(0);
     public UIParam<float> PostTint = new UIParam<float>(0);
-    /// <summary>0: low, 1: medium, 2: high.</summary>
+    /// <summary>
+    /// 0: low, 1: medium, 2: high.
+    /// </summary>
     public UIParam<int> ShadowsQuality = new UIParam<int>(1);
     public UIParam<bool> AutoExposureON = new UIParam<bool>(false);
     public UIParam<float> AutoExposureCompensation = new UIParam<float>(0);
@@ -149,12 +153,15 @@ public class EnvironmentController : MonoBehaviour
         var env = settings.environment;
         if (env.type == colibri.ColibriTexture.Type.Color)
         {
-            domeColour ??= new Texture2D(1, 1, TextureFormat.RGBAFloat, false);
+            if (domeColour == null)
+                domeColour = new Texture2D(1, 1, TextureFormat.RGBAFloat, false);
             domeColour.SetPixel(0, 0, Convert.Vector(env.color));
             Sky.hdriMap.Override(domeColour);
         }
         else
+        {
             Sky.hdriMap.Override(TextureLoader.Load(env.bitmap));
+        }
         Sky.gamma.Override(settings.gamma);
         Sky.multiplier.Override(settings.environmentIntensity);
         domeRotation = Convert.Matrix(settings.environmentRotation);
@@ -186,7 +193,9 @@ public class EnvironmentController : MonoBehaviour
         UpdateDome();
     }
 
-    /// <summary>The dome turns with the root of a Z-up scene.</summary>
+    /// <summary>
+    /// The dome turns with the root of a Z-up scene.
+    /// </summary>
     void UpdateDome()
     {
         Sky.matrix.Override(Matrix4x4.Rotate(Quaternion.Euler(zUp ? -90 : 0, 0, 0)) * domeRotation);

@@ -24,14 +24,17 @@ public class LightManager
         this.lightsMaterial = lightsMaterial;
     }
 
-    public int NumLights => lights.Count;
+    public int NumLights
+    {
+        get { return lights.Count; }
+    }
 
     public void SetScales(float metersScale, float photometricScale)
     {
         this.metersScale = metersScale;
         this.photometricScale = photometricScale;
-        foreach (var (source, light) in lights.Values)
-            Apply(source, light);
+        foreach (var entry in lights.Values)
+            Apply(entry.source, entry.light);
     }
 
     /// <summary>
@@ -60,13 +63,14 @@ public class LightManager
     {
         // The host's lights shine along -Z, the engine's along +Z.
         colibri.dots.SceneManager.Place(light.transform, Convert.Matrix(source.worldMatrix) * Matrix4x4.Rotate(Quaternion.Euler(0, 180, 0)));
-        light.type = source switch
-        {
-            RectAreaLight => LightType.Area,
-            SpotLight => LightType.Spot,
-            DirectLight => LightType.Directional,
-            _ => LightType.Point,
-        };
+        if (source is RectAreaLight)
+            light.type = LightType.Area;
+        else if (source is SpotLight)
+            light.type = LightType.Spot;
+        else if (source is DirectLight)
+            light.type = LightType.Directional;
+        else
+            light.type = LightType.Point;
         light.color = Convert.Vector(source.color);
         light.intensity = source.intensity * photometricScale;
         light.range = Mathf.Sqrt(source.intensity / 0.01f) * metersScale;
@@ -75,8 +79,13 @@ public class LightManager
         if (source is RectAreaLight rect)
         {
             light.areaSize = new Vector2(rect.width, rect.height);
-            var shape = light.transform.Find("Shape")?.gameObject;
-            if (shape == null)
+            var shapeTransform = light.transform.Find("Shape");
+            GameObject shape;
+            if (shapeTransform != null)
+            {
+                shape = shapeTransform.gameObject;
+            }
+            else
             {
                 shape = new GameObject("Shape", typeof(MeshFilter), typeof(MeshRenderer));
                 shape.transform.SetParent(light.transform, false);
@@ -91,16 +100,17 @@ public class LightManager
 
     static Mesh Quad()
     {
-        var mesh = new Mesh { name = "Quad", triangles = new[] { 0, 1, 2, 0, 2, 3 } };
+        var mesh = new Mesh { name = "Quad" };
         mesh.vertices = new[] { new Vector3(-0.5f, -0.5f, 0), new Vector3(0.5f, -0.5f, 0), new Vector3(0.5f, 0.5f, 0), new Vector3(-0.5f, 0.5f, 0) };
+        mesh.triangles = new[] { 0, 1, 2, 0, 2, 3 };
         mesh.RecalculateBounds();
         return mesh;
     }
 
     public void Clear()
     {
-        foreach (var (_, light) in lights.Values)
-            Object.Destroy(light.gameObject);
+        foreach (var entry in lights.Values)
+            Object.Destroy(entry.light.gameObject);
         lights.Clear();
     }
 }

@@ -10,9 +10,11 @@ using colibri;
 public class VRayMtl
 {
     public static float GlobalGamma = 2.2f;
-    /// <summary>The global colour remap LUT (the CB|REMAP_LUT texture action), null for none.</summary>
+    /// <summary>
+    /// The global colour remap LUT (the CB|REMAP_LUT texture action), null for none.
+    /// </summary>
     public static Texture2D RemapLUT;
-    static readonly Shader shader = new Shader { name = "VRayMtl" };
+    static readonly Shader shader = Shader.Find("VRayMtl");
 
     public readonly Material Material = new Material(shader);
     ColibriMaterial source;
@@ -22,7 +24,9 @@ public class VRayMtl
         Set(source);
     }
 
-    /// <summary>Each slot's properties are named after it: "diffuse_tex", "opacity_color", ...</summary>
+    /// <summary>
+    /// Each slot's properties are named after it: "diffuse_tex", "opacity_color", ...
+    /// </summary>
     public void Set(ColibriMaterial source)
     {
         this.source = source;
@@ -34,13 +38,17 @@ public class VRayMtl
         Refresh();
     }
 
-    /// <summary>forceRecreate refills a cached texture of the file with the new pixels.</summary>
+    /// <summary>
+    /// forceRecreate refills a cached texture of the file with the new pixels.
+    /// </summary>
     public void SetTexture(CbTextureAction.Slot slot, ColibriTexture tex, bool forceRecreate)
     {
         TextureLoader.SetMaterialTexture(Material, slot.ToString().ToLowerInvariant(), tex, forceRecreate, slot == CbTextureAction.Slot.Opacity);
     }
 
-    /// <summary>Puts the material's own texture back in the slot.</summary>
+    /// <summary>
+    /// Puts the material's own texture back in the slot.
+    /// </summary>
     public void ResetTexture(CbTextureAction.Slot slot)
     {
         var field = typeof(ColibriMaterial).GetField(slot.ToString().ToLowerInvariant());

@@ -21,7 +21,10 @@ namespace VUI
             this.parent = parent;
         }
 
-        public T Create<T>(string name) where T : Component => Create<T>(parent, name);
+        public T Create<T>(string name) where T : Component
+        {
+            return Create<T>(parent, name);
+        }
 
         public static T Create<T>(GameObject parent, string name) where T : Component
         {
@@ -33,7 +36,10 @@ namespace VUI
 
     public class UIComponent : MonoBehaviour
     {
-        public GameObject MainGO => gameObject;
+        public GameObject MainGO
+        {
+            get { return gameObject; }
+        }
 
         /// <summary>
         /// Switches every control in the component, hidden ones too.
@@ -70,15 +76,21 @@ namespace VUI
             return child;
         }
 
-        internal void AddToGroup(UIComponent row, string group) => rows.Add((group, row));
+        internal void AddToGroup(UIComponent row, string group)
+        {
+            rows.Add((group, row));
+        }
 
-        public void AddSeparator() => ComponentFactory.Create<Image>(Container, "");
+        public void AddSeparator()
+        {
+            ComponentFactory.Create<Image>(Container, "");
+        }
 
         public void SetInteractable(bool on, string group)
         {
-            foreach (var (g, row) in rows)
-                if (g == group)
-                    row.SetInteractable(on);
+            foreach (var entry in rows)
+                if (entry.group == group)
+                    entry.row.SetInteractable(on);
         }
     }
 
@@ -97,7 +109,10 @@ namespace VUI
         }
 
         // Tooltips show on hover, which the console has not.
-        public RowWithLabel SetTooltip(string tooltip) => this;
+        public RowWithLabel SetTooltip(string tooltip)
+        {
+            return this;
+        }
     }
 
     public class RowSimple : UIComponent
@@ -108,7 +123,10 @@ namespace VUI
             return this;
         }
 
-        public T AddItem<T>(string name) where T : Component => ComponentFactory.Create<T>(gameObject, name);
+        public T AddItem<T>(string name) where T : Component
+        {
+            return ComponentFactory.Create<T>(gameObject, name);
+        }
     }
 
     public class IconsRow : RowSimple
@@ -165,15 +183,27 @@ namespace VUI
             return this;
         }
 
-        public void SetText(string value) => text.text = value;
+        public void SetText(string value)
+        {
+            text.text = value;
+        }
 
-        public void ShowProgressBar(bool show) => progressBar.gameObject.SetActive(show);
+        public void ShowProgressBar(bool show)
+        {
+            progressBar.gameObject.SetActive(show);
+        }
     }
 
     public static class RectTransformExtensions
     {
-        public static void SetTop(this RectTransform rt, float top) => rt.offsetMax = new Vector2(rt.offsetMax.x, -top);
+        public static void SetTop(this RectTransform rt, float top)
+        {
+            rt.offsetMax = new Vector2(rt.offsetMax.x, -top);
+        }
 
-        public static void SetBottom(this RectTransform rt, float bottom) => rt.offsetMin = new Vector2(rt.offsetMin.x, bottom);
+        public static void SetBottom(this RectTransform rt, float bottom)
+        {
+            rt.offsetMin = new Vector2(rt.offsetMin.x, bottom);
+        }
     }
 }

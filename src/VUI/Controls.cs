@@ -3,6 +3,7 @@
  * param's value and follows its OnChange, and a user's change sets the param.
  */
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using UnityEngine;
@@ -70,8 +71,10 @@ namespace VUI
             return this;
         }
 
-        public IconToggle InitCheckbox(bool resetValue, UIParam<bool> param, Action<bool> onChange = null) =>
-            Init(resetValue, null, param, onChange, true, false, 24, null, null, false, false);
+        public IconToggle InitCheckbox(bool resetValue, UIParam<bool> param, Action<bool> onChange = null)
+        {
+            return Init(resetValue, null, param, onChange, true, false, 24, null, null, false, false);
+        }
     }
 
     /// <summary>
@@ -81,6 +84,7 @@ namespace VUI
     public class DropDown : UIComponent
     {
         Dropdown dropdown;
+        readonly HashSet<int> disabledOptions = new HashSet<int>();
 
         public DropDown Init(string[][] options, UIParam<int> param, int width = 200, int height = 24)
         {
@@ -90,7 +94,14 @@ namespace VUI
             dropdown = copy.GetComponent<Dropdown>();
             dropdown.options = options.Select(o => new Dropdown.OptionData(o[0])).ToList();
             dropdown.SetValueWithoutNotify(param.Value);
-            dropdown.onValueChanged.AddListener(i => param.Value = i);
+            dropdown.onValueChanged.AddListener(i =>
+            {
+                // A pick of a disabled option is undone.
+                if (disabledOptions.Contains(i))
+                    dropdown.SetValueWithoutNotify(param.Value);
+                else
+                    param.Value = i;
+            });
             param.OnChange += dropdown.SetValueWithoutNotify;
             return this;
         }
@@ -101,9 +112,9 @@ namespace VUI
         public void EnableOption(int index, bool enable)
         {
             if (enable)
-                dropdown.disabledOptions.Remove(index);
+                disabledOptions.Remove(index);
             else
-                dropdown.disabledOptions.Add(index);
+                disabledOptions.Add(index);
         }
 
         public void EnableAllOptions(bool enable)

@@ -30,6 +30,5 @@ namespace Unity.Mathematics
 {
     public struct float3
     {
-        public float x, y, z;
     }
 }

@@ -5,6 +5,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
 
 namespace UnityEngine
@@ -50,12 +51,10 @@ namespace UnityEngine
         public TextureFormat format { get; private set; }
         public int mipmapCount { get; private set; }
         public int requestedMipmapLevel;
-        public readonly bool linear;
         Color[] pixels;
 
         public Texture2D(int width, int height, TextureFormat format, int mipCount, bool linear)
         {
-            this.linear = linear;
             Reinitialize(width, height, format, mipCount > 1);
             mipmapCount = Math.Max(mipCount, 1);
         }
@@ -144,6 +143,16 @@ namespace UnityEngine
             return id;
         }
 
+        /// <summary>
+        /// Finds the shader of that name among those the Resources folder holds.
+        /// </summary>
+        public static Shader Find(string name)
+        {
+            var files = Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "Resources"), "*.shader", SearchOption.AllDirectories);
+            var file = Array.Find(files, f => File.ReadLines(f).First() == "Shader " + name);
+            return file == null ? null : Resources.Read<Shader>(file);
+        }
+
         public static void SetGlobalInt(string name, int value) => globals[name] = value;
         public static void SetGlobalVectorArray(string name, Vector4[] values) => globals[name] = values.Clone();
         public static int GetGlobalInt(string name) => globals.TryGetValue(name, out var v) ? Convert.ToInt32(v) : 0;
@@ -176,7 +185,6 @@ namespace UnityEngine
         public void SetInt(string name, int value) => properties[name] = (float)value;
         public void SetMatrix(string name, Matrix4x4 value) => properties[name] = value;
         public Texture GetTexture(string name) => properties.TryGetValue(name, out var v) ? v as Texture : null;
-        public Vector4 GetVector(string name) => properties.TryGetValue(name, out var v) && v is Vector4 x ? x : Vector4.zero;
         public float GetFloat(string name) => properties.TryGetValue(name, out var v) && v is float f ? f : 0;
         public Matrix4x4 GetMatrix(string name) => properties.TryGetValue(name, out var v) && v is Matrix4x4 m ? m : Matrix4x4.identity;
     }
@@ -201,11 +209,14 @@ namespace UnityEngine
         {
             var dir = Path.Combine(AppContext.BaseDirectory, "Resources", Path.GetDirectoryName(path));
             var files = Directory.Exists(dir) ? Directory.GetFiles(dir, Path.GetFileName(path) + ".*") : new string[0];
-            if (files.Length == 0)
-                return null;
+            return files.Length == 0 ? null : Read<T>(files[0]);
+        }
+
+        internal static T Read<T>(string file) where T : Object
+        {
             var shader = new Shader();
             var material = typeof(T) == typeof(Material) ? new Material(shader) : null;
-            foreach (var line in File.ReadAllLines(files[0]))
+            foreach (var line in File.ReadAllLines(file))
             {
                 var w = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
                 if (w.Length < 2)
@@ -220,7 +231,7 @@ namespace UnityEngine
                     material?.SetVector(w[0], new Vector4(Number(w, 1), Number(w, 2), Number(w, 3), Number(w, 4)));
             }
             if (material != null)
-                material.name = Path.GetFileName(path);
+                material.name = Path.GetFileNameWithoutExtension(file);
             return (T)(material ?? (Object)shader);
         }
 

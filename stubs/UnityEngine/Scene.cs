@@ -3,6 +3,7 @@
  * light, mesh with its filter and renderer, and HDRP's decal projector; and the player loop's
  * rendering step, which renders every active camera that draws to the screen.
  */
+using System;
 using UnityEngine.Rendering.HighDefinition;
 
 namespace UnityEngine
@@ -83,18 +84,37 @@ namespace UnityEngine
         public Vector2 areaSize = Vector2.one;
     }
 
+    /// <summary>
+    /// As in the engine, the arrays are copied in and out, and triangles that index past the
+    /// vertices are refused with an error.
+    /// </summary>
     public class Mesh : Object
     {
-        public Vector3[] vertices = new Vector3[0];
-        public Vector3[] normals = new Vector3[0];
-        public Vector2[] uv = new Vector2[0];
-        public int[] triangles = new int[0];
+        Vector3[] vertexArray = new Vector3[0], normalArray = new Vector3[0];
+        Vector2[] uvArray = new Vector2[0];
+        int[] triangleArray = new int[0];
         public Bounds bounds;
+
+        public Vector3[] vertices { get { return (Vector3[])vertexArray.Clone(); } set { vertexArray = (Vector3[])value.Clone(); } }
+        public Vector3[] normals { get { return (Vector3[])normalArray.Clone(); } set { normalArray = (Vector3[])value.Clone(); } }
+        public Vector2[] uv { get { return (Vector2[])uvArray.Clone(); } set { uvArray = (Vector2[])value.Clone(); } }
+
+        public int[] triangles
+        {
+            get { return (int[])triangleArray.Clone(); }
+            set
+            {
+                if (Array.Exists(value, i => i < 0 || i >= vertexArray.Length))
+                    Debug.LogError("Failed setting triangles. Some indices are referencing out of bounds vertices.");
+                else
+                    triangleArray = (int[])value.Clone();
+            }
+        }
 
         public void RecalculateBounds()
         {
-            bounds = new Bounds(vertices.Length > 0 ? vertices[0] : Vector3.zero, Vector3.zero);
-            foreach (var v in vertices)
+            bounds = new Bounds(vertexArray.Length > 0 ? vertexArray[0] : Vector3.zero, Vector3.zero);
+            foreach (var v in vertexArray)
                 bounds.Encapsulate(v);
         }
     }

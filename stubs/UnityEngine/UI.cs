@@ -117,10 +117,6 @@ namespace UnityEngine.UI
         public void SetValueWithoutNotify(float v) => current = Clamp(v);
     }
 
-    /// <summary>
-    /// The stand-in also keeps which options are disabled: they stand for the items of the opened
-    /// list that can't be picked, and the console shows them and refuses them.
-    /// </summary>
     public class Dropdown : Selectable
     {
         public class OptionData
@@ -131,7 +127,6 @@ namespace UnityEngine.UI
 
         int current;
         public List<OptionData> options = new List<OptionData>();
-        public HashSet<int> disabledOptions = new HashSet<int>();
         public UnityEvent<int> onValueChanged = new UnityEvent<int>();
 
         int Clamp(int v) => options.Count == 0 ? v : Math.Clamp(v, 0, options.Count - 1);
@@ -151,12 +146,11 @@ namespace UnityEngine.UI
 
         public void SetValueWithoutNotify(int v) => current = Clamp(v);
 
-        // A copy (Instantiate) gets lists and an event of its own.
+        // A copy (Instantiate) gets a list and an event of its own.
         internal override object CloneComponent()
         {
             var copy = (Dropdown)base.CloneComponent();
             copy.options = new List<OptionData>(options);
-            copy.disabledOptions = new HashSet<int>(disabledOptions);
             copy.onValueChanged = new UnityEvent<int>();
             return copy;
         }
@@ -254,7 +248,7 @@ namespace UnityEngine.UI
                     return "slider " + sl.value.ToString("0.###", inv) + " in " + sl.minValue.ToString(inv) + ".." + sl.maxValue.ToString(inv);
                 case Dropdown d:
                     return "dropdown " + (d.value < d.options.Count ? d.options[d.value].text : "") + "; options: "
-                        + string.Join(", ", d.options.Select((o, i) => o.text + (d.disabledOptions.Contains(i) ? " (disabled)" : "")));
+                        + string.Join(", ", d.options.Select(o => o.text));
                 case InputField f:
                     return "input \"" + f.text + "\"";
                 default:
@@ -297,7 +291,7 @@ namespace UnityEngine.UI
         }
 
         /// <summary>
-        /// Sets the slider (a number), dropdown (an index of an enabled option), input field (the
+        /// Sets the slider (a number), dropdown (an index of an option), input field (the
         /// text, then the end of the edit) or toggle (on/off/true/false) through its own event.
         /// </summary>
         public static bool Set(string name, string value)
@@ -326,7 +320,7 @@ namespace UnityEngine.UI
                     sl.value = f;
                     return true;
                 case Dropdown d:
-                    if (!int.TryParse(value, out int i) || i < 0 || i >= d.options.Count || d.disabledOptions.Contains(i))
+                    if (!int.TryParse(value, out int i) || i < 0 || i >= d.options.Count)
                         return false;
                     d.value = i;
                     return true;

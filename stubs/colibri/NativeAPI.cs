@@ -1,6 +1,8 @@
-// Stand-in for the native library: NativeAPI. The licence check (never passes), the change
-// queue fed by .vision files (VisionFile.cs), dialogs and window calls on the console, and the
-// video encoder (ffmpeg).
+/*
+ * Stand-in for the native library: NativeAPI. The licence check (never passes), the change
+ * queue fed by .vision files (VisionFile.cs), dialogs and window calls on the console, and the
+ * video encoder (ffmpeg).
+ */
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -1,6 +1,8 @@
-// Stand-in for the native library: the types it hands over and the handler interface.
-// Math names end in f/i, apart from the engine's. Scene units and axes (Camera.upAxis tells up);
-// matrices row-major (m<row><col>), translation in m03, m13, m23; colours linear RGBA.
+/*
+ * Stand-in for the native library: the types it hands over and the handler interface.
+ * Math names end in f/i, apart from the engine's. Scene units and axes (Camera.upAxis tells up);
+ * matrices row-major (m<row><col>), translation in m03, m13, m23; colours linear RGBA.
+ */
 using System;
 
 namespace colibri

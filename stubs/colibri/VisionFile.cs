@@ -1,11 +1,13 @@
-// Stand-in for the native library: the reader of .vision scene files, its own plain format.
-// A file is a JSON array of change records, one per item, e.g.
-//   {"type": "Node", "action": "Create", "name": "box", "geometry": "boxMesh"}
-// "type" is a name in Kinds below; "action" Create (the default), Update or Delete; every other
-// key is a field of the item's class, by its exact name. Enums are written by name; vectors and
-// matrices as arrays in field order ([x, y, z]; matrices row by row). A bitmap's "data" is
-// base64 of its raw pixels, copied into native memory. Comments and trailing commas are
-// allowed; an unknown key is an error.
+/*
+ * Stand-in for the native library: the reader of .vision scene files, its own plain format.
+ * A file is a JSON array of change records, one per item, e.g.
+ *   {"type": "Node", "action": "Create", "name": "box", "geometry": "boxMesh"}
+ * "type" is a name in Kinds below; "action" Create (the default), Update or Delete; every other
+ * key is a field of the item's class, by its exact name. Enums are written by name; vectors and
+ * matrices as arrays in field order ([x, y, z]; matrices row by row). A bitmap's "data" is
+ * base64 of its raw pixels, copied into native memory. Comments and trailing commas are
+ * allowed; an unknown key is an error.
+ */
 using System;
 using System.Collections.Generic;
 using System.IO;
