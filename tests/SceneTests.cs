@@ -1,6 +1,7 @@
 /*
  * Tests of opening a scene: the demo through the program's start, the animation bar, the LOD
- * toggles, the root's turn and scale with sync on and off, and the rules the loading rests on.
+ * toggles, the root's turn and scale with sync on and off, and the rules the loading rests on;
+ * and of navigating it: keymaps, fly mode, input blocked, the fov on resize, frame pacing.
  */
 using System;
 using System.IO;
@@ -295,5 +296,125 @@ public class SceneTests
         Assert.Null(Obj("ground").GetComponent<MeshFilter>().sharedMesh);
         Assert.Null(Obj("ground").GetComponent<MeshRenderer>().sharedMaterial);
         Assert.False(root.GetComponent<AnimationController>().HasAnimation.Value);
+    }
+
+    /// <summary>Types the line, then runs the frames 10 ms apart.</summary>
+    static void Do(string line, int frames = 12)
+    {
+        ScreenConsole.Execute(line);
+        for (int i = 0; i < frames; i++, PlayerLoop.Frame())
+            Thread.Sleep(10);
+    }
+
+    static Transform CamAt(out Vector3 position, out Vector3 forward)
+    {
+        var cam = Get<Camera>("Camera").transform;
+        position = cam.position;
+        forward = cam.forward;
+        return cam;
+    }
+
+    [Fact]
+    public void KeymapsOrbitPanZoomAndWalk()
+    {
+        Open(Demo);
+        var center = root.GetComponent<colibri.dots.SceneManager>().CalculateWorldBounds().center;
+        var turn = Quaternion.AngleAxis(36, Vector3.up);
+        // SketchUp: a middle drag of 120 pixels orbits 36 degrees around the centre.
+        var cam = CamAt(out var start, out var forward);
+        Do("drag middle 120 0 10");
+        Near(center + turn * (start - center), cam.position);
+        Near(turn * forward, cam.forward);
+        // Shift + middle pans in the view plane; the wheel zooms toward the centre.
+        CamAt(out start, out forward);
+        Do("key LeftShift 20", 1);
+        Do("drag middle 40 30 10");
+        Near(forward, cam.forward);
+        Assert.True((cam.position - start).magnitude > 0.01f);
+        Assert.Equal(0, Vector3.Dot(cam.position - start, forward), 4);
+        start = cam.position;
+        Do("scroll 120", 1);
+        start = center + (start - center) * Mathf.Pow(0.999f, 120);
+        Near(start, cam.position);
+        // Rhino: the middle does nothing, the right orbits.
+        Do("click Info");
+        Do("set Keymap 1");
+        Do("drag middle 120 0 10");
+        Near(start, cam.position);
+        Do("drag right 120 0 10");
+        Near(center + turn * (start - center), cam.position);
+        // W walks ahead, level.
+        CamAt(out start, out forward);
+        Do("key W 10");
+        Near(new Vector3(forward.x, 0, forward.z).normalized, (cam.position - start).normalized);
+    }
+
+    [Fact]
+    public void FlyModeTurnsInPlaceMovesAtFlySpeedAndEasesOut()
+    {
+        Open(Demo);
+        foreach (var line in new[] { "click Settings", "click Navigation", "set Fly Mode on", "set Mouse Sensitivity 0.1", "set Smooth Motion 0", "set Fly Speed 2" })
+            Do(line, 1);
+        var cam = CamAt(out var start, out var forward);
+        Do("drag middle 45 0 10");
+        Near(start, cam.position);
+        Near(Quaternion.AngleAxis(45, Vector3.up) * forward, cam.forward);
+        // Level without free flight, along the view with it.
+        foreach (var free in new[] { false, true })
+        {
+            Do("set Free Flight " + (free ? "on" : "off"), 1);
+            CamAt(out start, out forward);
+            float time = Time.time;
+            Do("key W 10", 10);
+            var ahead = free ? forward : new Vector3(forward.x, 0, forward.z).normalized;
+            Near(ahead * 2 * Get<CameraController>("Camera").SpeedScale * (Time.time - time), cam.position - start);
+        }
+        // With a delay the camera goes on after the key, and stops within it.
+        Do("set Smooth Motion 0.3", 1);
+        Do("key W 1", 1);
+        start = cam.position;
+        Do("", 2);
+        Assert.NotEqual(start, cam.position);
+        Thread.Sleep(300);
+        Do("", 1);
+        start = cam.position;
+        Do("", 2);
+        Near(start, cam.position);
+    }
+
+    [Fact]
+    public void AnExportBlocksInput()
+    {
+        Open(Demo);
+        Get<CameraController>("Camera").BlockInput.Value = true;
+        var cam = CamAt(out var start, out var forward);
+        Do("drag middle 120 0 10");
+        Do("key W 10");
+        Do("scroll 120");
+        Near(start, cam.position);
+        Near(forward, cam.forward);
+    }
+
+    [Fact]
+    public void TheFieldOfViewKeepsSpanningTheWidthAfterAResize()
+    {
+        Open(Demo);
+        var cam = Get<Camera>("Camera");
+        float width = Mathf.Tan(cam.fieldOfView * Mathf.Deg2Rad / 2) * cam.aspect;
+        Do("resize 400 800", 2);
+        Assert.Equal(width, Mathf.Tan(cam.fieldOfView * Mathf.Deg2Rad / 2) * cam.aspect, 4);
+    }
+
+    [Fact]
+    public void TheViewRendersEveryFrameWhileInteractingAndLessWhenIdle()
+    {
+        Open(Demo);
+        var fps = Get<FPSController>("Camera");
+        while (Time.realtimeSinceStartup < fps.InteractionUntil)
+            Thread.Sleep(100);
+        Frames(1);
+        Assert.True(UnityEngine.Rendering.OnDemandRendering.renderFrameInterval > 1);
+        Do("scroll 1", 1);
+        Assert.Equal(1, UnityEngine.Rendering.OnDemandRendering.renderFrameInterval);
     }
 }

@@ -1,8 +1,8 @@
 /*
  * Places the engine camera (on this object) where the host's camera is, turned from the scene's
  * axes to the engine's by the root, with the host's field of view fitted across the width or
- * the height; fits the clip planes and the movement speed to the scene's bounds. Mouse and
- * keyboard navigation can't be typed on the console, so the navigation settings are only kept.
+ * the height, again when the window resizes; fits the clip planes and the movement speed to the
+ * scene's bounds. Navigates as InputManager asks each frame.
  */
 using System.Collections.Generic;
 using UnityEngine;
@@ -33,6 +33,15 @@ public class CameraController : MonoBehaviour
     /// <summary>The host's field of view, in degrees.</summary>
     float hostFov = 60;
 
+    const float OrbitDegreesPerPixel = 0.3f;
+    Vector3 sceneCenter;
+    Vector3 velocity;
+    /// <summary>
+    /// Seconds left over which the velocity fades linearly to zero.
+    /// </summary>
+    float easeOutLeft;
+    FPSController fpsController;
+
     void Awake()
     {
         ViewportFit.OnChange += fit => FitFieldOfView();
@@ -59,6 +68,12 @@ public class CameraController : MonoBehaviour
         cam.fieldOfView = ViewportFit.Value == ViewportFitType.Horizontal ? 2 * Mathf.Atan(half / cam.aspect) * Mathf.Rad2Deg : hostFov;
     }
 
+    void Start()
+    {
+        fpsController = GetComponent<FPSController>();
+        ResolutionChangeListener.Instance.ScreenSizeChangeEvent += (width, height) => FitFieldOfView();
+    }
+
     /// <summary>
     /// The far plane leaves room to move back by the scene's size; the near plane keeps a depth
     /// ratio of 10000.
@@ -70,6 +85,53 @@ public class CameraController : MonoBehaviour
         cam.farClipPlane = 2 * (Vector3.Distance(transform.position, bounds.center) + size);
         cam.nearClipPlane = cam.farClipPlane / 10000;
         SpeedScale = size / 10;
+        sceneCenter = bounds.center;
+    }
+
+    /// <summary>
+    /// One frame: orbit (pixels) turns around the scene's centre, or in place when flying; pan
+    /// moves in the view plane; zoom (wheel) moves toward the centre; walk (x right, z ahead)
+    /// moves level, or along the view in free flight.
+    /// </summary>
+    public void Navigate(Vector2 orbit, Vector2 pan, float zoom, Vector3 walk)
+    {
+        if (BlockInput.Value)
+        {
+            velocity = Vector3.zero;
+            return;
+        }
+        var right = transform.rotation * Vector3.right;
+        float degreesPerPixel = IsFlying.Value ? MouseSensitivity.Value * 10 : OrbitDegreesPerPixel;
+        var turn = Quaternion.AngleAxis(orbit.x * degreesPerPixel, Vector3.up) * Quaternion.AngleAxis(-orbit.y * degreesPerPixel, right);
+        if (!IsFlying.Value)
+            transform.position = sceneCenter + turn * (transform.position - sceneCenter);
+        transform.rotation = turn * transform.rotation;
+
+        var cam = GetComponent<Camera>();
+        float unitsPerPixel = 2 * Vector3.Distance(transform.position, sceneCenter) * Mathf.Tan(cam.fieldOfView * Mathf.Deg2Rad / 2) / cam.pixelHeight;
+        transform.position -= (right * pan.x + transform.up * pan.y) * unitsPerPixel;
+        transform.position = sceneCenter + (transform.position - sceneCenter) * Mathf.Pow(0.999f, zoom);
+
+        var ahead = transform.forward;
+        if (!IsFlying.Value || !FreeFlight.Value)
+            ahead = new Vector3(ahead.x, 0, ahead.z).normalized;
+        if (walk != Vector3.zero)
+        {
+            velocity = (right * walk.x + ahead * walk.z).normalized * FlySpeed.Value * SpeedScale;
+            easeOutLeft = EaseOutDelay.Value;
+        }
+        else if (easeOutLeft > Time.deltaTime)
+        {
+            velocity *= 1 - Time.deltaTime / easeOutLeft;
+            easeOutLeft -= Time.deltaTime;
+        }
+        else
+        {
+            velocity = Vector3.zero;
+        }
+        transform.position += velocity * Time.deltaTime;
+        if (orbit.x != 0 || orbit.y != 0 || pan.x != 0 || pan.y != 0 || zoom != 0 || velocity != Vector3.zero)
+            fpsController.PushInteractionTimed(1);
     }
 
     public void Clear()

@@ -2,14 +2,6 @@
  * Stand-in for engine packages whose namespaces the project imports but whose members it does
  * not call: one small type each.
  */
-namespace UnityEngine.InputSystem
-{
-    public class Keyboard
-    {
-        public static Keyboard current => null;
-    }
-}
-
 namespace UnityEngine.Serialization
 {
     [System.AttributeUsage(System.AttributeTargets.Field)]

@@ -1,7 +1,8 @@
 /*
  * Stand-in for the engine's player: the player loop (Awake, Start, Update, coroutines, deferred
  * Destroy, quit at the end of the frame), Application, Screen, Time, Debug, SystemInfo and
- * QualitySettings, and the console that stands in for the window, the screen and the mouse.
+ * QualitySettings, and the console that stands in for the window, the screen, the keyboard and
+ * the mouse.
  */
 using System;
 using System.Collections;
@@ -119,6 +120,7 @@ namespace UnityEngine
                 return;
             Time.BeginFrame();
             frameStarted = Time.frameCount;
+            InputSystem.Mouse.current.Step();
             var behaviours = AllObjects().Where(go => go.activeInHierarchy)
                 .SelectMany(go => go.GetComponents<MonoBehaviour>())
                 .OrderBy(Order).ToList();
@@ -134,7 +136,8 @@ namespace UnityEngine
                 if (b.started && !b.destroyed && b.isActiveAndEnabled)
                     Send(b, "Update");
             StepCoroutines(false);
-            RenderCameras();
+            if (Rendering.OnDemandRendering.willCurrentFrameRender)
+                RenderCameras();
             StepCoroutines(true);
             foreach (var obj in destroyQueue.ToArray())
                 obj.DestroyNow();
@@ -266,6 +269,9 @@ namespace UnityEngine
             Screen.width = 1280;
             Screen.height = 720;
             Time.Reset();
+            InputSystem.Keyboard.current = new InputSystem.Keyboard();
+            InputSystem.Mouse.current = new InputSystem.Mouse();
+            Rendering.OnDemandRendering.renderFrameInterval = 1;
         }
     }
 
@@ -275,8 +281,8 @@ namespace UnityEngine
     }
 
     /// <summary>
-    /// The console stands in for the window, the screen and the mouse: one typed line is taken a
-    /// frame. Dialogs take the next line through ReadLine.
+    /// The console stands in for the window, the screen, the keyboard and the mouse: one typed
+    /// line is taken a frame. Dialogs take the next line through ReadLine.
     /// </summary>
     public static class ScreenConsole
     {
@@ -363,11 +369,37 @@ namespace UnityEngine
                     else
                         Console.WriteLine("Usage: resize W H");
                     break;
+                case "key":
+                    var hold = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                    if (hold.Length == 2 && Enum.TryParse(hold[0], out InputSystem.Key key) && Enum.IsDefined(key) && int.TryParse(hold[1], out int frames))
+                        InputSystem.Keyboard.current[key].heldFrames = frames;
+                    else
+                        Console.WriteLine("Usage: key NAME FRAMES");
+                    break;
+                case "drag":
+                    var drag = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                    var mouse = InputSystem.Mouse.current;
+                    int button = Array.IndexOf(new[] { "left", "middle", "right" }, drag.FirstOrDefault());
+                    if (drag.Length == 4 && button >= 0 && int.TryParse(drag[1], out int dx) && int.TryParse(drag[2], out int dy) && int.TryParse(drag[3], out int steps) && steps > 0)
+                    {
+                        new[] { mouse.leftButton, mouse.middleButton, mouse.rightButton }[button].heldFrames = steps;
+                        mouse.dragStep = new Vector2(dx, dy) * (1f / steps);
+                        mouse.dragFrames = steps;
+                    }
+                    else
+                    {
+                        Console.WriteLine("Usage: drag left|middle|right DX DY FRAMES");
+                    }
+                    break;
+                case "scroll":
+                    if (!int.TryParse(rest, out InputSystem.Mouse.current.wheel))
+                        Console.WriteLine("Usage: scroll N");
+                    break;
                 case "quit":
                     Application.Quit();
                     break;
                 default:
-                    Console.WriteLine("Unknown command '" + command + "': screen, click NAME, set NAME VALUE, resize W H, quit");
+                    Console.WriteLine("Unknown command '" + command + "': screen, click NAME, set NAME VALUE, resize W H, key NAME FRAMES, drag BUTTON DX DY FRAMES, scroll N, quit");
                     break;
             }
         }
