@@ -128,7 +128,8 @@ public class ExportTests
         Env.AutoExposureCompensation.Value = 1.5f;
         Env.BloomON.Value = true;
         Pick("pano.png");
-        Do("set Projection 1", "set Resolution 0");
+        // Frames enough for an idle render with the compensation.
+        Do("set Projection 1", "set Resolution 0", "", "", "");
         // The exposure the camera rendered with is fixed during the export.
         var exposure = Env.GetComponent<Volume>().sharedProfile.components.OfType<Exposure>().Single();
         Export(() =>

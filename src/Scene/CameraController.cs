@@ -26,12 +26,18 @@ public class CameraController : MonoBehaviour
     public UIParam<bool> TiledRendering = new UIParam<bool>(true);
     public UIEnumParam<ViewportFitType> ViewportFit = new UIEnumParam<ViewportFitType>(ViewportFitType.Horizontal);
     public colibri.SceneSettings SceneSettings = new colibri.SceneSettings();
-    /// <summary>World units a second at FlySpeed 1: a tenth of the scene's size.</summary>
+    /// <summary>
+    /// World units a second at FlySpeed 1: a tenth of the scene's size.
+    /// </summary>
     public float SpeedScale = 1;
-    /// <summary>Textures kept between captures; ClearCaptureCache frees them.</summary>
+    /// <summary>
+    /// Textures kept between captures; ClearCaptureCache frees them.
+    /// </summary>
     public readonly List<Texture> CaptureCache = new List<Texture>();
 
-    /// <summary>The host's field of view, in degrees.</summary>
+    /// <summary>
+    /// The host's field of view, in degrees.
+    /// </summary>
     float hostFov = 60;
 
     const float OrbitDegreesPerPixel = 0.3f;

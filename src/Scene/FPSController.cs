@@ -12,7 +12,9 @@ public class FPSController : MonoBehaviour
 {
     public UIParam<bool> VSyncOn = new UIParam<bool>(false);
 
-    /// <summary>Until this time (realtimeSinceStartup) the user counts as interacting.</summary>
+    /// <summary>
+    /// Until this time (realtimeSinceStartup) the user counts as interacting.
+    /// </summary>
     public float InteractionUntil { get; private set; }
 
     const int IdleFrameInterval = 4;
