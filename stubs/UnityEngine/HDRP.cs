@@ -83,7 +83,6 @@ namespace UnityEngine.Rendering
 
         public bool this[uint index]
         {
-            get { return ((index < 64 ? low >> (int)index : high >> (int)(index - 64)) & 1) != 0; }
             set
             {
                 ulong bit = 1UL << (int)(index % 64);
@@ -244,11 +243,6 @@ namespace UnityEngine.Rendering.HighDefinition
         public void SetEnabled(FrameSettingsField field, bool value)
         {
             bits[(uint)field] = value;
-        }
-
-        public bool IsEnabled(FrameSettingsField field)
-        {
-            return bits[(uint)field];
         }
     }
 
