@@ -22,7 +22,7 @@ using Xunit;
 public class ExportTests
 {
     static readonly string Demo = FindDemo(AppContext.BaseDirectory);
-    static string FindDemo(string dir) => File.Exists(Path.Combine(dir, "examples/demo.vision")) ? Path.Combine(dir, "examples/demo.vision") : FindDemo(Path.GetDirectoryName(dir.TrimEnd('/')));
+    static string FindDemo(string dir) { return File.Exists(Path.Combine(dir, "examples/demo.vision")) ? Path.Combine(dir, "examples/demo.vision") : FindDemo(Path.GetDirectoryName(dir.TrimEnd('/'))); }
 
     static string dir;
     static SaveImageUI ui;
@@ -52,9 +52,9 @@ public class ExportTests
         }
     }
 
-    static string Screen => ConsoleUI.Screen();
-    static CameraController Cam => GameObject.Find("Camera").GetComponent<CameraController>();
-    static EnvironmentController Env => GameObject.Find("Sun").GetComponent<EnvironmentController>();
+    static string Screen { get { return ConsoleUI.Screen(); } }
+    static CameraController Cam { get { return GameObject.Find("Camera").GetComponent<CameraController>(); } }
+    static EnvironmentController Env { get { return GameObject.Find("Sun").GetComponent<EnvironmentController>(); } }
 
     /// <summary>Picks the output file with the picker's dialog.</summary>
     static void Pick(string file)
@@ -98,12 +98,13 @@ public class ExportTests
         GameObject.Find("Camera").GetComponent<FPSController>().VSyncOn.Value = true;
         Pick("shot.png");
         // Window 240 x 200 or project 1920 x 1080, times the multiplier.
-        foreach (var (format, ext, magick, mode, multiplier) in new[] { (0, "png", MagickFormat.Png, 0, "0.5"), (1, "jpg", MagickFormat.Jpeg, 1, "0.1"), (2, "tga", MagickFormat.Tga, 0, "1"), (3, "exr", MagickFormat.Exr, 1, "0.2") })
+        var magick = new[] { MagickFormat.Png, MagickFormat.Jpeg, MagickFormat.Tga, MagickFormat.Exr };
+        for (int format = 0; format < 4; format++)
         {
-            Do("set Image Format " + format, "set Size From " + mode, "set Size Multiplier " + multiplier);
+            Do("set Image Format " + format, "set Size From " + format % 2, "set Size Multiplier " + new[] { "0.5", "0.1", "1", "0.2" }[format]);
             var size = Regex.Match(Screen, @"Resolution: (\d+) x (\d+)");
             Export(() => Assert.Equal(0, Env.AutoExposureDelay.Value));
-            AssertSize(int.Parse(size.Groups[1].Value), int.Parse(size.Groups[2].Value), "shot." + ext, magick);
+            AssertSize(int.Parse(size.Groups[1].Value), int.Parse(size.Groups[2].Value), "shot." + new[] { "png", "jpg", "tga", "exr" }[format], magick[format]);
         }
         Assert.Equal(2, Env.AutoExposureDelay.Value);
         Assert.True(GameObject.Find("Camera").GetComponent<FPSController>().VSyncOn.Value);

@@ -18,7 +18,7 @@ public class SceneTests
 {
     static readonly string Demo = FindDemo(AppContext.BaseDirectory);
 
-    static string FindDemo(string dir) => File.Exists(dir + "/examples/demo.vision") ? dir + "/examples/demo.vision" : FindDemo(Path.GetDirectoryName(dir.TrimEnd('/')));
+    static string FindDemo(string dir) { return File.Exists(dir + "/examples/demo.vision") ? dir + "/examples/demo.vision" : FindDemo(Path.GetDirectoryName(dir.TrimEnd('/'))); }
 
     static SceneLoader loader;
     static Transform root;
@@ -72,11 +72,11 @@ public class SceneTests
         Settle();
     }
 
-    static GameObject Obj(string path) => path.Split('/').Aggregate(root, (t, name) => t?.Find(name))?.gameObject;
-    static string MeshOf(string path) => Obj(path).GetComponent<MeshFilter>().sharedMesh?.name;
-    static T Get<T>(string name) => GameObject.Find(name).GetComponent<T>();
+    static GameObject Obj(string path) { return path.Split('/').Aggregate(root, (t, name) => t?.Find(name))?.gameObject; }
+    static string MeshOf(string path) { return Obj(path).GetComponent<MeshFilter>().sharedMesh?.name; }
+    static T Get<T>(string name) { return GameObject.Find(name).GetComponent<T>(); }
 
-    static string Screen() => UnityEngine.UI.ConsoleUI.Screen();
+    static string Screen() { return UnityEngine.UI.ConsoleUI.Screen(); }
 
     /// <summary>The colour the camera renders.</summary>
     static Vector4 Rendered(Camera cam)
@@ -89,7 +89,7 @@ public class SceneTests
         return target.GetPixel(0, 0);
     }
 
-    static void Near(Vector3 expected, Vector3 actual) => Assert.True((expected - actual).magnitude < 1e-3f, expected + " != " + actual);
+    static void Near(Vector3 expected, Vector3 actual) { Assert.True((expected - actual).magnitude < 1e-3f, expected + " != " + actual); }
 
     [Fact]
     public void DemoLoadsIntoTheScene()
@@ -257,8 +257,10 @@ public class SceneTests
         return new ColibriBitmap { fileName = name, data = data, type = ColibriBitmap.ColorType.RGBA, width = 2, height = 2 };
     }
 
-    static CbTextureAction Tex(string material, CbTextureAction.Slot slot, ColibriBitmap bitmap) =>
-        new CbTextureAction { material = material, slot = slot, tex = new ColibriTexture { type = ColibriTexture.Type.Bitmap, bitmap = bitmap } };
+    static CbTextureAction Tex(string material, CbTextureAction.Slot slot, ColibriBitmap bitmap)
+    {
+        return new CbTextureAction { material = material, slot = slot, tex = new ColibriTexture { type = ColibriTexture.Type.Bitmap, bitmap = bitmap } };
+    }
 
     [Fact]
     public void TexturesLoadRefillRetryAndRemap()
@@ -292,7 +294,7 @@ public class SceneTests
         Assert.Same(wood.GetTexture("remapLUT"), Obj("ground").GetComponent<MeshRenderer>().sharedMaterial.GetTexture("remapLUT"));
     }
 
-    static string Clipper(int i, string action = "Create") => "{'type': 'Node', 'action': '" + action + "', 'name': 'c" + i + "', 'clipper': 1, 'worldMatrix': [1,0,0,0, 0,1,0,0, 0,0,1," + i + ", 0,0,0,1]}";
+    static string Clipper(int i, string action = "Create") { return "{'type': 'Node', 'action': '" + action + "', 'name': 'c" + i + "', 'clipper': 1, 'worldMatrix': [1,0,0,0, 0,1,0,0, 0,0,1," + i + ", 0,0,0,1]}"; }
 
     [Fact]
     public void ClippersReachTheShadersUpTo16AndGoOnDelete()

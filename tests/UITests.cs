@@ -49,10 +49,10 @@ public class UITests
         return dir;
     }
 
-    static EnvironmentController Env => GameObject.Find("Sun").GetComponent<EnvironmentController>();
+    static EnvironmentController Env { get { return GameObject.Find("Sun").GetComponent<EnvironmentController>(); } }
 
     /// <summary>The global volume's override of type T.</summary>
-    static T Override<T>() => GameObject.Find("Sun").GetComponent<Volume>().sharedProfile.components.OfType<T>().Single();
+    static T Override<T>() { return GameObject.Find("Sun").GetComponent<Volume>().sharedProfile.components.OfType<T>().Single(); }
 
     [Fact]
     public void Job1_StartWithoutArgumentsShowsTheToolbarAndNoLicence()

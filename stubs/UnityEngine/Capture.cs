@@ -58,8 +58,8 @@ namespace UnityEngine
                 faces[i] = new Color[width * width];
         }
 
-        public Color GetPixel(CubemapFace face, int x, int y) => faces[(int)face][y * width + x];
-        public Color[] GetPixels(CubemapFace face) => (Color[])faces[(int)face].Clone();
+        public Color GetPixel(CubemapFace face, int x, int y) { return faces[(int)face][y * width + x]; }
+        public Color[] GetPixels(CubemapFace face) { return (Color[])faces[(int)face].Clone(); }
     }
 
     public partial class Texture2D
@@ -76,10 +76,10 @@ namespace UnityEngine
 
     public static class ImageConversion
     {
-        public static byte[] EncodeToPNG(this Texture2D tex) => Encode(tex, MagickFormat.Png, 100);
-        public static byte[] EncodeToJPG(this Texture2D tex, int quality = 75) => Encode(tex, MagickFormat.Jpeg, quality);
-        public static byte[] EncodeToTGA(this Texture2D tex) => Encode(tex, MagickFormat.Tga, 100);
-        public static byte[] EncodeToEXR(this Texture2D tex) => Encode(tex, MagickFormat.Exr, 100);
+        public static byte[] EncodeToPNG(this Texture2D tex) { return Encode(tex, MagickFormat.Png, 100); }
+        public static byte[] EncodeToJPG(this Texture2D tex, int quality = 75) { return Encode(tex, MagickFormat.Jpeg, quality); }
+        public static byte[] EncodeToTGA(this Texture2D tex) { return Encode(tex, MagickFormat.Tga, 100); }
+        public static byte[] EncodeToEXR(this Texture2D tex) { return Encode(tex, MagickFormat.Exr, 100); }
 
         static byte[] Encode(Texture2D tex, MagickFormat format, int quality)
         {

@@ -39,7 +39,7 @@ namespace UnityEngine.Rendering
             value = x;
         }
 
-        public override int GetHashCode() => HashCode.Combine(overrideState, value);
+        public override int GetHashCode() { return HashCode.Combine(overrideState, value); }
     }
 
     public class TextureParameter : VolumeParameter<Texture>
@@ -125,7 +125,7 @@ namespace UnityEngine.Rendering
             return new Material(shader);
         }
 
-        public static void Destroy(Object obj) => Object.Destroy(obj);
+        public static void Destroy(Object obj) { Object.Destroy(obj); }
 
         /// <summary>
         /// The texture of the last full-screen draw: the stand-in renderer's sky is its mean colour.
@@ -375,12 +375,14 @@ namespace UnityEngine.Rendering.HighDefinition
     {
         public abstract void Build();
         public abstract void Cleanup();
-        protected virtual bool Update(BuiltinSkyParameters builtinParams) => false;
+        protected virtual bool Update(BuiltinSkyParameters builtinParams) { return false; }
         public abstract void RenderSky(BuiltinSkyParameters builtinParams, bool renderForCubemap, bool renderSunDisk);
 
-        protected float GetSkyIntensity(SkySettings skySettings, DebugDisplaySettings debugSettings) =>
-            skySettings.multiplier.value * Mathf.Pow(2, skySettings.exposure.value);
+        protected float GetSkyIntensity(SkySettings skySettings, DebugDisplaySettings debugSettings)
+        {
+            return skySettings.multiplier.value * Mathf.Pow(2, skySettings.exposure.value);
+        }
 
-        internal float Intensity(SkySettings skySettings) => GetSkyIntensity(skySettings, null);
+        internal float Intensity(SkySettings skySettings) { return GetSkyIntensity(skySettings, null); }
     }
 }

@@ -22,11 +22,11 @@ namespace UnityEngine
                 return aNull && bNull;
             return ReferenceEquals(a, b);
         }
-        public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => o != null;
-        public override bool Equals(object o) => o is Object other ? this == other : o is null && destroyed;
-        public override int GetHashCode() => base.GetHashCode();
-        public override string ToString() => name;
+        public static bool operator !=(Object a, Object b) { return !(a == b); }
+        public static implicit operator bool(Object o) { return o != null; }
+        public override bool Equals(object o) { return o is Object other ? this == other : o is null && destroyed; }
+        public override int GetHashCode() { return base.GetHashCode(); }
+        public override string ToString() { return name; }
 
         // Takes effect at the end of the frame, as in the engine.
         public static void Destroy(Object obj)
@@ -41,12 +41,14 @@ namespace UnityEngine
         }
 
         // Copies a game object with its components and children (the project copies prefabs).
-        public static T Instantiate<T>(T original) where T : Object => (T)(Object)((GameObject)(Object)original).Clone(null);
+        public static T Instantiate<T>(T original) where T : Object { return (T)(Object)((GameObject)(Object)original).Clone(null); }
 
-        public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
+        public static T FindObjectOfType<T>() where T : Object { return FindObjectsOfType<T>().FirstOrDefault(); }
 
-        public static T[] FindObjectsOfType<T>() where T : Object =>
-            PlayerLoop.AllObjects().Where(go => go.activeInHierarchy).SelectMany(go => go.GetComponents<T>()).ToArray();
+        public static T[] FindObjectsOfType<T>() where T : Object
+        {
+            return PlayerLoop.AllObjects().Where(go => go.activeInHierarchy).SelectMany(go => go.GetComponents<T>()).ToArray();
+        }
     }
 
     public sealed class GameObject : Object
@@ -74,10 +76,10 @@ namespace UnityEngine
             components.Insert(0, t);
         }
 
-        public Transform transform => (Transform)components[0];
-        public GameObject gameObject => this;
-        public bool activeSelf => activeSelf_;
-        public bool activeInHierarchy => !destroyed && activeSelf_ && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
+        public Transform transform { get { return (Transform)components[0]; } }
+        public GameObject gameObject { get { return this; } }
+        public bool activeSelf { get { return activeSelf_; } }
+        public bool activeInHierarchy { get { return !destroyed && activeSelf_ && (transform.parent == null || transform.parent.gameObject.activeInHierarchy); } }
 
         public void SetActive(bool value)
         {
@@ -88,7 +90,7 @@ namespace UnityEngine
                 PlayerLoop.AwakeTree(this);
         }
 
-        public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
+        public T AddComponent<T>() where T : Component { return (T)AddComponent(typeof(T)); }
 
         public Component AddComponent(Type type)
         {
@@ -112,11 +114,11 @@ namespace UnityEngine
             return c;
         }
 
-        public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
-        public Component GetComponent(Type type) => components.FirstOrDefault(type.IsInstanceOfType);
-        public T[] GetComponents<T>() => components.OfType<T>().ToArray();
+        public T GetComponent<T>() { return components.OfType<T>().FirstOrDefault(); }
+        public Component GetComponent(Type type) { return components.FirstOrDefault(type.IsInstanceOfType); }
+        public T[] GetComponents<T>() { return components.OfType<T>().ToArray(); }
 
-        public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
+        public T GetComponentInChildren<T>(bool includeInactive = false) { return GetComponentsInChildren<T>(includeInactive).FirstOrDefault(); }
 
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
@@ -135,8 +137,10 @@ namespace UnityEngine
         }
 
         // Active objects only, as in the engine.
-        public static GameObject Find(string name) =>
-            PlayerLoop.AllObjects().FirstOrDefault(go => go.name == name && go.activeInHierarchy);
+        public static GameObject Find(string name)
+        {
+            return PlayerLoop.AllObjects().FirstOrDefault(go => go.name == name && go.activeInHierarchy);
+        }
 
         internal GameObject Clone(Transform parent)
         {
@@ -160,12 +164,12 @@ namespace UnityEngine
             {
                 var childCopy = child.gameObject.Clone(copy.transform);
                 map[child.gameObject] = childCopy;
-                foreach (var (a, b) in child.gameObject.AllComponentsInTree().Zip(childCopy.AllComponentsInTree()))
-                    map[a] = b;
+                foreach (var pair in child.gameObject.AllComponentsInTree().Zip(childCopy.AllComponentsInTree()))
+                    map[pair.First] = pair.Second;
             }
             // References inside the copied tree point at the copies, as the engine remaps them.
-            foreach (var (_, cc) in pairs)
-                cc.RemapReferences(map);
+            foreach (var pair in pairs)
+                pair.Item2.RemapReferences(map);
             PlayerLoop.Loading = loading;
             if (!loading && copy.activeInHierarchy && parent == null)
                 PlayerLoop.AwakeTree(copy);
@@ -200,15 +204,15 @@ namespace UnityEngine
     public class Component : Object
     {
         public GameObject gameObject { get; internal set; }
-        public Transform transform => gameObject.transform;
+        public Transform transform { get { return gameObject.transform; } }
 
-        public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => gameObject.GetComponent(type);
-        public T[] GetComponents<T>() => gameObject.GetComponents<T>();
-        public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
+        public T GetComponent<T>() { return gameObject.GetComponent<T>(); }
+        public Component GetComponent(Type type) { return gameObject.GetComponent(type); }
+        public T[] GetComponents<T>() { return gameObject.GetComponents<T>(); }
+        public T GetComponentInChildren<T>(bool includeInactive = false) { return gameObject.GetComponentInChildren<T>(includeInactive); }
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false) { return gameObject.GetComponentsInChildren<T>(includeInactive); }
 
-        internal virtual object CloneComponent() => MemberwiseClone();
+        internal virtual object CloneComponent() { return MemberwiseClone(); }
 
         // After a clone, fields that pointed into the original tree are pointed at the copies.
         internal virtual void RemapReferences(Dictionary<object, object> map)
@@ -236,16 +240,16 @@ namespace UnityEngine
     public class Behaviour : Component
     {
         public bool enabled = true;
-        public bool isActiveAndEnabled => enabled && gameObject.activeInHierarchy;
+        public bool isActiveAndEnabled { get { return enabled && gameObject.activeInHierarchy; } }
     }
 
     public class MonoBehaviour : Behaviour
     {
         internal bool awoken, started;
 
-        public static void print(object message) => Debug.Log(message);
+        public static void print(object message) { Debug.Log(message); }
 
-        public Coroutine StartCoroutine(IEnumerator routine) => PlayerLoop.StartCoroutine(this, routine);
+        public Coroutine StartCoroutine(IEnumerator routine) { return PlayerLoop.StartCoroutine(this, routine); }
 
         internal override object CloneComponent()
         {
@@ -300,10 +304,10 @@ namespace UnityEngine
             set { SetParent(value); }
         }
 
-        public Transform root => parent_ == null ? this : parent_.root;
-        public int childCount => Children.Count;
-        public Transform GetChild(int index) => Children[index];
-        public IEnumerator GetEnumerator() => Children.ToList().GetEnumerator();
+        public Transform root { get { return parent_ == null ? this : parent_.root; } }
+        public int childCount { get { return Children.Count; } }
+        public Transform GetChild(int index) { return Children[index]; }
+        public IEnumerator GetEnumerator() { return Children.ToList().GetEnumerator(); }
 
         public void SetSiblingIndex(int index)
         {
@@ -314,9 +318,9 @@ namespace UnityEngine
         }
 
 
-        public Transform Find(string n) => Children.FirstOrDefault(c => c.gameObject.name == n);
+        public Transform Find(string n) { return Children.FirstOrDefault(c => c.gameObject.name == n); }
 
-        public void SetParent(Transform newParent) => SetParent(newParent, true);
+        public void SetParent(Transform newParent) { SetParent(newParent, true); }
 
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
@@ -344,7 +348,7 @@ namespace UnityEngine
             }
         }
 
-        public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
+        public Matrix4x4 worldToLocalMatrix { get { return localToWorldMatrix.inverse; } }
 
         public Vector3 position
         {
@@ -358,10 +362,10 @@ namespace UnityEngine
             set { localRotation = parent_ == null ? value : Quaternion.Inverse(parent_.rotation) * value; }
         }
 
-        public Vector3 lossyScale => localToWorldMatrix.lossyScale;
+        public Vector3 lossyScale { get { return localToWorldMatrix.lossyScale; } }
 
-        public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 up => rotation * Vector3.up;
+        public Vector3 forward { get { return rotation * Vector3.forward; } }
+        public Vector3 up { get { return rotation * Vector3.up; } }
 
         public void Rotate(Vector3 eulers, Space relativeTo = Space.Self)
         {
@@ -373,9 +377,9 @@ namespace UnityEngine
         }
 
 
-        public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
+        public Vector3 TransformPoint(Vector3 p) { return localToWorldMatrix.MultiplyPoint3x4(p); }
         // Rotation only, as in the engine.
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
+        public Vector3 TransformDirection(Vector3 d) { return rotation * d; }
 
         internal override void DestroyNow()
         {

@@ -33,9 +33,9 @@ namespace UnityEngine
         public static bool HasQuit { get; private set; }
         public static int ExitCode { get; private set; }
 
-        internal static void Register(GameObject go) => objects.Add(go);
-        internal static void Unregister(GameObject go) => objects.Remove(go);
-        internal static GameObject[] AllObjects() => objects.ToArray();
+        internal static void Register(GameObject go) { objects.Add(go); }
+        internal static void Unregister(GameObject go) { objects.Remove(go); }
+        internal static GameObject[] AllObjects() { return objects.ToArray(); }
 
         internal static void DestroyAtEndOfFrame(Object obj)
         {
@@ -309,9 +309,9 @@ namespace UnityEngine
         /// <summary>
         /// Queues a line as if typed (tests).
         /// </summary>
-        public static void Type(string line) => lines.Add(line);
+        public static void Type(string line) { lines.Add(line); }
 
-        internal static bool TryReadLine(out string line) => lines.TryTake(out line);
+        internal static bool TryReadLine(out string line) { return lines.TryTake(out line); }
 
         /// <summary>
         /// Waits for the next typed line; null once the input has ended.
@@ -422,25 +422,25 @@ namespace UnityEngine
             Application.Report(text, type);
         }
 
-        public static void Log(object message) => Write(LogType.Log, message?.ToString());
-        public static void LogWarning(object message) => Write(LogType.Warning, message?.ToString());
-        public static void LogWarningFormat(string format, params object[] args) => LogWarning(string.Format(format, args));
-        public static void LogError(object message) => Write(LogType.Error, message?.ToString());
-        public static void LogException(Exception e) => Write(LogType.Exception, e.ToString());
+        public static void Log(object message) { Write(LogType.Log, message?.ToString()); }
+        public static void LogWarning(object message) { Write(LogType.Warning, message?.ToString()); }
+        public static void LogWarningFormat(string format, params object[] args) { LogWarning(string.Format(format, args)); }
+        public static void LogError(object message) { Write(LogType.Error, message?.ToString()); }
+        public static void LogException(Exception e) { Write(LogType.Exception, e.ToString()); }
     }
 
     public static class Application
     {
         public static string productName = "Scene Viewer";
-        public static string dataPath => Path.Combine(AppContext.BaseDirectory, "Data");
+        public static string dataPath { get { return Path.Combine(AppContext.BaseDirectory, "Data"); } }
 
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
         public static event LogCallback logMessageReceived;
-        internal static void Report(string text, LogType type) => logMessageReceived?.Invoke(text, "", type);
+        internal static void Report(string text, LogType type) { logMessageReceived?.Invoke(text, "", type); }
 
         // The caller's code goes on; the loop ends at the end of the frame.
-        public static void Quit() => Quit(0);
-        public static void Quit(int exitCode) => PlayerLoop.RequestQuit(exitCode);
+        public static void Quit() { Quit(0); }
+        public static void Quit(int exitCode) { PlayerLoop.RequestQuit(exitCode); }
     }
 
     public enum FullScreenMode
@@ -473,7 +473,7 @@ namespace UnityEngine
         public static float time { get; private set; }
         public static float deltaTime { get; private set; }
         public static int frameCount { get; private set; }
-        public static float realtimeSinceStartup => (float)clock.Elapsed.TotalSeconds;
+        public static float realtimeSinceStartup { get { return (float)clock.Elapsed.TotalSeconds; } }
 
         internal static void BeginFrame()
         {
@@ -493,7 +493,7 @@ namespace UnityEngine
 
     public static class SystemInfo
     {
-        public static int processorCount => Environment.ProcessorCount;
+        public static int processorCount { get { return Environment.ProcessorCount; } }
     }
 
     public static class QualitySettings

@@ -68,7 +68,7 @@ namespace UnityEngine
         {
         }
 
-        public bool Reinitialize(int width, int height) => Reinitialize(width, height, format, mipmapCount > 1);
+        public bool Reinitialize(int width, int height) { return Reinitialize(width, height, format, mipmapCount > 1); }
 
         public bool Reinitialize(int width, int height, TextureFormat format, bool hasMipMap)
         {
@@ -80,15 +80,26 @@ namespace UnityEngine
             return true;
         }
 
-        public static int BytesPerPixel(TextureFormat f) => f switch
+        public static int BytesPerPixel(TextureFormat f)
         {
-            TextureFormat.R8 => 1,
-            TextureFormat.RG16 => 2,
-            TextureFormat.RGB24 => 3,
-            TextureFormat.RGBA32 or TextureFormat.BGRA32 or TextureFormat.RFloat => 4,
-            TextureFormat.RGBAHalf => 8,
-            _ => 16,
-        };
+            switch (f)
+            {
+                case TextureFormat.R8:
+                    return 1;
+                case TextureFormat.RG16:
+                    return 2;
+                case TextureFormat.RGB24:
+                    return 3;
+                case TextureFormat.RGBA32:
+                case TextureFormat.BGRA32:
+                case TextureFormat.RFloat:
+                    return 4;
+                case TextureFormat.RGBAHalf:
+                    return 8;
+                default:
+                    return 16;
+            }
+        }
 
         /// <summary>
         /// Reads the base level from native memory in the texture's format.
@@ -102,25 +113,36 @@ namespace UnityEngine
                 pixels[i] = Decode(raw, i * bpp);
         }
 
-        Color Decode(byte[] b, int o) => format switch
+        Color Decode(byte[] b, int o)
         {
-            TextureFormat.R8 => new Color(b[o] / 255f, 0, 0, 1),
-            TextureFormat.RG16 => new Color(b[o] / 255f, b[o + 1] / 255f, 0, 1),
-            TextureFormat.RGB24 => new Color(b[o] / 255f, b[o + 1] / 255f, b[o + 2] / 255f, 1),
-            TextureFormat.RGBA32 => new Color(b[o] / 255f, b[o + 1] / 255f, b[o + 2] / 255f, b[o + 3] / 255f),
-            TextureFormat.BGRA32 => new Color(b[o + 2] / 255f, b[o + 1] / 255f, b[o] / 255f, b[o + 3] / 255f),
-            TextureFormat.RFloat => new Color(BitConverter.ToSingle(b, o), 0, 0, 1),
-            TextureFormat.RGBAHalf => new Color((float)BitConverter.ToHalf(b, o), (float)BitConverter.ToHalf(b, o + 2), (float)BitConverter.ToHalf(b, o + 4), (float)BitConverter.ToHalf(b, o + 6)),
-            _ => new Color(BitConverter.ToSingle(b, o), BitConverter.ToSingle(b, o + 4), BitConverter.ToSingle(b, o + 8), BitConverter.ToSingle(b, o + 12)),
-        };
+            switch (format)
+            {
+                case TextureFormat.R8:
+                    return new Color(b[o] / 255f, 0, 0, 1);
+                case TextureFormat.RG16:
+                    return new Color(b[o] / 255f, b[o + 1] / 255f, 0, 1);
+                case TextureFormat.RGB24:
+                    return new Color(b[o] / 255f, b[o + 1] / 255f, b[o + 2] / 255f, 1);
+                case TextureFormat.RGBA32:
+                    return new Color(b[o] / 255f, b[o + 1] / 255f, b[o + 2] / 255f, b[o + 3] / 255f);
+                case TextureFormat.BGRA32:
+                    return new Color(b[o + 2] / 255f, b[o + 1] / 255f, b[o] / 255f, b[o + 3] / 255f);
+                case TextureFormat.RFloat:
+                    return new Color(BitConverter.ToSingle(b, o), 0, 0, 1);
+                case TextureFormat.RGBAHalf:
+                    return new Color((float)BitConverter.ToHalf(b, o), (float)BitConverter.ToHalf(b, o + 2), (float)BitConverter.ToHalf(b, o + 4), (float)BitConverter.ToHalf(b, o + 6));
+                default:
+                    return new Color(BitConverter.ToSingle(b, o), BitConverter.ToSingle(b, o + 4), BitConverter.ToSingle(b, o + 8), BitConverter.ToSingle(b, o + 12));
+            }
+        }
 
         public void Apply(bool updateMipmaps = true)
         {
         }
 
-        public Color GetPixel(int x, int y) => pixels[y * width + x];
-        public void SetPixel(int x, int y, Color c) => pixels[y * width + x] = c;
-        public Color[] GetPixels() => (Color[])pixels.Clone();
+        public Color GetPixel(int x, int y) { return pixels[y * width + x]; }
+        public void SetPixel(int x, int y, Color c) { pixels[y * width + x] = c; }
+        public Color[] GetPixels() { return (Color[])pixels.Clone(); }
 
         public void SetPixels(Color[] colors)
         {
@@ -153,10 +175,10 @@ namespace UnityEngine
             return file == null ? null : Resources.Read<Shader>(file);
         }
 
-        public static void SetGlobalInt(string name, int value) => globals[name] = value;
-        public static void SetGlobalVectorArray(string name, Vector4[] values) => globals[name] = values.Clone();
-        public static int GetGlobalInt(string name) => globals.TryGetValue(name, out var v) ? Convert.ToInt32(v) : 0;
-        public static Vector4[] GetGlobalVectorArray(string name) => globals.TryGetValue(name, out var v) ? (Vector4[])v : null;
+        public static void SetGlobalInt(string name, int value) { globals[name] = value; }
+        public static void SetGlobalVectorArray(string name, Vector4[] values) { globals[name] = values.Clone(); }
+        public static int GetGlobalInt(string name) { object v; return globals.TryGetValue(name, out v) ? Convert.ToInt32(v) : 0; }
+        public static Vector4[] GetGlobalVectorArray(string name) { object v; return globals.TryGetValue(name, out v) ? (Vector4[])v : null; }
     }
 
     public class Material : Object
@@ -178,24 +200,24 @@ namespace UnityEngine
                 properties[p.Key] = p.Value;
         }
 
-        public void SetTexture(string name, Texture value) => properties[name] = value;
-        public void SetVector(string name, Vector4 value) => properties[name] = value;
-        public void SetColor(string name, Color value) => properties[name] = (Vector4)value;
-        public void SetFloat(string name, float value) => properties[name] = value;
-        public void SetInt(string name, int value) => properties[name] = (float)value;
-        public void SetMatrix(string name, Matrix4x4 value) => properties[name] = value;
-        public Texture GetTexture(string name) => properties.TryGetValue(name, out var v) ? v as Texture : null;
-        public float GetFloat(string name) => properties.TryGetValue(name, out var v) && v is float f ? f : 0;
-        public Matrix4x4 GetMatrix(string name) => properties.TryGetValue(name, out var v) && v is Matrix4x4 m ? m : Matrix4x4.identity;
+        public void SetTexture(string name, Texture value) { properties[name] = value; }
+        public void SetVector(string name, Vector4 value) { properties[name] = value; }
+        public void SetColor(string name, Color value) { properties[name] = (Vector4)value; }
+        public void SetFloat(string name, float value) { properties[name] = value; }
+        public void SetInt(string name, int value) { properties[name] = (float)value; }
+        public void SetMatrix(string name, Matrix4x4 value) { properties[name] = value; }
+        public Texture GetTexture(string name) { object v; return properties.TryGetValue(name, out v) ? v as Texture : null; }
+        public float GetFloat(string name) { object v; return properties.TryGetValue(name, out v) && v is float f ? f : 0; }
+        public Matrix4x4 GetMatrix(string name) { object v; return properties.TryGetValue(name, out v) && v is Matrix4x4 m ? m : Matrix4x4.identity; }
     }
 
     public sealed class MaterialPropertyBlock
     {
         internal readonly Dictionary<int, object> properties = new Dictionary<int, object>();
-        public void SetTexture(int id, Texture value) => properties[id] = value;
-        public void SetVector(int id, Vector4 value) => properties[id] = value;
-        public void SetFloat(int id, float value) => properties[id] = value;
-        public void SetMatrix(int id, Matrix4x4 value) => properties[id] = value;
+        public void SetTexture(int id, Texture value) { properties[id] = value; }
+        public void SetVector(int id, Vector4 value) { properties[id] = value; }
+        public void SetFloat(int id, float value) { properties[id] = value; }
+        public void SetMatrix(int id, Matrix4x4 value) { properties[id] = value; }
     }
 
     public static class Resources
@@ -235,6 +257,6 @@ namespace UnityEngine
             return (T)(material ?? (Object)shader);
         }
 
-        static float Number(string[] w, int i) => i < w.Length ? float.Parse(w[i], System.Globalization.CultureInfo.InvariantCulture) : 0;
+        static float Number(string[] w, int i) { return i < w.Length ? float.Parse(w[i], System.Globalization.CultureInfo.InvariantCulture) : 0; }
     }
 }

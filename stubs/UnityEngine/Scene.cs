@@ -13,10 +13,10 @@ namespace UnityEngine
         public float fieldOfView = 60f;
         public float nearClipPlane = 0.3f;
         public float farClipPlane = 1000f;
-        public int pixelWidth => targetTexture?.width ?? Screen.width;
-        public int pixelHeight => targetTexture?.height ?? Screen.height;
-        public float aspect => (float)pixelWidth / pixelHeight;
-        public static Camera main => Object.FindObjectOfType<Camera>();
+        public int pixelWidth { get { return targetTexture?.width ?? Screen.width; } }
+        public int pixelHeight { get { return targetTexture?.height ?? Screen.height; } }
+        public float aspect { get { return (float)pixelWidth / pixelHeight; } }
+        public static Camera main { get { return Object.FindObjectOfType<Camera>(); } }
 
         public void Render()
         {
@@ -50,20 +50,25 @@ namespace UnityEngine
 
     /// <summary>
     /// What the console's screen shows of a scene component, null for none: the mesh and the
-    /// material that a renderer draws and where, a decal's material, a light's kind and intensity, a
-    /// camera's place and view.
+    /// material that a renderer draws and where, a decal's material, a light's kind and intensity,
+    /// its shadow map, a camera's place and view.
     /// </summary>
     public static class SceneConsole
     {
-        public static string Describe(Behaviour c) => c switch
+        public static string Describe(Behaviour c)
         {
-            MeshRenderer r => "[mesh " + r.GetComponent<MeshFilter>()?.sharedMesh?.name + ", material " + r.sharedMaterial?.name + ", at " + r.transform.position + "]",
-            Light l => "[" + l.type + " light " + l.intensity.ToString("0.###") + (l.enabled ? "" : ", off") + "]",
-            HDAdditionalLightData d => "[shadow map " + d.shadowResolution + "]",
-            DecalProjector d => "[decal, material " + d.material?.name + "]",
-            Camera cam => "[camera at " + cam.transform.position + " looking " + cam.transform.forward + ", fov " + cam.fieldOfView.ToString("0.#") + "]",
-            _ => null,
-        };
+            if (c is MeshRenderer r)
+                return "[mesh " + r.GetComponent<MeshFilter>()?.sharedMesh?.name + ", material " + r.sharedMaterial?.name + ", at " + r.transform.position + "]";
+            if (c is Light l)
+                return "[" + l.type + " light " + l.intensity.ToString("0.###") + (l.enabled ? "" : ", off") + "]";
+            if (c is HDAdditionalLightData data)
+                return "[shadow map " + data.shadowResolution + "]";
+            if (c is DecalProjector d)
+                return "[decal, material " + d.material?.name + "]";
+            if (c is Camera cam)
+                return "[camera at " + cam.transform.position + " looking " + cam.transform.forward + ", fov " + cam.fieldOfView.ToString("0.#") + "]";
+            return null;
+        }
     }
 
     public enum LightType

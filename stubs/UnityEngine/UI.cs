@@ -30,14 +30,14 @@ namespace UnityEngine.Events
     public class UnityEvent
     {
         readonly List<Action> listeners = new List<Action>();
-        public void AddListener(Action call) => listeners.Add(call);
+        public void AddListener(Action call) { listeners.Add(call); }
         public void Invoke() { foreach (var call in listeners.ToArray()) call(); }
     }
 
     public class UnityEvent<T>
     {
         readonly List<Action<T>> listeners = new List<Action<T>>();
-        public void AddListener(Action<T> call) => listeners.Add(call);
+        public void AddListener(Action<T> call) { listeners.Add(call); }
         public void Invoke(T arg) { foreach (var call in listeners.ToArray()) call(arg); }
     }
 }
@@ -85,7 +85,7 @@ namespace UnityEngine.UI
             }
         }
 
-        public void SetIsOnWithoutNotify(bool value) => on = value;
+        public void SetIsOnWithoutNotify(bool value) { on = value; }
     }
 
     public class Slider : Selectable
@@ -114,7 +114,7 @@ namespace UnityEngine.UI
             }
         }
 
-        public void SetValueWithoutNotify(float v) => current = Clamp(v);
+        public void SetValueWithoutNotify(float v) { current = Clamp(v); }
     }
 
     public class Dropdown : Selectable
@@ -129,7 +129,7 @@ namespace UnityEngine.UI
         public List<OptionData> options = new List<OptionData>();
         public UnityEvent<int> onValueChanged = new UnityEvent<int>();
 
-        int Clamp(int v) => options.Count == 0 ? v : Math.Clamp(v, 0, options.Count - 1);
+        int Clamp(int v) { return options.Count == 0 ? v : Math.Clamp(v, 0, options.Count - 1); }
 
         public int value
         {
@@ -144,7 +144,7 @@ namespace UnityEngine.UI
             }
         }
 
-        public void SetValueWithoutNotify(int v) => current = Clamp(v);
+        public void SetValueWithoutNotify(int v) { current = Clamp(v); }
 
         // A copy (Instantiate) gets a list and an event of its own.
         internal override object CloneComponent()
@@ -193,7 +193,7 @@ namespace UnityEngine.UI
                     yield return g;
         }
 
-        static IEnumerable<GameObject> Roots() => PlayerLoop.AllObjects().Where(go => go.transform.parent == null && go.activeInHierarchy);
+        static IEnumerable<GameObject> Roots() { return PlayerLoop.AllObjects().Where(go => go.transform.parent == null && go.activeInHierarchy); }
 
         public static string Screen()
         {

@@ -47,7 +47,7 @@ namespace colibri
     {
         public float m00, m01, m02, m03, m10, m11, m12, m13, m20, m21, m22, m23, m30, m31, m32, m33;
 
-        public static Matrix4f Identity => new Matrix4f { m00 = 1, m11 = 1, m22 = 1, m33 = 1 };
+        public static Matrix4f Identity { get { return new Matrix4f { m00 = 1, m11 = 1, m22 = 1, m33 = 1 }; } }
     }
 
     // Pixels in native memory, bottom row first, and half as much again with mipmaps;
