@@ -27,7 +27,9 @@ public class ExportTests
     static string dir;
     static SaveImageUI ui;
 
-    /// <summary>Starts on the scene, waits for its load, shows the export panel.</summary>
+    /// <summary>
+    /// Starts on the scene, waits for its load, shows the export panel.
+    /// </summary>
     static void Open(string scene = null)
     {
         PlayerLoop.Reset();
@@ -56,14 +58,18 @@ public class ExportTests
     static CameraController Cam { get { return GameObject.Find("Camera").GetComponent<CameraController>(); } }
     static EnvironmentController Env { get { return GameObject.Find("Sun").GetComponent<EnvironmentController>(); } }
 
-    /// <summary>Picks the output file with the picker's dialog.</summary>
+    /// <summary>
+    /// Picks the output file with the picker's dialog.
+    /// </summary>
     static void Pick(string file)
     {
         ScreenConsole.Type(Path.Combine(dir, file));
         Do("click Output File");
     }
 
-    /// <summary>Presses Export and runs frames until the export has finished (camera input freed).</summary>
+    /// <summary>
+    /// Presses Export and runs frames until the export has finished (camera input freed).
+    /// </summary>
     static void Export(Action during = null)
     {
         Do("click Button Row");
@@ -81,7 +87,9 @@ public class ExportTests
         Assert.True(format == MagickFormat.Unknown || format == info.Format);
     }
 
-    /// <summary>Width, height and frame count of a video, by ffprobe.</summary>
+    /// <summary>
+    /// Width, height and frame count of a video, by ffprobe.
+    /// </summary>
     static string Probe(string file)
     {
         var p = Process.Start(new ProcessStartInfo("ffprobe", "-v error -count_frames -show_entries stream=width,height,nb_read_frames -of csv=p=0 " + Path.Combine(dir, file)) { RedirectStandardOutput = true });

@@ -23,7 +23,9 @@ public class SceneTests
     static SceneLoader loader;
     static Transform root;
 
-    /// <summary>Builds the scene as the start does and opens the file, with the settings file.</summary>
+    /// <summary>
+    /// Builds the scene as the start does and opens the file, with the settings file.
+    /// </summary>
     static void Open(string file, string settingsFile = null)
     {
         PlayerLoop.Reset();
@@ -36,7 +38,9 @@ public class SceneTests
         Settle();
     }
 
-    /// <summary>Runs frames until the state goes through Optimizing to None, and the camera is fitted.</summary>
+    /// <summary>
+    /// Runs frames until the state goes through Optimizing to None, and the camera is fitted.
+    /// </summary>
     static void Settle()
     {
         bool optimized = false;
@@ -58,7 +62,9 @@ public class SceneTests
             PlayerLoop.Frame();
     }
 
-    /// <summary>A scene file of the records, written with ' for ".</summary>
+    /// <summary>
+    /// A scene file of the records, written with ' for ".
+    /// </summary>
     static string Write(string records)
     {
         var path = Path.GetTempPath() + "/scene.vision";
@@ -78,7 +84,9 @@ public class SceneTests
 
     static string Screen() { return UnityEngine.UI.ConsoleUI.Screen(); }
 
-    /// <summary>The colour the camera renders.</summary>
+    /// <summary>
+    /// The colour the camera renders.
+    /// </summary>
     static Vector4 Rendered(Camera cam)
     {
         var target = new Texture2D(1, 1);
@@ -248,7 +256,9 @@ public class SceneTests
             }
     }
 
-    /// <summary>A 2x2 RGBA bitmap of one colour.</summary>
+    /// <summary>
+    /// A 2x2 RGBA bitmap of one colour.
+    /// </summary>
     static ColibriBitmap Bitmap(string name, byte r, byte g, byte b)
     {
         var data = Marshal.AllocHGlobal(16);
@@ -348,7 +358,9 @@ public class SceneTests
         Assert.False(root.GetComponent<AnimationController>().HasAnimation.Value);
     }
 
-    /// <summary>Types the line, then runs the frames 10 ms apart.</summary>
+    /// <summary>
+    /// Types the line, then runs the frames 10 ms apart.
+    /// </summary>
     static void Do(string line, int frames = 12)
     {
         ScreenConsole.Execute(line);

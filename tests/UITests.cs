@@ -51,7 +51,9 @@ public class UITests
 
     static EnvironmentController Env { get { return GameObject.Find("Sun").GetComponent<EnvironmentController>(); } }
 
-    /// <summary>The global volume's override of type T.</summary>
+    /// <summary>
+    /// The global volume's override of type T.
+    /// </summary>
     static T Override<T>() { return GameObject.Find("Sun").GetComponent<Volume>().sharedProfile.components.OfType<T>().Single(); }
 
     [Fact]

@@ -22,7 +22,9 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>Keeps its pixels as colours, bottom row first, like Texture2D.</summary>
+    /// <summary>
+    /// Keeps its pixels as colours, bottom row first, like Texture2D.
+    /// </summary>
     public class RenderTexture : Texture
     {
         public static RenderTexture active;
@@ -46,7 +48,9 @@ namespace UnityEngine
         NegativeZ,
     }
 
-    /// <summary>Six square faces, each kept bottom row first.</summary>
+    /// <summary>
+    /// Six square faces, each kept bottom row first.
+    /// </summary>
     public class Cubemap : Texture
     {
         internal readonly Color[][] faces = new Color[6][];
@@ -64,7 +68,9 @@ namespace UnityEngine
 
     public partial class Texture2D
     {
-        /// <summary>Copies the source rectangle of the active render texture to destX, destY.</summary>
+        /// <summary>
+        /// Copies the source rectangle of the active render texture to destX, destY.
+        /// </summary>
         public void ReadPixels(Rect source, int destX, int destY)
         {
             var rt = RenderTexture.active ?? throw new InvalidOperationException("ReadPixels: no active render texture");
@@ -105,7 +111,9 @@ namespace UnityEngine
     public partial class Camera
     {
         public RenderTexture targetTexture;
-        /// <summary>The colour the stand-in renderer fills a target with when there is no sky.</summary>
+        /// <summary>
+        /// The colour the stand-in renderer fills a target with when there is no sky.
+        /// </summary>
         public Color backgroundColor = new Color(0.19f, 0.3f, 0.47f, 1);
 
         partial void RenderTarget(Color colour)
@@ -114,7 +122,9 @@ namespace UnityEngine
                 Array.Fill(targetTexture.pixels, colour);
         }
 
-        /// <summary>Renders the faces in faceMask (bit i: CubemapFace i), the sky first.</summary>
+        /// <summary>
+        /// Renders the faces in faceMask (bit i: CubemapFace i), the sky first.
+        /// </summary>
         public bool RenderToCubemap(Cubemap cubemap, int faceMask = 63)
         {
             for (int i = 0; i < 6; i++)

@@ -133,7 +133,9 @@ namespace UnityEngine
     {
         public Material sharedMaterial;
 
-        /// <summary>The world box around the mesh's eight corners, as the engine's.</summary>
+        /// <summary>
+        /// The world box around the mesh's eight corners, as the engine's.
+        /// </summary>
         public Bounds bounds
         {
             get
