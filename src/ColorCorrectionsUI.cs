@@ -102,7 +102,7 @@ class ColorCorrectionsUI : MonoBehaviour
         // The buttons call the private handlers below; nothing else in this class invokes them.
         this.resetButton = buttonsRow.AddItem<VUI.IconButton>("Reset").Init(this.ResetCC, null, true, 24, tableReference.GetLocalizedString("cc_ui_reset_btn_label"), tableReference.GetLocalizedString("cc_ui_reset_btn_tooltip"));
         this.loadButton = buttonsRow.AddItem<VUI.IconButton>("Load").Init(this.LoadCC, null, true, 24, tableReference.GetLocalizedString("cc_ui_load_btn_label"), tableReference.GetLocalizedString("cc_ui_load_btn_tooltip"));
-        this.saveButton = buttonsRow.AddItem<VUI.IconButton>("Save").Init(this.SaveCC, null, true, 24, tableReference.GetLocalizedString("cc_ui_save_btn_label"), tableReference.GetLocalizedString("cc_ui_save_btn_label"));
+        this.saveButton = buttonsRow.AddItem<VUI.IconButton>("Save").Init(this.SaveCC, null, true, 24, tableReference.GetLocalizedString("cc_ui_save_btn_label"), tableReference.GetLocalizedString("cc_ui_save_btn_tooltip"));
 
         // setup settings serializer
         persistedParams["ToneMapMode"] = envController.ToneMapMode;

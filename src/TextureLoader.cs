@@ -99,7 +99,7 @@ class TextureLoader
         if (existingTexture != null)
         {
             colorBitmap = existingTexture;
-            colorBitmap.Reinitialize((int)bitmap.width, (int)bitmap.height, format, true);
+            colorBitmap.Reinitialize((int)bitmap.width, (int)bitmap.height, format, mipmapCount > 0);
 
         }
         else

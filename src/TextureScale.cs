@@ -74,9 +74,9 @@ public class TextureScale
     }
 
 
-    public static void Point(Texture2D tex, int newWidth, int newHeight, bool applyGamma)
+    public static Texture2D Point(Texture2D tex, int newWidth, int newHeight, bool applyGamma)
     {
-        ThreadedScale(tex, newWidth, newHeight, false, applyGamma);
+        return ThreadedScale(tex, newWidth, newHeight, false, applyGamma);
     }
 
     public static Texture2D Bilinear(Texture2D tex, int newWidth, int newHeight, bool applyGamma)
@@ -208,7 +208,7 @@ public class TextureScale
             var yw = y * w2;
             for (var x = 0; x < w2; x++)
             {
-                Color temp = texColors[(int)(thisY + ratioX * x)].gamma;
+                Color temp = texColors[(int)(thisY + ratioX * x)];
                 newColors[yw + x] = threadData.applyGamma ? temp.gamma : temp;
             }
         }

@@ -282,6 +282,8 @@ public class SceneTests
         Assert.Equal(PluginChangeResult.Success, loader.Handle(Action.Update, Tex("wood", 0, Bitmap("checker.png", 0, 255, 0))));
         Assert.Same(checker, wood.GetTexture("diffuse_tex"));
         Assert.Equal(new Color(0, 1, 0, 1), checker.GetPixel(1, 1));
+        // A bitmap with no mipmaps refills a texture with none.
+        Assert.Equal(1, checker.mipmapCount);
         // A material takes a cached texture as it is.
         loader.Handle(Action.Update, new ColibriMaterial { name = "wood", diffuse = Tex("", 0, Bitmap("checker.png", 0, 0, 255)).tex });
         Assert.Same(checker, wood.GetTexture("diffuse_tex"));

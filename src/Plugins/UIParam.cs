@@ -43,7 +43,7 @@ public class UIParam<T> : Colibri.settings.ISetting
     {
 
         // Equality goes through Equals, so setting an equal value fires nothing.
-        if (!value.Equals(newValue))
+        if (!Equals(value, newValue))
         {
             value = newValue;
             this.OnChange?.Invoke(newValue);
@@ -74,8 +74,8 @@ public class UIParam<T> : Colibri.settings.ISetting
 
     public UIParam<string> ToStringListener(Func<T, string> formatter = null)
     {
-        // The starting text comes from ToString; the formatter applies only to later changes.
-        UIParam<string> res = new UIParam<string>(Value.ToString());
+        // The formatter gives the starting text and each later change.
+        UIParam<string> res = new UIParam<string>(formatter(Value));
         OnChange += (newVal) => res.OnChange?.Invoke(formatter(newVal));
         return res;
     }
