@@ -39,7 +39,7 @@ class BottomInfoPanel : MonoBehaviour
         bottomRt.anchoredPosition = new Vector3(0, 0, 0);
 
         this.bottomPanel.MainGO.GetComponent<RectTransform>().offsetMax = new Vector2(panelWidth, -54);
-        ((HorizontalOrVerticalLayoutGroup)this.bottomPanel.Container.GetComponent<VerticalLayoutGroup>()).childControlHeight = true;
+        this.bottomPanel.Container.GetComponent<VerticalLayoutGroup>().childControlHeight = true;
 
         // The handler runs only when content changes, so the panel keeps its visibility from
         // creation until the first write.

@@ -743,7 +743,7 @@ class SaveImageUI : MonoBehaviour
     {
         if (exportCaptureType.Value == ExportCaptureType.SphericalPanorama)
         {
-            return new FrameShooterEquirect((int)sizeMap[outputResolutionCube.GetValue()],
+            return new FrameShooterEquirect(sizeMap[outputResolutionCube.GetValue()],
                 (int)AccumulateFrames.Value);
         }
         else
@@ -909,12 +909,12 @@ class SaveImageUI : MonoBehaviour
 
         // Under a sequence or a video, a cubemap selection falls back to Standart. The assignment
         // fires changeExportCaptureType, which updates the rows to match.
-        if (newMode == ExportMediaType.ImageSequence && (int)exportCaptureType.Value > (int)ExportCaptureType.SphericalPanorama)
+        if (newMode == ExportMediaType.ImageSequence && exportCaptureType.Value > ExportCaptureType.SphericalPanorama)
         {
             exportCaptureType.Value = ExportCaptureType.Standart;
         }
 
-        if (isVideo && (int)exportCaptureType.Value > (int)ExportCaptureType.SphericalPanorama)
+        if (isVideo && exportCaptureType.Value > ExportCaptureType.SphericalPanorama)
         {
             exportCaptureType.Value = ExportCaptureType.Standart;
         }

@@ -120,7 +120,7 @@ class TextureLoader
 
         // Example: a 512 × 512 RGBA32 bitmap is 1,048,576 bytes; with mipmaps, half of that again
         // is added, so 1,572,864 bytes are read from bitmap.data.
-        var dataSize = (int)((uint)(bitmap.width * bitmap.height) * channelCount);
+        var dataSize = (int)(bitmap.width * bitmap.height * channelCount);
         if (mipmapCount > 0)
             dataSize += dataSize / 2;
 
@@ -201,7 +201,7 @@ class TextureLoader
         mat.SetMatrix(paramName + "_uv", uvMatrix);
         mat.SetVector(paramName + "_colorBlend", Convert.Vector(tex.colorBlend));
         mat.SetFloat(paramName + "_post_gamma", tex.postCcGamma);
-        mat.SetInt(paramName + "_channel", (int)(tex.channel));
+        mat.SetInt(paramName + "_channel", (int)tex.channel);
 
         var randomizeMainParams = new Vector4(tex.uvGenIsRandomizer, tex.randomizerModeSeedBlend.x, tex.randomizerModeSeedBlend.y, tex.randomizerModeSeedBlend.z);
         var randomizeVarianceParams = Convert.Matrix(tex.randomizerVarianceParams).transpose;

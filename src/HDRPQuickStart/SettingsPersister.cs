@@ -27,7 +27,6 @@ namespace HDRPQuickStart
 			// "RootNode" and "UI" must exist and be active when Start runs.
 			EnvironmentController environmentController = GameObject.Find("Sun").GetComponent<EnvironmentController>();
 			CameraController cameraController = GameObject.Find("Camera").GetComponent<CameraController>();
-			FPSController FPScontroller = GameObject.Find("Camera").GetComponent<FPSController>();
 			SceneLoader sceneLoader = GameObject.Find("RootNode").GetComponent<SceneLoader>();
 			UIController UIController = GameObject.Find("UI").GetComponent<UIController>();
 

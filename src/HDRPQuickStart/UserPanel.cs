@@ -42,8 +42,7 @@ namespace HDRPQuickStart
 
             inputManager.currentKeymap.OnChange += (newKemap) =>
             {
-                string shortcutSring = newKemap == InputManager.Keymap.SketchUp ? keyboardShortcuts.scketupShortcutsString : keyboardShortcuts.rhinoShortcutsString;
-                label.Text = shortcutSring;
+                label.Text = newKemap == InputManager.Keymap.SketchUp ? keyboardShortcuts.scketupShortcutsString : keyboardShortcuts.rhinoShortcutsString;
             };
 
             // The panel starts hidden and is returned for the caller to show.

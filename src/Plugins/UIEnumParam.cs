@@ -16,8 +16,7 @@ public class UIEnumParam<T> : ISetting where T : Enum
     public UIEnumParam(T defaultValue)
     {
         this.defaultValue = defaultValue;
-        int val = ToInt(defaultValue);
-        IntParam.SetValue(val);
+        IntParam.SetValue(ToInt(defaultValue));
         IntParam.OnChange += (newValue) => { OnChange?.Invoke(FromInt(newValue)); };
     }
 
@@ -60,13 +59,11 @@ public class UIEnumParam<T> : ISetting where T : Enum
 
     private T FromInt(int v)
     {
-        int intVal = Convert.ToInt32(v);
-
         // Integers outside 0 to name count minus one fall back to 0: with three names, 3 or -1
         // both read as the value 0.
-        if (intVal < 0 || intVal > NumNamesInEnum - 1)
-            intVal = 0;
+        if (v < 0 || v > NumNamesInEnum - 1)
+            v = 0;
 
-        return (T)Enum.ToObject(typeof(T), intVal);
+        return (T)Enum.ToObject(typeof(T), v);
     }
 }
