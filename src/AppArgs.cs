@@ -17,8 +17,7 @@ public class AppArgs
     // The live-link server's port when -port is not given: a fixed choice of this project's.
     public int port = 21573;
     public string vrayDir;
-    // Filled by -outputImagePath.
-    public string ouputImagePath;
+    public string outputImagePath;
     // Frames to wait before a test capture.
     public int testsInterval = 0;
     public string recursiveRenderOutputDir;
@@ -70,7 +69,7 @@ public class AppArgs
                     vrayDir = Value(args, ref i);
                     break;
                 case "-outputimagepath":
-                    ouputImagePath = Value(args, ref i);
+                    outputImagePath = Value(args, ref i);
                     break;
                 case "-testsinterval":
                     testsInterval = Number(option, Value(args, ref i), 0, int.MaxValue);

@@ -43,7 +43,7 @@ class SaveImageUI : MonoBehaviour
     /// The selected position is stored in outputResolutionCube. At export time that index is looked
     /// up in sizeMap, not in these strings.
     /// </summary>
-    string[][] outputResolutionEquirecOptions = new string[][]
+    string[][] outputResolutionEquirectOptions = new string[][]
     {
         new string[] {"512 x 256", "<b>0.5K</b>"},
         new string[] {"1024 x 512", "<b>1K</b>"},
@@ -308,7 +308,7 @@ class SaveImageUI : MonoBehaviour
         DropDown outputResolutionEquirectDrop = f.Create<DropDown>("");
         // All three resolution dropdowns write the same outputResolutionCube param.
         // changeExportCaptureType shows only the row that matches the capture type.
-        outputResolutionEquirectDrop.Init(outputResolutionEquirecOptions, outputResolutionCube, 100, 24);
+        outputResolutionEquirectDrop.Init(outputResolutionEquirectOptions, outputResolutionCube, 100, 24);
         outputResolutionEquirectRow = exportPanel.AddChild<RowWithLabel>(
             stringDatabase.GetLocalizedString("saveimage_ui_output_resolution_title"), "main");
 

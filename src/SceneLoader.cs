@@ -315,11 +315,11 @@ public class SceneLoader : MonoBehaviour, IPluginChangeHandler
             this.LoadScene(this.appArgs.sceneFile);
 
             // Single-file test mode. After the scene has loaded and been optimized, OnPostOptimize
-            // captures the screen to ouputImagePath through ImageExporter, with Application.Quit
+            // captures the screen to outputImagePath through ImageExporter, with Application.Quit
             // as the completion callback.
-            if (this.appArgs.ouputImagePath != null) {
+            if (this.appArgs.outputImagePath != null) {
               this.DisableEffectsForTests();
-              OnPostOptimize += () => {StartCoroutine(ImageExporter.CaptureScreen(ImageExporter.SaveTextureToFile, 2, this.appArgs.ouputImagePath, Application.Quit, this.appArgs.testsInterval));};
+              OnPostOptimize += () => {StartCoroutine(ImageExporter.CaptureScreen(ImageExporter.SaveTextureToFile, 2, this.appArgs.outputImagePath, Application.Quit, this.appArgs.testsInterval));};
             }
           }
           else if (this.appArgs.recursiveRenderFiles != null && this.appArgs.recursiveRenderFiles.Length > 0) {
@@ -350,15 +350,15 @@ public class SceneLoader : MonoBehaviour, IPluginChangeHandler
               // Each capture is saved as a .jpg named after the scene file, in an out folder
               // beside recursiveRenderOutputDir, and then renderNextScene loads the following
               // file. For example, the dir C:/r/in and the scene a.vrscene give C:/r/out/a.jpg.
-              var fileNameWithouExt = Path.GetFileNameWithoutExtension(this.appArgs.recursiveRenderFiles[currentScene]);
-              var exportFileName = Path.GetFullPath(this.appArgs.recursiveRenderOutputDir + "/../out/" + fileNameWithouExt + ".jpg");
+              var fileNameWithoutExt = Path.GetFileNameWithoutExtension(this.appArgs.recursiveRenderFiles[currentScene]);
+              var exportFileName = Path.GetFullPath(this.appArgs.recursiveRenderOutputDir + "/../out/" + fileNameWithoutExt + ".jpg");
               StartCoroutine(ImageExporter.CaptureScreen(ImageExporter.SaveTextureToFile, 1, exportFileName, renderNextScene, this.appArgs.testsInterval));
             };
           }
 
           // An output image path turns on noServer, so single-image runs never call
           // NativeAPI.Start.
-          if (this.appArgs.ouputImagePath != null) {
+          if (this.appArgs.outputImagePath != null) {
             this.appArgs.noServer = true;
           }
 

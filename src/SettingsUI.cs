@@ -23,7 +23,7 @@ internal class SettingsUI : MonoBehaviour
     /// built there reads and writes values exposed by these components.
     /// </summary>
     private EnvironmentController envController;
-    private CameraController camControler;
+    private CameraController camController;
     private FPSController fpsController;
     private SceneLoader sceneLoader;
 
@@ -41,7 +41,7 @@ internal class SettingsUI : MonoBehaviour
         // The camera and flight controllers are both read from the object named Camera, so both
         // components must sit on that same GameObject. GameObject.Find only returns active
         // objects, and a missing one makes the GetComponent call throw.
-        camControler = GameObject.Find("Camera").GetComponent<CameraController>();
+        camController = GameObject.Find("Camera").GetComponent<CameraController>();
         fpsController = GameObject.Find("Camera").GetComponent<FPSController>();
         // The scene loader supplies the two quality toggles, proxy LOD use and high-quality Cosmos
         // assets, so it must be found before the quality section is built.
@@ -107,7 +107,7 @@ internal class SettingsUI : MonoBehaviour
         qualityRollout.AddRowWithLabel(
             locStr.GetLocalizedString("settings_ui_temporal_aa_title"),
             "main",
-            factory.Create<IconToggle>("").InitCheckbox(false, camControler.TemporalAntialiasingON),
+            factory.Create<IconToggle>("").InitCheckbox(false, camController.TemporalAntialiasingON),
             null,
             locStr.GetLocalizedString("settings_ui_temporal_aa_tooltip")
         );
@@ -162,7 +162,7 @@ internal class SettingsUI : MonoBehaviour
         navigationRollout.AddRowWithLabel(
             locStr.GetLocalizedString("settings_ui_navigation_fly_mode_title"),
             "main",
-            factory.Create<IconToggle>("").InitCheckbox(false, camControler.IsFlying, on =>
+            factory.Create<IconToggle>("").InitCheckbox(false, camController.IsFlying, on =>
             {
                 // Runs on every change of the fly mode toggle and enables the free flight, speed,
                 // sensitivity and smooth delay rows only while flying. A separate call sets their
@@ -178,7 +178,7 @@ internal class SettingsUI : MonoBehaviour
         navigationRollout.AddRowWithLabel(
             locStr.GetLocalizedString("settings_ui_navigation_free_flight_title"),
             "Fly_ParamsGroup",
-            factory.Create<IconToggle>("").InitCheckbox(false, camControler.FreeFlight),
+            factory.Create<IconToggle>("").InitCheckbox(false, camController.FreeFlight),
             null,
             locStr.GetLocalizedString("settings_ui_navigation_free_flight_tooltip")
         );
@@ -187,7 +187,7 @@ internal class SettingsUI : MonoBehaviour
         navigationRollout.AddRowWithLabel(
             locStr.GetLocalizedString("settings_ui_navigation_fly_speed_title"),
             "Fly_ParamsGroup",
-            factory.Create<NumberSlider>("").Init(camControler.FlySpeed, null,
+            factory.Create<NumberSlider>("").Init(camController.FlySpeed, null,
             0.0f, 0.0f, 10.0f, fillRow:true),
             null,
             locStr.GetLocalizedString("settings_ui_navigation_fly_speed_tooltip")
@@ -197,7 +197,7 @@ internal class SettingsUI : MonoBehaviour
         navigationRollout.AddRowWithLabel(
             locStr.GetLocalizedString("settings_ui_navigation_mouse_sens_title"),
             "Fly_ParamsGroup",
-            factory.Create<NumberSlider>("").Init(camControler.MouseSensitivity, null,
+            factory.Create<NumberSlider>("").Init(camController.MouseSensitivity, null,
             0.0f, 0.0f, 0.1f, fillRow:true),
             null,
             locStr.GetLocalizedString("settings_ui_navigation_mouse_sens_tooltip")
@@ -207,14 +207,14 @@ internal class SettingsUI : MonoBehaviour
         navigationRollout.AddRowWithLabel(
             locStr.GetLocalizedString("settings_ui_navigation_smd_title"),
             "Fly_ParamsGroup",
-            factory.Create<NumberSlider>("").Init(camControler.EaseOutDelay, null,
+            factory.Create<NumberSlider>("").Init(camController.EaseOutDelay, null,
             0, 0.0f, 3.0f, true, false, true, fillRow:true),
             null,
             locStr.GetLocalizedString("settings_ui_navigation_smd_tooltip")
         );
 
         // Initial state:
-        mainPanel.SetInteractable(camControler.IsFlying.Value, "Fly_ParamsGroup");
+        mainPanel.SetInteractable(camController.IsFlying.Value, "Fly_ParamsGroup");
         // Navigation Rollout end.
 
         // Lighting Rollout begin:

@@ -3,7 +3,7 @@
  */
 public class keyboardShortcuts
 {
-    public static string scketupShortcutsString =
+    public static string sketchupShortcutsString =
         "Orbit: middle mouse button drag\n" +
         "Pan: Shift + middle mouse button drag\n" +
         "Zoom: mouse wheel\n" +

@@ -18,8 +18,8 @@ namespace HDRPQuickStart
         {
             var stringDatabase = UnityEngine.Localization.Settings.LocalizationSettings.StringDatabase;
             InputManager inputManager = FindObjectOfType<InputManager>();
-            var ecf = new VUI.ComponentFactory(gameObject);
-            VUI.Panel planelNode = ecf
+            var factory = new VUI.ComponentFactory(gameObject);
+            VUI.Panel panelNode = factory
                 .Create<VUI.Panel>("InfoPanel")
                 .Init(600);
             
@@ -31,26 +31,26 @@ namespace HDRPQuickStart
             keymaps[(int)InputManager.Keymap.Rhino] = new[] { "Rhino" };
             // The dropdown shares currentKeymap.IntParam, so choosing an option sets the keymap
             // directly and raises its enum OnChange.
-            planelNode.AddChild<VUI.RowWithLabel>(stringDatabase.GetLocalizedString("info_panel_ui_navigation_mode_row_title"))
-                .Init(ecf.Create<VUI.DropDown>("").Init(keymaps, inputManager.currentKeymap.IntParam))
+            panelNode.AddChild<VUI.RowWithLabel>(stringDatabase.GetLocalizedString("info_panel_ui_navigation_mode_row_title"))
+                .Init(factory.Create<VUI.DropDown>("").Init(keymaps, inputManager.currentKeymap.IntParam))
                 .SetTooltip(stringDatabase.GetLocalizedString("info_panel_ui_navigation_mode_row_tooltip"));
             // Text for the label's first display; later keymap changes replace it through the
             // handler below.
-            string currentKeymapString = inputManager.currentKeymap.Value == InputManager.Keymap.SketchUp ? keyboardShortcuts.scketupShortcutsString : keyboardShortcuts.rhinoShortcutsString;
-            var label = planelNode.AddChild<VUI.Label>("Text")
+            string currentKeymapString = inputManager.currentKeymap.Value == InputManager.Keymap.SketchUp ? keyboardShortcuts.sketchupShortcutsString : keyboardShortcuts.rhinoShortcutsString;
+            var label = panelNode.AddChild<VUI.Label>("Text")
                 .Init(currentKeymapString, fontSize: 14);
 
-            inputManager.currentKeymap.OnChange += (newKemap) =>
+            inputManager.currentKeymap.OnChange += (newKeymap) =>
             {
-                label.Text = newKemap == InputManager.Keymap.SketchUp ? keyboardShortcuts.scketupShortcutsString : keyboardShortcuts.rhinoShortcutsString;
+                label.Text = newKeymap == InputManager.Keymap.SketchUp ? keyboardShortcuts.sketchupShortcutsString : keyboardShortcuts.rhinoShortcutsString;
             };
 
             // The panel starts hidden and is returned for the caller to show.
-            planelNode.MainGO.SetActive(false);
+            panelNode.MainGO.SetActive(false);
             // The layout group then sets the children's heights, so the multi-line shortcut label
             // gets its full height.
-            planelNode.Container.GetComponent<VerticalLayoutGroup>().childControlHeight = true;
-            return planelNode.MainGO;
+            panelNode.Container.GetComponent<VerticalLayoutGroup>().childControlHeight = true;
+            return panelNode.MainGO;
         }
     }
 
@@ -63,8 +63,8 @@ namespace HDRPQuickStart
             // GameObject.Find returns null when no active object is named "RootNode", and
             // GetComponent would then throw.
             sceneLoader = GameObject.Find("RootNode").GetComponent<SceneLoader>();
-            var ecf = new VUI.ComponentFactory(gameObject);
-            VUI.Panel panel = ecf
+            var factory = new VUI.ComponentFactory(gameObject);
+            VUI.Panel panel = factory
                 .Create<VUI.Panel>("LiveLink")
                 .Init(600);
 
@@ -73,13 +73,13 @@ namespace HDRPQuickStart
             string tooltip = stringDatabase.GetLocalizedString("livelink_panel_ui_link_camera_tooltip");
             // The checkbox takes the SceneLoader's SyncCamera setting, so toggling it changes that
             // setting.
-            rowCameraToggle.Init(ecf.Create<VUI.IconToggle>("").InitCheckbox(true, sceneLoader.SyncCamera))
+            rowCameraToggle.Init(factory.Create<VUI.IconToggle>("").InitCheckbox(true, sceneLoader.SyncCamera))
                             .SetTooltip(tooltip);
 
             VUI.RowWithLabel rowSunToggle = panel.AddChild<VUI.RowWithLabel>(stringDatabase.GetLocalizedString("livelink_panel_ui_link_sun_title"));
             tooltip = stringDatabase.GetLocalizedString("livelink_panel_ui_link_sun_tooltip");
             rowSunToggle
-                .Init(ecf.Create<VUI.IconToggle>("").InitCheckbox(true, sceneLoader.SyncSun))
+                .Init(factory.Create<VUI.IconToggle>("").InitCheckbox(true, sceneLoader.SyncSun))
                 .SetTooltip(tooltip);
 
             return panel.MainGO;

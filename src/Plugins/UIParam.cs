@@ -80,7 +80,7 @@ public class UIParam<T> : Colibri.settings.ISetting
         return res;
     }
 
-    // implemnent "colibri.settings.ISetting"
+    // implement "colibri.settings.ISetting"
     public string Serialize()
     {
         return value.ToString();
