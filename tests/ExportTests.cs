@@ -99,7 +99,7 @@ public class ExportTests
     }
 
     [Fact]
-    public void Job1_StandardImageHasTheLabelsSizeInEachFormatAndTheSettingsComeBack()
+    public void StandardImageHasTheLabelsSizeInEachFormatAndTheSettingsComeBack()
     {
         Open(Demo);
         Env.AutoExposureDelay.Value = 2;
@@ -130,7 +130,7 @@ public class ExportTests
     }
 
     [Fact]
-    public void Job2_PanoramaAndCubemapsHaveTheChosenSizes()
+    public void PanoramaAndCubemapsHaveTheChosenSizes()
     {
         Open(Demo);
         Env.AutoExposureON.Value = true;
@@ -167,7 +167,7 @@ public class ExportTests
     }
 
     [Fact]
-    public void Job3_SequenceAndVideoHaveEveryFrameAndAbortStopsAndRestoresThePanel()
+    public void SequenceAndVideoHaveEveryFrameAndAbortStopsAndRestoresThePanel()
     {
         Open(Demo);
         Do("resize 241 201");
@@ -202,7 +202,7 @@ public class ExportTests
     }
 
     [Fact]
-    public void Job4_PanelRules()
+    public void PanelRules()
     {
         Open();
         // Without animation only Image can be picked: another pick is undone.

@@ -57,7 +57,7 @@ public class UITests
     static T Override<T>() { return GameObject.Find("Sun").GetComponent<Volume>().sharedProfile.components.OfType<T>().Single(); }
 
     [Fact]
-    public void Job1_StartWithoutArgumentsShowsTheToolbarAndNoLicence()
+    public void StartWithoutArgumentsShowsTheToolbarAndNoLicence()
     {
         var loader = Run();
         Assert.Equal(SceneLoader.State.FatalError_NoLicense, loader.CurrentState.Value);
@@ -83,7 +83,7 @@ public class UITests
     }
 
     [Fact]
-    public void Job2_SceneFileCustomDataReachesSettingsAndColorCorrections()
+    public void SceneFileCustomDataReachesSettingsAndColorCorrections()
     {
         string file = Path.Combine(TempDir(), "data.vision");
         File.WriteAllText(file, ("[{'type':'CustomExporterData','name':'Settings','data':'ShadowsQuality=2'},"
@@ -103,7 +103,7 @@ public class UITests
     }
 
     [Fact]
-    public void Job3_SettingsPanelSetsControllersAndSwitchesGroups()
+    public void SettingsPanelSetsControllersAndSwitchesGroups()
     {
         var loader = Run();
         var env = Env;
@@ -158,7 +158,7 @@ public class UITests
     }
 
     [Fact]
-    public void Job4_ColorCorrectionsSlidersResetSaveAndLoad()
+    public void ColorCorrectionsSlidersResetSaveAndLoad()
     {
         Run();
         var env = Env;
@@ -210,7 +210,7 @@ public class UITests
     }
 
     [Fact]
-    public void Job5_SettingsAndColorCorrectionsRoundTripThroughStrings()
+    public void SettingsAndColorCorrectionsRoundTripThroughStrings()
     {
         Run();
         var env = Env;
@@ -229,7 +229,7 @@ public class UITests
     }
 
     [Fact]
-    public void Job5_SettingsFileIsWrittenAtQuitAndReadOnTheNextRun()
+    public void SettingsFileIsWrittenAtQuitAndReadOnTheNextRun()
     {
         string dir = TempDir(), scene = Path.Combine(dir, "empty.vision"), file = Path.Combine(dir, "settings.txt");
         File.WriteAllText(scene, "[]");
@@ -248,7 +248,7 @@ public class UITests
     }
 
     [Fact]
-    public void Job6_InfoLiveLinkAndBottomPanels()
+    public void InfoLiveLinkAndBottomPanels()
     {
         var loader = Run();
         var input = UnityEngine.Object.FindObjectOfType<InputManager>();
@@ -270,7 +270,7 @@ public class UITests
     }
 
     [Fact]
-    public void Job7_ResizeUpdatesTheExportSize()
+    public void ResizeUpdatesTheExportSize()
     {
         Run();
         Do("click Export", "resize 1000 600");
